@@ -1,0 +1,106 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using Northwoods.Go;
+using Northwoods.Go.Xml;
+using AppNs.Ui.Canvas;
+
+namespace AppNs.Forms.DocOverview
+{
+    /// <summary>
+    ///  Инициализация обзорного окна
+    /// </summary>
+    public class Overview : GoOverview
+    {
+        public Overview()
+        {
+        }
+
+        public override IGoTool CreateDefaultTool()
+        {
+            return new MyToolManager(this);
+        }
+
+        public override void InitializeLayersFromDocument()
+        {
+            base.InitializeLayersFromDocument();
+        }
+
+        public override GoOverviewRectangle CreateOverviewRectangle(GoView observed)
+        {
+            GoOverviewRectangle rect = base.CreateOverviewRectangle(observed);
+            rect.PenColor = Color.OrangeRed;
+            return rect;
+        }
+
+        public override PointF LimitDocPosition(PointF p)
+        {
+            SizeF docsize = DocumentSize;
+            PointF doctl = DocumentTopLeft;
+            PointF oldpos = DocPosition; // old position
+            SizeF ext = DocExtentSize; // view's extent (not including scrollbars, etc.)
+            return p;
+        }
+
+        public override float LimitDocScale(float s)
+        {
+            // Caps the overview at half scale, so it never shows the diagram larger than 0.5;
+            // smaller values still go through the base limit.
+            if (s > 0.5f) return 0.5f;
+            return base.LimitDocScale(s);
+        }
+
+        public virtual void ZoomIn()
+        {
+            // Enlarges by about 11% per step, rounded to two decimals, e.g. 0.5 / 0.9 = 0.5556
+            // becomes 0.56.
+            var val = Math.Round(DocScale / 0.9f * 100f) / 100.0;
+            ChangeDocScale((float)val);
+        }
+        public virtual void ZoomOut()
+        {
+            // Shrinks by 10% per step, rounded to two decimals, e.g. 0.5 becomes 0.45.
+            var val = Math.Round(DocScale * 0.9f * 100f) / 100.0;
+            ChangeDocScale((float)val);
+        }
+        public virtual void ZoomNormal()
+        {
+            ChangeDocScale(1);
+        }
+        public virtual void ZoomToFit()
+        {
+            RescaleToFit();
+        }
+
+        /// <summary>
+        /// Zooms around the centre of the view: the doc point shown at the centre before the scale
+        /// change is shifted back there afterwards, instead of the view staying pinned to its
+        /// top-left corner.
+        /// </summary>
+        public void ChangeDocScale(float newScale)
+        {
+            // remember the current view position
+            var oldPosition = DocPosition;
+
+            // remember the center point (in doc coordinates) 
+            // that is displayed at the center of the view
+            var extent = DocExtent;
+            var extentCenter = new PointF(extent.X + extent.Width / 2,
+                                          extent.Y + extent.Height / 2);
+
+            // convert the center point to view coordinates
+            var viewCenterInDoc = ConvertDocToView(extentCenter);
+
+            // then change the scale
+            DocScale = newScale;
+
+            // convert it back to the doc coordinates
+            var viewCenterInDoc2 = ConvertViewToDoc(viewCenterInDoc);
+
+            // adjust DocPosition to get the point that was
+            // at the center of the view back to the center
+            DocPosition = new PointF(oldPosition.X + extentCenter.X - viewCenterInDoc2.X,
+                                     oldPosition.Y + extentCenter.Y - viewCenterInDoc2.Y);
+        }
+    }
+}

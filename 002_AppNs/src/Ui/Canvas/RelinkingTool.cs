@@ -1,0 +1,42 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using Northwoods.Go;
+using AppNs.Model.DocObjects;
+
+namespace AppNs.Ui.Canvas {
+  [Serializable()]
+  public class RelinkingTool : GoToolRelinking {
+    GoPort myLastNearestPort = null;
+
+    public RelinkingTool(GoView v) : base(v) { }
+
+    public override IGoPort PickNearestPort(PointF dc) {
+      var np = base.PickNearestPort(dc);
+      // Nothing changes unless the current end port is a GoPort.
+      if (EndPort != null && EndPort.GoObject is GoPort port) {
+        if (np != null) {
+          myLastNearestPort = (GoPort)EndPort.GoObject;
+          myLastNearestPort.Style = GoPortStyle.Rectangle;
+          myLastNearestPort.Pen = ((DocView)View).PortHighlightPen;
+          myLastNearestPort.Brush = ((DocView)View).PortHighlightBrush;
+        } else {
+          if (myLastNearestPort != null) {
+            myLastNearestPort.Style = GoPortStyle.None;
+            myLastNearestPort = null;
+          }
+        }
+      }
+      return np;
+    }
+
+    public override void Stop() {
+      // The highlight is cleared after the base stop so no port stays highlighted.
+      base.Stop();
+      if (myLastNearestPort != null) {
+        myLastNearestPort.Style = GoPortStyle.None;
+        myLastNearestPort = null;
+      }
+    }
+  }
+}
