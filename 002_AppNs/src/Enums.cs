@@ -66,6 +66,7 @@ namespace AppNs
     public enum LineType
     {
         None = 0,
+        Power = 0,
         Air = 1,
         Cable = 2,
     }

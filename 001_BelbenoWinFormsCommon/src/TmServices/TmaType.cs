@@ -8,5 +8,6 @@ namespace Belbeno.WinForms.Common.TmServices {
     Status = 1,
     Analog = 2,
     Accum = 3,
+    GensourcePState = 4,
   }
 }

@@ -35,6 +35,7 @@ namespace AppNs.Io
             protected abstract string TableName { get; }
             protected abstract string ColumnList { get; }
             // Метод INSERT в рамках операции binary import
+            // (Npgsql 4.1 writes a nullable value only when it is passed boxed, as object)
             protected abstract void DbInsert(NpgsqlBinaryImporter writer, T item);
 
             public DbTable(DbWriter dbWriter)
@@ -57,8 +58,8 @@ namespace AppNs.Io
             }
 
             /// <summary>
-            /// An empty table is skipped, so no COPY is started for it. Close completes the import.
-            /// Disposing without Close cancels the COPY.
+            /// An empty table is skipped, so no COPY is started for it. Complete commits the import.
+            /// Closing or disposing without Complete cancels the COPY.
             /// </summary>
             public override void DbWrite()
             {
@@ -74,6 +75,7 @@ namespace AppNs.Io
                         DbInsert(writer, item);
                     }
 
+                    writer.Complete();
                     writer.Close();
                 }
 #pragma warning restore 612
@@ -176,21 +178,21 @@ namespace AppNs.Io
                 writer.Write(item.Name, NpgsqlTypes.NpgsqlDbType.Varchar);
                 // container_id and substation_id both receive the substation id. The write order
                 // must match ColumnList exactly, because the binary COPY maps values by position.
-                writer.Write(item.Substation?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
-                writer.Write(item.Substation?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
-                writer.Write(item.VoltageLevel?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
-                writer.Write(item.ResultBaseVoltage?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
+                writer.Write((object)item.Substation?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
+                writer.Write((object)item.Substation?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
+                writer.Write((object)item.VoltageLevel?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
+                writer.Write((object)item.ResultBaseVoltage?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
                 // -1 is stored when no base voltage is resolved.
                 writer.Write(item.ResultBaseVoltage?.VoltageInVolts ?? -1, NpgsqlTypes.NpgsqlDbType.Integer);
                 writer.Write(item.ResultSchemeId, NpgsqlTypes.NpgsqlDbType.Integer);
 
                 writer.Write(item.ItemType, NpgsqlTypes.NpgsqlDbType.Integer);
                 writer.Write(item.ItemId, NpgsqlTypes.NpgsqlDbType.Integer);
-                writer.Write(item.ItemSubtype, NpgsqlTypes.NpgsqlDbType.Integer);
+                writer.Write((object)item.ItemSubtype, NpgsqlTypes.NpgsqlDbType.Integer);
                 writer.Write(item.BayName, NpgsqlTypes.NpgsqlDbType.Varchar);
                 writer.Write(item.BusName, NpgsqlTypes.NpgsqlDbType.Varchar);
 
-                writer.Write(item.AuxTerminal?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
+                writer.Write((object)item.AuxTerminal?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
 
                 // Conducting equipment stores the ids of its enabled terminals that have a node,
                 // plus the distinct node ids they reach. For example, three terminals on two nodes
@@ -249,11 +251,11 @@ namespace AppNs.Io
                 writer.StartRow();
 
                 writer.Write(item.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
-                writer.Write(item.Transformer?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
-                writer.Write(item.Terminal?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
-                writer.Write(item.BaseVoltage?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
+                writer.Write((object)item.Transformer?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
+                writer.Write((object)item.Terminal?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
+                writer.Write((object)item.BaseVoltage?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
                 writer.Write(item.ResultSchemeId, NpgsqlTypes.NpgsqlDbType.Integer);
-                writer.Write(item.Transformer?.ItemId, NpgsqlTypes.NpgsqlDbType.Integer);
+                writer.Write((object)item.Transformer?.ItemId, NpgsqlTypes.NpgsqlDbType.Integer);
             }
         }
 
@@ -282,13 +284,13 @@ namespace AppNs.Io
                 writer.StartRow();
 
                 writer.Write(item.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
-                writer.Write(item.Equipment?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
+                writer.Write((object)item.Equipment?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
                 writer.Write(item.SequenceNumber, NpgsqlTypes.NpgsqlDbType.Integer);
-                writer.Write(item.ResultConnectivityNodeId, NpgsqlTypes.NpgsqlDbType.Uuid);
-                writer.Write(item.TransformerEnd?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
-                writer.Write(item.ResultBaseVoltage?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
+                writer.Write((object)item.ResultConnectivityNodeId, NpgsqlTypes.NpgsqlDbType.Uuid);
+                writer.Write((object)item.TransformerEnd?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
+                writer.Write((object)item.ResultBaseVoltage?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
                 writer.Write(item.ResultSchemeId, NpgsqlTypes.NpgsqlDbType.Integer);
-                writer.Write(item.Equipment?.ItemId, NpgsqlTypes.NpgsqlDbType.Integer);
+                writer.Write((object)item.Equipment?.ItemId, NpgsqlTypes.NpgsqlDbType.Integer);
                 writer.Write(item.AuxEquipments?.Select(it => it.Id).ToArray(), NpgsqlTypes.NpgsqlDbType.Array | NpgsqlTypes.NpgsqlDbType.Uuid);
             }
         }
@@ -328,9 +330,9 @@ namespace AppNs.Io
                 writer.Write(item.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
                 // As in the equipment table, container_id and substation_id both get the
                 // substation id, in ColumnList order.
-                writer.Write(item.Substation?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
-                writer.Write(item.Substation?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
-                writer.Write(item.BaseVoltage?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
+                writer.Write((object)item.Substation?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
+                writer.Write((object)item.Substation?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
+                writer.Write((object)item.BaseVoltage?.Id, NpgsqlTypes.NpgsqlDbType.Uuid);
                 writer.Write(item.ResultSchemeId, NpgsqlTypes.NpgsqlDbType.Integer);
 
                 // The terminals column lists only the real terminals, which is the same list that
@@ -417,6 +419,10 @@ namespace AppNs.Io
             }
 
             guids.Add(terminalId);
+        }
+
+        public DbWriter(DbWriterTarget target) : this(target, true)
+        {
         }
 
         public DbWriter(DbWriterTarget target, bool updateModel)

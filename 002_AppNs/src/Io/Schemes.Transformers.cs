@@ -9,7 +9,7 @@ using Northwoods.Go;
 using Northwoods.Go.Xml;
 using AppNs.Model;
 using AppNs.Model.DocObjects;
-using AppNs.Model.Utils;
+using static AppNs.Utils;
 using NpgsqlTypes;
 
 namespace AppNs.Io
@@ -727,7 +727,7 @@ namespace AppNs.Io
 			// both have left initializing.
 			link.RealLink.Initializing = false;
 			link.RealLink.SuspendsUpdates = false;
-			link.RealLink.TestComplete();
+			((JohnRealLink)link.RealLink).TestComplete();
 		}
 
 		private GoPort TryResolvePort(string id)

@@ -9,7 +9,7 @@ using AppNs.Kernel.Vms;
 using AppNs.Properties;
 using AppNs.Tm.Ui;
 using AppNs.Ui.Canvas;
-using static AppNs.Model.Utils;
+using static AppNs.Utils;
 
 namespace AppNs.Model.DocObjects
 {

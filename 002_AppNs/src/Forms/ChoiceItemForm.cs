@@ -1,0 +1,46 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace AppNs.Forms
+{
+    /// <summary>
+    /// Выбор одного элемента из списка; показывается свойство Name элемента.
+    /// </summary>
+    public class ChoiceItemForm : DialogForm
+    {
+        private readonly ListBox _list;
+
+        private ChoiceItemForm(string caption, object[] items) : base(caption)
+        {
+            _list = new ListBox { DisplayMember = "Name", Width = 400, Height = 300 };
+            _list.Items.AddRange(items);
+            if (items.Length > 0)
+            {
+                _list.SelectedIndex = 0;
+            }
+
+            _list.DoubleClick += (s, e) => DialogResult = DialogResult.OK;
+            Table.Controls.Add(_list, 0, 0);
+            Table.SetColumnSpan(_list, 2);
+        }
+
+        /// <summary>
+        /// Выбранный элемент или null при отмене.
+        /// </summary>
+        public static T Execute<T>(string caption, IEnumerable<T> items, Point? screenLocation = null) where T : class
+        {
+            using (var form = new ChoiceItemForm(caption, items.Cast<object>().ToArray()))
+            {
+                if (screenLocation != null)
+                {
+                    form.StartPosition = FormStartPosition.Manual;
+                    form.Location = screenLocation.Value;
+                }
+
+                return form.ShowDialog() == DialogResult.OK ? form._list.SelectedItem as T : null;
+            }
+        }
+    }
+}

@@ -1,0 +1,194 @@
+// Stand-in for GoDiagram's linking tools: the shared base of GoToolLinkingNew (draw a new link
+// from a port) and GoToolRelinking (drag an end of a selected link to another port).
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace Northwoods.Go
+{
+    [Serializable]
+    public abstract class GoToolLinkingBase : GoTool
+    {
+        // How near (in view pixels) the mouse must come to a port to snap to it.
+        const int PortGravity = 12;
+
+        GoPort _endPort;
+
+        protected GoToolLinkingBase(GoView view) : base(view)
+        {
+        }
+
+        // The port the temporary line starts at (it stays fixed while the mouse moves).
+        internal IGoPort FixedPort { get; set; }
+        // True when the fixed port is the link's destination (dragging the "from" end).
+        internal bool Backwards { get; set; }
+
+        public IGoPort EndPort => _endPort;
+
+        public virtual IGoPort PickNearestPort(PointF dc)
+        {
+            float max = PortGravity / View.DocScale;
+            IGoPort best = null;
+            float bestDist = float.MaxValue;
+            foreach (var port in View.DocumentPorts())
+            {
+                if (port == _endPort || !IsValidTarget(port))
+                    continue;
+                var b = port.Bounds;
+                float dx = Math.Max(0, Math.Max(b.Left - dc.X, dc.X - b.Right));
+                float dy = Math.Max(0, Math.Max(b.Top - dc.Y, dc.Y - b.Bottom));
+                float d = (float)Math.Sqrt(dx * dx + dy * dy);
+                if (d <= max && d < bestDist)
+                {
+                    best = port;
+                    bestDist = d;
+                }
+            }
+            return best;
+        }
+
+        internal virtual bool IsValidTarget(GoPort port)
+        {
+            return Backwards ? port.IsValidLink(FixedPort) : ((GoPort)FixedPort.GoObject).IsValidLink(port);
+        }
+
+        public override void Start()
+        {
+            _endPort = new GoPort();
+            _endPort.Style = GoPortStyle.None;
+            _endPort.Size = new SizeF(6, 6);
+            _endPort.Center = LastInput.DocPoint;
+            View.Layers.Default.Add(_endPort);
+        }
+
+        public override void Stop()
+        {
+            if (_endPort != null)
+            {
+                _endPort.Remove();
+                _endPort = null;
+            }
+            FixedPort = null;
+            View.Invalidate();
+        }
+
+        public override void DoMouseMove()
+        {
+            var np = PickNearestPort(LastInput.DocPoint);
+            if (_endPort == null)
+                return;
+            if (np != null)
+                _endPort.Bounds = np.GoObject.Bounds;
+            else
+                _endPort.Center = LastInput.DocPoint;
+            View.Invalidate();
+        }
+
+        public override void DoMouseUp()
+        {
+            var np = PickNearestPort(LastInput.DocPoint);
+            if (np != null)
+                DoLink(np);
+            StopTool();
+        }
+
+        internal abstract void DoLink(IGoPort target);
+
+        // The rubber line from the fixed port to the mouse, drawn by the view over the objects.
+        internal void PaintLine(Graphics g)
+        {
+            if (_endPort == null || FixedPort == null)
+                return;
+            using (var pen = new Pen(View.PrimarySelectionColor, 0))
+                g.DrawLine(pen, ((GoObject)FixedPort.GoObject).Center, _endPort.Center);
+        }
+
+        internal static GoPort PortAt(GoView view, PointF p)
+        {
+            for (var o = view.PickObject(true, false, p, false); o != null; o = o.Parent)
+                if (o is GoPort port)
+                    return port;
+            return null;
+        }
+    }
+
+    [Serializable]
+    public class GoToolLinkingNew : GoToolLinkingBase
+    {
+        public GoToolLinkingNew(GoView view) : base(view)
+        {
+        }
+
+        public override bool CanStart()
+        {
+            if (LastInput.Buttons != MouseButtons.Left || LastInput.Alt)
+                return false;
+            var port = PortAt(View, LastInput.DocPoint);
+            return port != null && port.IsValidFrom && !(port.IsValidSingleLink && port.LinksCount > 0);
+        }
+
+        public override void Start()
+        {
+            FixedPort = PortAt(View, LastInput.DocPoint);
+            Backwards = false;
+            base.Start();
+        }
+
+        internal override void DoLink(IGoPort target)
+        {
+            View.StartTransaction();
+            View.CreateLink(FixedPort, target);
+            View.FinishTransaction("New link");
+        }
+    }
+
+    [Serializable]
+    public class GoToolRelinking : GoToolLinkingBase
+    {
+        IGoLink _link;
+        IGoPort _oldPort;
+
+        public GoToolRelinking(GoView view) : base(view)
+        {
+        }
+
+        public override bool CanStart()
+        {
+            if (LastInput.Buttons != MouseButtons.Left)
+                return false;
+            var h = View.PickHandle(LastInput.ViewPoint);
+            return h != null && h.SelectedObject is IGoLink
+                && (h.HandleID == GoSelection.FromHandle || h.HandleID == GoSelection.ToHandle);
+        }
+
+        public override void Start()
+        {
+            var h = View.PickHandle(LastInput.ViewPoint);
+            _link = (IGoLink)h.SelectedObject;
+            Backwards = h.HandleID == GoSelection.FromHandle;
+            FixedPort = Backwards ? _link.ToPort : _link.FromPort;
+            _oldPort = Backwards ? _link.FromPort : _link.ToPort;
+            base.Start();
+        }
+
+        // The link's current end is a valid target too: dropping it there changes nothing.
+        internal override bool IsValidTarget(GoPort port)
+        {
+            return port == _oldPort || base.IsValidTarget(port);
+        }
+
+        internal override void DoLink(IGoPort target)
+        {
+            if (target == _oldPort)
+                return;
+            View.StartTransaction();
+            if (Backwards)
+                _link.FromPort = target;
+            else
+                _link.ToPort = target;
+            (_link as IGoRoutable)?.CalculateRoute();
+            View.Selection.Select(_link.GoObject);
+            View.FinishTransaction("Relink");
+        }
+    }
+}

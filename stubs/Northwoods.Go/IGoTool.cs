@@ -1,0 +1,17 @@
+// Stand-in for GoDiagram's IGoTool: a tool the view hands its input to.
+namespace Northwoods.Go
+{
+    public interface IGoTool
+    {
+        GoView View { get; }
+        bool CanStart();
+        void Start();
+        void Stop();
+        void DoMouseDown();
+        void DoMouseMove();
+        void DoMouseUp();
+        void DoMouseWheel();
+        void DoKeyDown();
+        void DoCancelMouse();
+    }
+}

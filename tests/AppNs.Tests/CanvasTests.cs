@@ -1,0 +1,158 @@
+using System;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using AppNs.Model.DocObjects;
+using AppNs.Ui.Canvas;
+using Northwoods.Go;
+using Xunit;
+
+namespace AppNs.Tests
+{
+    /// <summary>
+    /// The canvas of the main window driven as the user drives it: mouse and keys go through
+    /// LastInput and the view's Do… calls to the project's tools.
+    /// </summary>
+    public class CanvasTests
+    {
+        private static void WithView(Action<DocView> test)
+        {
+            Environment.SetEnvironmentVariable("OIK_STUB_FILESTORE", System.IO.Path.Combine(TestDb.RepoDir, "stubs", "oik-data", "filestore"));
+            var dbName = TestDb.Create(true);
+            try
+            {
+                var infr = TestApp.Login(dbName);
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    test(form.DocView);
+                    infr.ClearModified();
+                    form.Close();
+                }
+            }
+            finally
+            {
+                TestDb.Drop(dbName);
+            }
+        }
+
+        private static void Input(DocView view, PointF p, MouseButtons buttons = MouseButtons.Left, Keys key = Keys.None)
+        {
+            var e = view.LastInput;
+            e.DocPoint = p;
+            e.ViewPoint = Point.Round(new PointF((p.X - view.DocPosition.X) * view.DocScale, (p.Y - view.DocPosition.Y) * view.DocScale));
+            e.Buttons = buttons;
+            e.Modifiers = Keys.None;
+            e.Key = key;
+        }
+
+        private static void Drag(DocView view, PointF from, PointF to)
+        {
+            Input(view, from);
+            view.DoMouseDown();
+            Input(view, to);
+            view.DoMouseMove();
+            view.DoMouseUp();
+        }
+
+        private static void Press(DocView view, Keys key)
+        {
+            Input(view, view.LastInput.DocPoint, MouseButtons.None, key);
+            view.DoKeyDown();
+        }
+
+        private static PointNode Node(DocView view, float x, float y, int volts)
+        {
+            var node = new PointNode { VoltageInVolts = volts, Location = new PointF(x, y) };
+            view.Doc.Add(node);
+            return node;
+        }
+
+        private static LinkBase[] LinksAt(GoNode node) => node.Links.OfType<LinkBase>().ToArray();
+
+        [Fact]
+        public void DragFromPort_LinksOnlyPortsOfTheSameVoltage()
+        {
+            WithView(view =>
+            {
+                var a = Node(view, 1000, 1000, 110000);
+                var b = Node(view, 1200, 1000, 110000);
+                var c = Node(view, 1000, 1200, 35000);
+
+                Drag(view, a.RightPort.Center, b.LeftPort.Center);
+                var link = Assert.Single(LinksAt(a));
+                Assert.Same(a.RightPort, link.FromPort);
+                Assert.Same(b.LeftPort, link.ToPort);
+                Assert.IsType<MyToolManager>(view.Tool);
+
+                Drag(view, a.BottomPort.Center, c.TopPort.Center);
+                Assert.Single(LinksAt(a));
+                Assert.Empty(LinksAt(c));
+            });
+        }
+
+        [Fact]
+        public void DoubleClickOnLink_InsertsPinNodeKeepingOneUnitedLine()
+        {
+            WithView(view =>
+            {
+                var a = Node(view, 1000, 1000, 110000);
+                var b = Node(view, 1400, 1000, 110000);
+                Drag(view, a.RightPort.Center, b.LeftPort.Center);
+
+                Input(view, new PointF(1200, 1000));
+                view.DoDoubleClick();
+
+                var pin = Assert.Single(view.Doc.FindObjects<PinNode>());
+                var halves = LinksAt(pin);
+                Assert.Equal(2, halves.Length);
+                Assert.NotNull(halves[0].UnitedLink);
+                Assert.Same(halves[0].UnitedLink, halves[1].UnitedLink);
+            });
+        }
+
+        [Fact]
+        public void DeleteKeyOnPointBetweenTwoLinks_JoinsThem()
+        {
+            WithView(view =>
+            {
+                var a = Node(view, 1000, 1000, 110000);
+                var m = Node(view, 1200, 1000, 110000);
+                var b = Node(view, 1400, 1000, 110000);
+                Drag(view, a.RightPort.Center, m.LeftPort.Center);
+                Drag(view, m.RightPort.Center, b.LeftPort.Center);
+
+                Input(view, m.Center);
+                view.DoMouseDown();
+                view.DoMouseUp();
+                Assert.Same(m, view.Selection.Primary);
+                Press(view, Keys.Delete);
+
+                Assert.DoesNotContain(m, view.Doc.FindObjects<PointNode>());
+                var link = Assert.Single(LinksAt(a));
+                Assert.Same(b.LeftPort, link.ToPort);
+            });
+        }
+
+        [Fact]
+        public void Space_ClearsMarksOfShowLinkage()
+        {
+            WithView(view =>
+            {
+                var a = Node(view, 1000, 1000, 110000);
+                var b = Node(view, 1200, 1000, 110000);
+                Drag(view, a.RightPort.Center, b.LeftPort.Center);
+                var link = LinksAt(a).Single();
+                Press(view, Keys.Space);
+                Assert.False(link.Marked);
+
+                link.GetContextMenuStrip(view).Items.OfType<ToolStripMenuItem>().Single(it => it.Text == "Выделить связь").PerformClick();
+                Assert.True(link.Marked);
+
+                Press(view, Keys.Space);
+                Assert.False(link.Marked);
+                Assert.Equal(0, view.Selection.Count);
+            });
+        }
+    }
+}

@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using AppNs.Forms;
+using Belbeno.WinForms.Common;
+
+namespace AppNs.Tests
+{
+    /// <summary>
+    /// Logs in through the program's own path: AppInfrastructure.Initialize with the command line
+    /// ". cim password"; a timer types the database name into LoginForm and presses OK.
+    /// </summary>
+    internal static class TestApp
+    {
+        static TestApp()
+        {
+            // The login settings (LocalApplicationData) go to a temporary folder, not the user's.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "cimgen-tests-" + Guid.NewGuid().ToString("N")));
+        }
+
+        /// <summary>
+        /// A logged-in AppInfrastructure (AppInfrastructure.Instance) against the database dbName.
+        /// </summary>
+        public static AppInfrastructure Login(string dbName)
+        {
+            var infr = new AppInfrastructure();
+            var error = RunLogin(infr, dbName, "cim");
+            if (error != null)
+            {
+                throw new InvalidOperationException(error);
+            }
+
+            return infr;
+        }
+
+        /// <summary>
+        /// Null when the login succeeded. Otherwise the dialog stayed open: its error text is
+        /// returned, after the timer pressed Cancel and Initialize ended in AbortException.
+        /// </summary>
+        internal static string RunLogin(AppInfrastructure infr, string dbName, string password)
+        {
+            string error = null;
+            var okPressed = false;
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (sender, e) =>
+            {
+                var form = Application.OpenForms.OfType<LoginForm>().FirstOrDefault();
+                if (form == null)
+                {
+                    return;
+                }
+
+                if (!okPressed)
+                {
+                    okPressed = true;
+                    form.Controls.Find("sqlDbname", true)[0].Text = dbName;
+                    ((Button)form.AcceptButton).PerformClick();
+                    return;
+                }
+
+                timer.Stop();
+                error = form.Controls.Find("error", true)[0].Text;
+                ((Button)form.CancelButton).PerformClick();
+            };
+            timer.Start();
+            try
+            {
+                infr.Initialize(CommandLineArgs.Prepare(new[] { ".", "cim", password }));
+            }
+            catch (AbortException) when (error != null)
+            {
+            }
+            finally
+            {
+                timer.Dispose();
+            }
+
+            return error;
+        }
+    }
+}
