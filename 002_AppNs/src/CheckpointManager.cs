@@ -10,12 +10,13 @@ namespace AppNs
     /// </summary>
     public class CheckpointManager
     {
-        private readonly DocView _view;
         private readonly List<CheckpointInfo> _checkpoints = new List<CheckpointInfo>();
 
+        /// <summary>
+        /// Точки снимаются с документа холста view: AppInfrastructure сохраняет его GetDoc().
+        /// </summary>
         public CheckpointManager(DocView view)
         {
-            _view = view;
         }
 
         public void AddCheckpoint(bool flag, string description)

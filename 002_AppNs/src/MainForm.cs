@@ -20,8 +20,8 @@ namespace AppNs
         private const string FileFilter = "Общая схема (*.xml)|*.xml|Все файлы (*.*)|*.*";
 
         private readonly AppInfrastructure _infr;
-        private readonly ToolStripStatusLabel _statusLabel = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
-        private readonly ToolStripTextBox _zoomBox = new ToolStripTextBox { Width = 60 };
+        private readonly ToolStripStatusLabel _statusLabel = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft, Text = "Готово" };
+        private readonly ToolStripTextBox _zoomBox = new ToolStripTextBox { AutoSize = false, Size = new Size(70, 23) };
         private readonly ToolStrip _toolBar = new ToolStrip();
         private readonly ToolStripMenuItem _saveItem, _undoItem, _redoItem, _overviewItem, _browseItem;
 
@@ -90,6 +90,7 @@ namespace AppNs
             _toolBar.Items.Add(new ToolStripButton(_overviewItem.Text, null, (s, e) => _overviewItem.PerformClick()) { Tag = _overviewItem });
             _toolBar.Items.Add(new ToolStripButton(_browseItem.Text, null, (s, e) => _browseItem.PerformClick()) { Tag = _browseItem });
             _zoomBox.KeyPress += ZoomBoxKeyPress;
+            UpdateZoom(DocView.DocScale);
 
             var palette = new ToolStrip { Dock = DockStyle.Left, LayoutStyle = ToolStripLayoutStyle.VerticalStackWithOverflow };
             AddPaletteItem(palette, "Точка", new PointNode(true, true));

@@ -7,9 +7,6 @@ namespace Northwoods.Go
     {
         public GoContextMenu(GoView view)
         {
-            View = view;
         }
-
-        public GoView View { get; }
     }
 }

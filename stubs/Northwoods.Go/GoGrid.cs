@@ -10,7 +10,6 @@ namespace Northwoods.Go
         public GoViewSnapStyle SnapDrag { get; set; } = GoViewSnapStyle.None;
         public PointF Origin { get; set; }
         public SizeF CellSize { get; set; } = new SizeF(50, 50);
-        public Color LineColor { get; set; } = Color.LightGray;
 
         public PointF FindNearestGridPoint(PointF p, GoObject obj)
         {
@@ -29,7 +28,7 @@ namespace Northwoods.Go
                 return;
             float x0 = Origin.X + (float)Math.Floor((clip.Left - Origin.X) / c.Width) * c.Width;
             float y0 = Origin.Y + (float)Math.Floor((clip.Top - Origin.Y) / c.Height) * c.Height;
-            using (var pen = new Pen(LineColor, 0))
+            using (var pen = new Pen(Color.Gray, 0))
             {
                 if (Style == GoViewGridStyle.Line)
                 {

@@ -60,7 +60,6 @@ namespace Northwoods.Go
         /// <summary>Setting true recomputes the bounds from the points.</summary>
         protected bool InvalidBounds
         {
-            get { return ComputeBounds() != Bounds; }
             set
             {
                 if (value)

@@ -200,7 +200,10 @@ namespace Northwoods.Go
         {
             if (e.SubHint == ChangedBounds)
             {
+                // Children and points are restored by their own records; views are told.
+                RectangleF old = _bounds;
                 _bounds = undo ? e.OldRect : e.NewRect;
+                Changed(ChangedBounds, 0, null, old, 0, null, _bounds);
             }
         }
 

@@ -80,6 +80,13 @@ namespace Northwoods.Go
             Invalidate();
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                Observed = null;
+            base.Dispose(disposing);
+        }
+
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);

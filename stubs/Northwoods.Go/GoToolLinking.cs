@@ -171,10 +171,25 @@ namespace Northwoods.Go
             base.Start();
         }
 
-        // The link's current end is a valid target too: dropping it there changes nothing.
+        // The link's current end is a valid target too: dropping it there changes nothing. A
+        // fixed port that takes a single link holds just this link, which must not count.
         internal override bool IsValidTarget(GoPort port)
         {
-            return port == _oldPort || base.IsValidTarget(port);
+            if (port == _oldPort)
+                return true;
+            var fixedPort = FixedPort as GoPort;
+            bool detach = fixedPort != null && fixedPort.IsValidSingleLink;
+            if (detach)
+                fixedPort.RemoveLink(_link);
+            try
+            {
+                return base.IsValidTarget(port);
+            }
+            finally
+            {
+                if (detach)
+                    fixedPort.AddLink(_link);
+            }
         }
 
         internal override void DoLink(IGoPort target)

@@ -144,7 +144,10 @@ namespace Northwoods.Go
         public override void DoMouseUp()
         {
             if (_moving)
+            {
+                View.Document.DoDelayedRouting(Selection);
                 View.FinishTransaction("Move");
+            }
             _moving = false;
             StopTool();
         }

@@ -11,7 +11,7 @@ namespace Northwoods.Go
         RectangleF Bounds { get; set; }
     }
 
-    public class GoHandle : IGoHandle
+    internal class GoHandle : IGoHandle
     {
         public GoHandle(GoObject handled, int id)
         {

@@ -3,7 +3,6 @@ namespace Northwoods.Go
 {
     public interface IGoTool
     {
-        GoView View { get; }
         bool CanStart();
         void Start();
         void Stop();

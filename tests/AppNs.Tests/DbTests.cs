@@ -29,6 +29,7 @@ namespace AppNs.Tests
         /// </summary>
         private static void WithApp(bool withGScheme, bool withFileStore, Action<AppInfrastructure, string> test)
         {
+            var fileStore = Environment.GetEnvironmentVariable("OIK_STUB_FILESTORE");
             Environment.SetEnvironmentVariable("OIK_STUB_FILESTORE", withFileStore ? FileStore : null);
             var db = TestDb.Create(true);
             try
@@ -51,6 +52,7 @@ namespace AppNs.Tests
             finally
             {
                 TestDb.Drop(db);
+                Environment.SetEnvironmentVariable("OIK_STUB_FILESTORE", fileStore);
             }
         }
 
@@ -268,6 +270,7 @@ namespace AppNs.Tests
                     "SELECT v.voltage_in_volts || ' ' || v.color || ' ' || r.class_name FROM oik_cim_basevoltage v JOIN oik_cim_resource r ON r.id = v.id WHERE v.modus_key = '20кВ'"));
             });
         }
+
         [Fact]
         public void TmaStruct_KeyLinkNeedsKindPrefixUserInputTakesDefaultKind()
         {

@@ -182,6 +182,7 @@ namespace AppNs.Tests
             doc.Add(c);
             doc.InsertNodeOnLink(link, new PointF(100, 0), c);
             b.Location = new PointF(200, 80);
+            doc.TestString = "правка";
             doc.FinishTransaction("insert");
             Assert.True(doc.IsModified);
 
@@ -193,6 +194,7 @@ namespace AppNs.Tests
             Assert.Equal(0, c.LeftPort.LinksCount);
             Assert.Equal(new PointF(200, 0), b.Location);
             Assert.Equal(points, link.RealLink.CopyPointsArray());
+            Assert.Equal("", doc.TestString);
 
             doc.UndoManager.Redo();
 
@@ -200,6 +202,7 @@ namespace AppNs.Tests
             Assert.Equal(2, doc.LinksLayer.Count());
             Assert.Same(c.LeftPort, link.ToPort);
             Assert.Equal(new PointF(200, 80), b.Location);
+            Assert.Equal("правка", doc.TestString);
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using AppNs.Forms;
 using Belbeno.WinForms.Common;
+using Xunit;
 
 namespace AppNs.Tests
 {
@@ -67,16 +68,17 @@ namespace AppNs.Tests
             try
             {
                 infr.Initialize(CommandLineArgs.Prepare(new[] { ".", "cim", password }));
+                Assert.Null(error);
+                return null;
             }
             catch (AbortException) when (error != null)
             {
+                return error;
             }
             finally
             {
                 timer.Dispose();
             }
-
-            return error;
         }
     }
 }

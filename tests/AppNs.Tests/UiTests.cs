@@ -37,6 +37,24 @@ namespace AppNs.Tests
             }
         }
 
+        /// <summary>
+        /// Runs act on the dialog TForm once it is shown (the test thread waits in ShowDialog).
+        /// </summary>
+        private static void OnDialog<TForm>(Action<TForm> act, Form owner = null) where TForm : Form
+        {
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (sender, e) =>
+            {
+                var dialog = Application.OpenForms.OfType<TForm>().FirstOrDefault(it => it.Visible && it != owner);
+                if (dialog != null)
+                {
+                    timer.Dispose();
+                    act(dialog);
+                }
+            };
+            timer.Start();
+        }
+
         private static Doc LoadSavedDoc()
         {
             using (var loader = new Loader())
@@ -60,6 +78,24 @@ namespace AppNs.Tests
                 Assert.True(save.Enabled);
                 save.PerformClick();
 
+                Assert.False(infr.IsModified);
+                Assert.Equal(2, LoadSavedDoc().FindObjects<PointNode>().Count);
+            });
+        }
+
+        [Fact]
+        public void MainForm_ClosingWithChanges_CancelKeepsItOpenYesSaves()
+        {
+            WithMainForm((infr, form) =>
+            {
+                form.DocView.Doc.Add(new PointNode { Location = new PointF(300, 400) });
+                OnDialog<Form>(dialog => ((Button)dialog.CancelButton).PerformClick(), form);
+                form.Close();
+                Assert.True(form.Visible);
+
+                OnDialog<Form>(dialog => ((Button)dialog.AcceptButton).PerformClick(), form);
+                form.Close();
+                Assert.False(form.Visible);
                 Assert.False(infr.IsModified);
                 Assert.Equal(2, LoadSavedDoc().FindObjects<PointNode>().Count);
             });
@@ -107,9 +143,9 @@ namespace AppNs.Tests
             WithMainForm((infr, form) =>
             {
                 var view = form.DocView;
-                var link = view.Doc.FindObjects<LinkBase>().First(it => it.FindRoamingData().LineType == LineType.Air);
+                var link = view.Doc.LinksLayer.OfType<LinkBase>().First(it => it.FindRoamingData().LineType == LineType.Air);
                 view.InsertPinNodeOnLink(link, new PointF(152, 150));
-                var half = view.Doc.FindObjects<LinkBase>().First(it => it.UnitedLink != null);
+                var half = view.Doc.LinksLayer.OfType<LinkBase>().First(it => it.UnitedLink != null);
 
                 LinePropsForm.Apply(half, "ВЛ 110 кВ Северная", LineType.Cable, 16000);
                 Assert.True(infr.IsModified);
@@ -119,6 +155,32 @@ namespace AppNs.Tests
                 Assert.Equal("ВЛ 110 кВ Северная", united.RoamingData.Name);
                 Assert.Equal(LineType.Cable, united.RoamingData.LineType);
                 Assert.Equal(16000, united.RoamingData.LengthInMeter);
+            });
+        }
+
+        [Fact]
+        public void Dialogs_KeepValueInRangeAndOfferOnlyFreeBaysOfTheVoltage()
+        {
+            WithMainForm((infr, form) =>
+            {
+                var value = 900;
+                OnDialog<InputIntegerForm>(dialog => ((Button)dialog.AcceptButton).PerformClick());
+                Assert.True(InputIntegerForm.Execute("", "Длина ввода", 0, 500, ref value));
+                Assert.Equal(500, value);
+
+                var offered = 0;
+                OnDialog<ChoiceItemForm>(dialog =>
+                {
+                    offered = dialog.Controls.OfType<ListBox>().Single().Items.Count;
+                    ((Button)dialog.AcceptButton).PerformClick();
+                });
+                var bay = ChoiceBayForm.Execute(110000, "Соединить с ячейкой подстанции", Point.Empty);
+                Assert.Equal(2, offered);
+                Assert.Equal("Л-2", bay.BayName);
+                Assert.Equal(0, bay.LinksCount);
+
+                OnDialog<ChoiceItemForm>(dialog => ((Button)dialog.CancelButton).PerformClick());
+                Assert.Null(ChoiceBayForm.Execute(110000, "", Point.Empty));
             });
         }
     }

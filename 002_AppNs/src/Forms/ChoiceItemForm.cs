@@ -14,7 +14,7 @@ namespace AppNs.Forms
 
         private ChoiceItemForm(string caption, object[] items) : base(caption)
         {
-            _list = new ListBox { DisplayMember = "Name", Width = 400, Height = 300 };
+            _list = new ListBox { DisplayMember = "Name", Dock = DockStyle.Fill };
             _list.Items.AddRange(items);
             if (items.Length > 0)
             {
@@ -22,8 +22,11 @@ namespace AppNs.Forms
             }
 
             _list.DoubleClick += (s, e) => DialogResult = DialogResult.OK;
-            Table.Controls.Add(_list, 0, 0);
-            Table.SetColumnSpan(_list, 2);
+            ClientSize = new Size(420, 340);
+            // Вместо таблицы полей - список.
+            Controls.Remove(Table);
+            Controls.Add(_list);
+            _list.BringToFront();
         }
 
         /// <summary>

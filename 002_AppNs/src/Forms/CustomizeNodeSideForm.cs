@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Drawing;
 using System.Windows.Forms;
 using AppNs.Model.DocObjects;
 using Belbeno.WinForms.Common.ComponentModel;
@@ -14,19 +15,23 @@ namespace AppNs.Forms
 
         private CustomizeNodeSideForm(UnitNode node) : base("Настроить ячейки: " + node.Name)
         {
-            var list = new ListBox { DisplayMember = "Name", Width = 300, Height = 300, DataSource = _points };
-            var buttons = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true };
+            var list = new ListBox { DisplayMember = "Name", Dock = DockStyle.Fill, DataSource = _points };
+            var buttons = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Right, Width = 90 };
             var upButton = new Button { Text = "Вверх" };
             var downButton = new Button { Text = "Вниз" };
-            upButton.Click += (s, e) => Move(list, -1);
-            downButton.Click += (s, e) => Move(list, +1);
+            upButton.Click += (s, e) => MoveSelected(list, -1);
+            downButton.Click += (s, e) => MoveSelected(list, +1);
             buttons.Controls.Add(upButton);
             buttons.Controls.Add(downButton);
-            Table.Controls.Add(list);
-            Table.Controls.Add(buttons);
+            ClientSize = new Size(420, 340);
+            // Вместо таблицы полей - список.
+            Controls.Remove(Table);
+            Controls.Add(buttons);
+            Controls.Add(list);
+            list.BringToFront();
         }
 
-        private void Move(ListBox list, int shift)
+        private void MoveSelected(ListBox list, int shift)
         {
             if (!(list.SelectedItem is UnitZonePoint point))
             {

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 namespace AppNs.Forms
 {
     /// <summary>
-    /// Основа диалогов: содержимое сверху, кнопки "OK" и "Отмена" снизу.
+    /// Основа диалогов: строки "подпись - поле" сверху, кнопки "OK" и "Отмена" снизу.
     /// </summary>
     public class DialogForm : Form
     {
@@ -18,10 +18,11 @@ namespace AppNs.Forms
             MaximizeBox = false;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterScreen;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            ClientSize = new Size(380, 50);
 
-            Table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, AutoSize = true, Padding = new Padding(8) };
+            Table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = new Padding(8) };
+            Table.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            Table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true };
             var cancelButton = new Button { Text = "Отмена", DialogResult = DialogResult.Cancel };
             var okButton = new Button { Text = "OK", DialogResult = DialogResult.OK };
@@ -39,8 +40,9 @@ namespace AppNs.Forms
         protected T AddRow<T>(string label, T control) where T : Control
         {
             Table.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left });
-            control.Width = 200;
+            control.Anchor = AnchorStyles.Left | AnchorStyles.Right;
             Table.Controls.Add(control);
+            ClientSize = new Size(ClientSize.Width, ClientSize.Height + 30);
             return control;
         }
     }
