@@ -612,6 +612,7 @@ namespace AppNs {
             LoginInfo.BackupServerInput = _loginSettings.BackupServerInput;
             LoginInfo.User = _loginSettings.User;
             LoginInfo.SqlUser = _loginSettings.SqlUser;
+            LoginInfo.SqlDbname = _loginSettings.SqlDbname;
             LoginInfo.SqlConnectTimeoutInSec = _loginSettings.SqlConnectTimeoutInSec;
             LoginInfo.Coerce();
 
@@ -648,6 +649,7 @@ namespace AppNs {
             _loginSettings.BackupServerInput = info.BackupServerInput;
             _loginSettings.SqlDbname = info.SqlDbname;
             _loginSettings.SqlUser = info.SqlUser;
+            _loginSettings.SqlConnectTimeoutInSec = info.SqlConnectTimeoutInSec;
             LoginSettingsDto.Save(_loginSettings);
         }
 

@@ -17,23 +17,7 @@ namespace AppNs.Tests
     {
         private static void WithView(Action<DocView> test)
         {
-            Environment.SetEnvironmentVariable("OIK_STUB_FILESTORE", System.IO.Path.Combine(TestDb.RepoDir, "stubs", "oik-data", "filestore"));
-            var dbName = TestDb.Create(true);
-            try
-            {
-                var infr = TestApp.Login(dbName);
-                using (var form = new MainForm())
-                {
-                    form.Show();
-                    test(form.DocView);
-                    infr.ClearModified();
-                    form.Close();
-                }
-            }
-            finally
-            {
-                TestDb.Drop(dbName);
-            }
+            TestApp.WithMainForm((infr, form, dbName) => test(form.DocView));
         }
 
         private static void Input(DocView view, PointF p, MouseButtons buttons = MouseButtons.Left, Keys key = Keys.None)

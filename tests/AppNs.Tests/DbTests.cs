@@ -31,27 +31,19 @@ namespace AppNs.Tests
         {
             var fileStore = Environment.GetEnvironmentVariable("OIK_STUB_FILESTORE");
             Environment.SetEnvironmentVariable("OIK_STUB_FILESTORE", withFileStore ? FileStore : null);
-            var db = TestDb.Create(true);
             try
             {
-                if (withGScheme)
+                TestApp.WithMainForm((infr, form, db) => test(infr, db), db =>
                 {
-                    using (var c = TestDb.Open(db))
-                        c.Execute("INSERT INTO oik_cim_gscheme(scheme_id, name, model_need_update, xml1) VALUES(65535, 'Общая схема', true, @xml::xml)", new { xml = GSchemeXml });
-                }
-
-                var infr = TestApp.Login(db);
-                using (var form = new MainForm())
-                {
-                    form.Show();
-                    test(infr, db);
-                    infr.ClearModified();
-                    form.Close();
-                }
+                    if (withGScheme)
+                    {
+                        using (var c = TestDb.Open(db))
+                            c.Execute("INSERT INTO oik_cim_gscheme(scheme_id, name, model_need_update, xml1) VALUES(65535, 'Общая схема', true, @xml::xml)", new { xml = GSchemeXml });
+                    }
+                });
             }
             finally
             {
-                TestDb.Drop(db);
                 Environment.SetEnvironmentVariable("OIK_STUB_FILESTORE", fileStore);
             }
         }

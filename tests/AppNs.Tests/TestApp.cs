@@ -21,6 +21,31 @@ namespace AppNs.Tests
         }
 
         /// <summary>
+        /// Runs test on the main window, shown after a login to a fresh database with the sample
+        /// data (prepare runs on it before the login); the database is dropped afterwards.
+        /// </summary>
+        public static void WithMainForm(Action<AppInfrastructure, MainForm, string> test, Action<string> prepare = null)
+        {
+            var dbName = TestDb.Create(true);
+            try
+            {
+                prepare?.Invoke(dbName);
+                var infr = Login(dbName);
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    test(infr, form, dbName);
+                    infr.ClearModified();
+                    form.Close();
+                }
+            }
+            finally
+            {
+                TestDb.Drop(dbName);
+            }
+        }
+
+        /// <summary>
         /// A logged-in AppInfrastructure (AppInfrastructure.Instance) against the database dbName.
         /// </summary>
         public static AppInfrastructure Login(string dbName)

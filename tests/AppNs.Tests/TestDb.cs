@@ -14,6 +14,12 @@ namespace AppNs.Tests
     {
         public static readonly string RepoDir = GetRepoDir();
 
+        static TestDb()
+        {
+            // The TM server stand-in's file store: the sample one, unless a test says otherwise.
+            Environment.SetEnvironmentVariable("OIK_STUB_FILESTORE", Path.Combine(RepoDir, "stubs", "oik-data", "filestore"));
+        }
+
         public static int Port => int.TryParse(Environment.GetEnvironmentVariable("OIK_STUB_SQL_PORT"), out var port) ? port : 5432;
 
         private static string GetRepoDir([CallerFilePath] string path = null)

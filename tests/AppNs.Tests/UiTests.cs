@@ -18,23 +18,7 @@ namespace AppNs.Tests
     {
         private static void WithMainForm(Action<AppInfrastructure, MainForm> test)
         {
-            Environment.SetEnvironmentVariable("OIK_STUB_FILESTORE", System.IO.Path.Combine(TestDb.RepoDir, "stubs", "oik-data", "filestore"));
-            var dbName = TestDb.Create(true);
-            try
-            {
-                var infr = TestApp.Login(dbName);
-                using (var form = new MainForm())
-                {
-                    form.Show();
-                    test(infr, form);
-                    infr.ClearModified();
-                    form.Close();
-                }
-            }
-            finally
-            {
-                TestDb.Drop(dbName);
-            }
+            TestApp.WithMainForm((infr, form, dbName) => test(infr, form));
         }
 
         /// <summary>

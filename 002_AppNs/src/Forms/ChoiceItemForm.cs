@@ -39,7 +39,9 @@ namespace AppNs.Forms
                 if (screenLocation != null)
                 {
                     form.StartPosition = FormStartPosition.Manual;
-                    form.Location = screenLocation.Value;
+                    // Диалог целиком на экране.
+                    var area = Screen.FromPoint(screenLocation.Value).WorkingArea;
+                    form.Location = new Point(System.Math.Min(screenLocation.Value.X, area.Right - form.Width), System.Math.Min(screenLocation.Value.Y, area.Bottom - form.Height));
                 }
 
                 return form.ShowDialog() == DialogResult.OK ? form._list.SelectedItem as T : null;
