@@ -13,10 +13,7 @@ namespace AppNs
         // Папка пользователя (например, для диалога сохранения файла).
         public static void CreateDirectoryInUserPlaceIfNotExists( string path )
         {
-            if( !Directory.Exists( path ) )
-            {
-                Directory.CreateDirectory( path );
-            }
+            Directory.CreateDirectory( path );
         }
     }
 }

@@ -121,7 +121,7 @@ namespace Northwoods.Go
             }
             foreach (KeyValuePair<object, object> pair in env.Pairs)
             {
-                if (pair.Key is IGoLink link && pair.Value is IGoLink copy && !(pair.Key is GoLink gl && gl.Parent is GoLabeledLink))
+                if (pair.Key is IGoLink link && pair.Value is IGoLink copy)
                 {
                     copy.FromPort = env[link.FromPort] as IGoPort;
                     copy.ToPort = env[link.ToPort] as IGoPort;
@@ -297,7 +297,7 @@ namespace Northwoods.Go
                 return;
             int i = dest == null ? -1 : _objects.IndexOf(dest);
             _objects.Insert(i < 0 ? _objects.Count : i, obj);
-            Document?.RaiseChanged(RepaintAllHint, 0, obj, 0, null, GoObject.NullRect, 0, null, GoObject.NullRect);
+            Document?.RaiseChanged(GoDocument.RepaintAll, 0, obj, 0, null, GoObject.NullRect, 0, null, GoObject.NullRect);
         }
 
         /// <summary>Puts obj just after dest in paint order (over it); null dest means the start.</summary>
@@ -307,10 +307,8 @@ namespace Northwoods.Go
                 return;
             int i = dest == null ? -1 : _objects.IndexOf(dest);
             _objects.Insert(i + 1, obj);
-            Document?.RaiseChanged(RepaintAllHint, 0, obj, 0, null, GoObject.NullRect, 0, null, GoObject.NullRect);
+            Document?.RaiseChanged(GoDocument.RepaintAll, 0, obj, 0, null, GoObject.NullRect, 0, null, GoObject.NullRect);
         }
-
-        const int RepaintAllHint = GoDocument.RepaintAll;
 
         public IEnumerator<GoObject> GetEnumerator()
         {

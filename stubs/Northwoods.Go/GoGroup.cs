@@ -17,8 +17,6 @@ namespace Northwoods.Go
 
         public bool PickableBackground { get; set; }
 
-        public int Count => _children.Count;
-
         public void Add(GoObject obj)
         {
             Insert(_children.Count, obj);
@@ -151,8 +149,6 @@ namespace Northwoods.Go
 
     public class GoNode : GoGroup, IGoNode
     {
-        string _text;
-
         public GoObject GoObject => this;
 
         public GoPortCollection Ports => new GoPortCollection(this.OfType<IGoPort>().ToArray());
@@ -160,11 +156,7 @@ namespace Northwoods.Go
         /// <summary>The links on all ports of this node, each once.</summary>
         public IEnumerable<IGoLink> Links => Ports.SelectMany(p => p.Links).Distinct().ToArray();
 
-        public virtual string Text
-        {
-            get { return _text; }
-            set { _text = value; }
-        }
+        public virtual string Text { get; set; }
     }
 
     /// <summary>The ports of a node.</summary>

@@ -225,7 +225,8 @@ namespace Northwoods.Go
         }
     }
 
-    public class GoLink : GoStroke, IGoLink, IGoRoutable
+    /// <summary>The stroke of a GoLabeledLink: it keeps the link's ports and computes its route.</summary>
+    public class GoLink : GoStroke, IGoRoutable
     {
         public const int ChangedFromPort = 1301;
         public const int ChangedToPort = 1302;
@@ -233,13 +234,11 @@ namespace Northwoods.Go
         IGoPort _fromPort;
         IGoPort _toPort;
 
-        public GoObject GoObject => this;
-
         public bool Orthogonal { get; set; }
         public bool AvoidsNodes { get; set; }
 
-        /// <summary>The link that ports list: the enclosing labeled link, or this stroke.</summary>
-        internal IGoLink Owner => Parent as GoLabeledLink ?? (IGoLink)this;
+        /// <summary>The link that ports list and changes name: the enclosing labeled link.</summary>
+        GoLabeledLink Owner => (GoLabeledLink)Parent;
 
         public IGoPort FromPort
         {
@@ -253,60 +252,25 @@ namespace Northwoods.Go
             set { SetPort(false, value); }
         }
 
-        public IGoNode FromNode => _fromPort?.Node;
-        public IGoNode ToNode => _toPort?.Node;
-
-        public IGoPort GetOtherPort(IGoPort port)
-        {
-            if (port == _fromPort)
-                return _toPort;
-            return port == _toPort ? _fromPort : null;
-        }
-
         void SetPort(bool from, IGoPort value)
         {
             IGoPort old = from ? _fromPort : _toPort;
             if (old == value)
                 return;
-            IGoLink owner = Owner;
+            GoLabeledLink owner = Owner;
             (old as GoPort)?.RemoveLink(owner);
             if (from)
                 _fromPort = value;
             else
                 _toPort = value;
             (value as GoPort)?.AddLink(owner);
-            owner.GoObject.Changed(from ? ChangedFromPort : ChangedToPort, 0, old, NullRect, 0, value, NullRect);
+            owner.Changed(from ? ChangedFromPort : ChangedToPort, 0, old, NullRect, 0, value, NullRect);
             if (CanRoute)
                 CalculateRoute();
         }
 
-        bool CanRoute => _fromPort != null && _toPort != null && !Initializing
-                         && !(Parent != null && Parent.Initializing) && Document?.IsUndoing != true;
-
-        public void Unlink()
-        {
-            if (Parent is GoLabeledLink labeled)
-            {
-                labeled.Unlink();
-                return;
-            }
-            FromPort = null;
-            ToPort = null;
-            Remove();
-        }
-
-        /// <summary>Called when a port of this link changes; a moved port re-routes the link.</summary>
-        public virtual void OnPortChanged(IGoPort port, int subhint, int oldI, object oldVal, RectangleF oldRect,
-            int newI, object newVal, RectangleF newRect)
-        {
-            if (subhint != ChangedBounds || !CanRoute)
-                return;
-            GoDocument doc = Document;
-            if (doc != null)
-                doc.UpdateRoute((IGoRoutable)Owner);
-            else
-                CalculateRoute();
-        }
+        internal bool CanRoute => _fromPort != null && _toPort != null && !Initializing && !Parent.Initializing
+                                  && Document?.IsUndoing != true;
 
         /// <summary>A plain route: from each port's spot (its centre without one) a stub of the
         /// port's EndSegmentLength in its link direction; orthogonal links join the stubs with a
@@ -318,8 +282,8 @@ namespace Northwoods.Go
             if (from == null || to == null)
                 return;
             IGoLink owner = Owner;
-            PointF a = from.GetLinkPoint(from.FromSpot);
-            PointF b = to.GetLinkPoint(to.ToSpot);
+            PointF a = from.GetSpotLocation(from.FromSpot);
+            PointF b = to.GetSpotLocation(to.ToSpot);
             float dirA = from.GetFromLinkDir(owner);
             float dirB = to.GetToLinkDir(owner);
             if (!Orthogonal)
@@ -367,16 +331,6 @@ namespace Northwoods.Go
             return new PointF(p.X + (float)Math.Cos(r) * len, p.Y + (float)Math.Sin(r) * len);
         }
 
-        internal override void ChangeValue(GoChangedEventArgs e, bool undo)
-        {
-            if (e.SubHint == ChangedFromPort)
-                FromPort = (IGoPort)e.GetValue(undo);
-            else if (e.SubHint == ChangedToPort)
-                ToPort = (IGoPort)e.GetValue(undo);
-            else
-                base.ChangeValue(e, undo);
-        }
-
         public override GoObject CopyObject(GoCopyDictionary env)
         {
             GoLink copy = (GoLink)base.CopyObject(env);
@@ -418,12 +372,14 @@ namespace Northwoods.Go
             set { _realLink.ToPort = value; }
         }
 
-        public IGoNode FromNode => _realLink.FromNode;
-        public IGoNode ToNode => _realLink.ToNode;
+        public IGoNode FromNode => FromPort?.Node;
+        public IGoNode ToNode => ToPort?.Node;
 
         public IGoPort GetOtherPort(IGoPort port)
         {
-            return _realLink.GetOtherPort(port);
+            if (port == FromPort)
+                return ToPort;
+            return port == ToPort ? FromPort : null;
         }
 
         /// <summary>Disconnects both ports, then takes the link out of its layer.</summary>
@@ -439,10 +395,17 @@ namespace Northwoods.Go
             _realLink.CalculateRoute();
         }
 
+        /// <summary>Called when a port of this link changes; a moved port re-routes the link.</summary>
         public virtual void OnPortChanged(IGoPort port, int subhint, int oldI, object oldVal, RectangleF oldRect,
             int newI, object newVal, RectangleF newRect)
         {
-            _realLink.OnPortChanged(port, subhint, oldI, oldVal, oldRect, newI, newVal, newRect);
+            if (subhint != ChangedBounds || !_realLink.CanRoute)
+                return;
+            GoDocument doc = Document;
+            if (doc != null)
+                doc.UpdateRoute(this);
+            else
+                CalculateRoute();
         }
 
         public bool Orthogonal

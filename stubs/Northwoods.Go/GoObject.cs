@@ -64,25 +64,21 @@ namespace Northwoods.Go
         {
         }
 
-        /// <summary>Sets bounds derived from the contents (children, points) without moving them.</summary>
-        internal void SetBoundsOnly(RectangleF value)
-        {
-            RectangleF old = _bounds;
-            if (old == value)
-                return;
-            _bounds = value;
-            Changed(ChangedBounds, 0, null, old, 0, null, value);
-            _parent?.ChildBoundsChanged();
-        }
-
         protected virtual RectangleF ComputeBounds()
         {
             return _bounds;
         }
 
+        /// <summary>Sets bounds derived from the contents (children, points) without moving them.</summary>
         internal void UpdateBounds()
         {
-            SetBoundsOnly(ComputeBounds());
+            RectangleF old = _bounds;
+            RectangleF value = ComputeBounds();
+            if (old == value)
+                return;
+            _bounds = value;
+            Changed(ChangedBounds, 0, null, old, 0, null, value);
+            _parent?.ChildBoundsChanged();
         }
 
         public PointF Position

@@ -44,8 +44,6 @@ namespace Northwoods.Go
             }
         }
 
-        internal GoOverviewRectangle OverviewRectangle => _rect;
-
         // Shows the observed view's document, fitted into this view.
         public virtual void InitializeLayersFromDocument()
         {

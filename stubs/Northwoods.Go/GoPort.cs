@@ -1,6 +1,5 @@
 // Stand-in for GoDiagram's GoPort, GoPortStyle and the port link list: the place on a node where
 // links end; it keeps the list of links that end on it.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
@@ -67,13 +66,15 @@ namespace Northwoods.Go
             _links.Remove(link);
         }
 
+        /// <summary>Whether a new link may start here: valid as a source and not a single-link port
+        /// that already has its link.</summary>
+        internal bool CanLinkFrom => IsValidFrom && !(IsValidSingleLink && LinksCount > 0);
+
         /// <summary>Whether a new link may go from this port to toPort.</summary>
         public virtual bool IsValidLink(IGoPort toPort)
         {
             GoPort to = toPort as GoPort;
-            if (to == null || to == this || !IsValidFrom || !to.IsValidTo)
-                return false;
-            if (IsValidSingleLink && LinksCount > 0)
+            if (to == null || to == this || !CanLinkFrom || !to.IsValidTo)
                 return false;
             return !(to.IsValidSingleLink && to.LinksCount > 0);
         }
@@ -115,20 +116,10 @@ namespace Northwoods.Go
             return GoStroke.GetAngle(b.X - a.X, b.Y - a.Y);
         }
 
-        internal PointF GetLinkPoint(int spot)
-        {
-            return spot == NoSpot ? Center : GetSpotLocation(spot);
-        }
-
         internal override void OnBoundsChanged(RectangleF old)
         {
-            foreach (IGoLink link in _links.Distinct().ToArray())
-            {
-                if (link is GoLabeledLink labeled)
-                    labeled.OnPortChanged(this, ChangedBounds, 0, null, old, 0, null, Bounds);
-                else
-                    (link as GoLink)?.OnPortChanged(this, ChangedBounds, 0, null, old, 0, null, Bounds);
-            }
+            foreach (GoLabeledLink link in _links.Distinct().ToArray())
+                link.OnPortChanged(this, ChangedBounds, 0, null, old, 0, null, Bounds);
         }
 
         /// <summary>A port leaving the document takes its links out of it too.</summary>

@@ -98,8 +98,6 @@ namespace Northwoods.Go
 
         internal void RemoveHandles(GoObject obj)
         {
-            if (obj is GoLabeledLink ll && ll.RealLink != null)
-                Handles.RemoveAll(h => h.HandledObject == ll.RealLink);
             Handles.RemoveAll(h => h.HandledObject == obj || h.SelectedObject == obj);
         }
 

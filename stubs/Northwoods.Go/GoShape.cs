@@ -123,18 +123,16 @@ namespace Northwoods.Go
     /// <summary>A predefined figure scaled into the bounds.</summary>
     public class GoDrawing : GoShape
     {
-        // Outline of each figure in a unit square.
+        // Outline of the figure in a unit square.
         static readonly PointF[] LightningOutline =
         {
             new PointF(0.55f, 0f), new PointF(0.15f, 0.55f), new PointF(0.45f, 0.55f), new PointF(0.3f, 1f),
             new PointF(0.85f, 0.4f), new PointF(0.55f, 0.4f), new PointF(0.75f, 0f)
         };
 
-        readonly GoFigure _figure;
-
+        /// <summary>Lightning is the only figure, so its outline is always drawn.</summary>
         public GoDrawing(GoFigure figure)
         {
-            _figure = figure;
         }
 
         public override void Paint(Graphics g, GoView view)

@@ -56,7 +56,6 @@ namespace Northwoods.Go
         {
             _endPort = new GoPort();
             _endPort.Style = GoPortStyle.None;
-            _endPort.Size = new SizeF(6, 6);
             _endPort.Center = LastInput.DocPoint;
             View.Layers.Default.Add(_endPort);
         }
@@ -124,7 +123,7 @@ namespace Northwoods.Go
             if (LastInput.Buttons != MouseButtons.Left || LastInput.Alt)
                 return false;
             var port = PortAt(View, LastInput.DocPoint);
-            return port != null && port.IsValidFrom && !(port.IsValidSingleLink && port.LinksCount > 0);
+            return port != null && port.CanLinkFrom;
         }
 
         public override void Start()
@@ -201,7 +200,6 @@ namespace Northwoods.Go
                 _link.FromPort = target;
             else
                 _link.ToPort = target;
-            (_link as IGoRoutable)?.CalculateRoute();
             View.Selection.Select(_link.GoObject);
             View.FinishTransaction("Relink");
         }

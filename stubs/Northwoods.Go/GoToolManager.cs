@@ -27,10 +27,6 @@ namespace Northwoods.Go
             }
         }
 
-        public override void DoMouseMove()
-        {
-        }
-
         public override void DoMouseUp()
         {
         }

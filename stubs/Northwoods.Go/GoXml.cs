@@ -3,7 +3,6 @@
 // in invariant text ("x y" for points and sizes, "x y w h" for rectangles, "x y x y ..." for point
 // arrays, round-trip float text), so each value written reads back equal.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
@@ -13,7 +12,7 @@ using System.Xml;
 
 namespace Northwoods.Go.Xml
 {
-    public class GoXmlReader
+    public abstract class GoXmlReader
     {
         readonly Dictionary<string, GoXmlTransformer> _transformers = new Dictionary<string, GoXmlTransformer>();
         readonly Dictionary<string, object> _shared = new Dictionary<string, object>();
@@ -21,7 +20,8 @@ namespace Northwoods.Go.Xml
         public XmlReader XmlReader { get; private set; }
         protected object RootObject { get; set; }
 
-        /// <summary>Loads the whole input into a DOM first instead of reading it as a stream.</summary>
+        /// <summary>Whether to load the input into a DOM first; the input is read as a stream either
+        /// way, with the same result.</summary>
         protected bool UseDOM { get; set; }
 
         public virtual void RegisterTransformers()
@@ -37,12 +37,6 @@ namespace Northwoods.Go.Xml
         /// <summary>Reads the root element and its body; returns the root object.</summary>
         protected object Consume(XmlReader reader)
         {
-            if (UseDOM)
-            {
-                XmlDocument dom = new XmlDocument();
-                dom.Load(reader);
-                reader = new XmlNodeReader(dom);
-            }
             XmlReader = reader;
             RegisterTransformers();
             reader.MoveToContent();
@@ -64,26 +58,8 @@ namespace Northwoods.Go.Xml
             return obj;
         }
 
-        /// <summary>Reads each child element as an object and adds diagram objects to a root collection.</summary>
-        protected virtual void ConsumeRootBody(object obj)
-        {
-            XmlReader r = XmlReader;
-            if (r.IsEmptyElement)
-                return;
-            int depth = r.Depth;
-            while (r.Read())
-            {
-                if (r.NodeType == XmlNodeType.Element)
-                {
-                    if (ConsumeObject() is GoObject g)
-                        (obj as IGoCollection)?.Add(g);
-                }
-                else if (r.NodeType == XmlNodeType.EndElement && r.Depth == depth)
-                {
-                    break;
-                }
-            }
-        }
+        /// <summary>Reads the root element's children, ending on its end tag.</summary>
+        protected abstract void ConsumeRootBody(object obj);
 
         protected string ReadAttrVal(string name)
         {
@@ -129,7 +105,7 @@ namespace Northwoods.Go.Xml
         }
     }
 
-    public class GoXmlWriter
+    public abstract class GoXmlWriter
     {
         readonly Dictionary<Type, GoXmlTransformer> _transformers = new Dictionary<Type, GoXmlTransformer>();
         readonly Dictionary<object, string> _shared = new Dictionary<object, string>(new IdentityComparer());
@@ -163,24 +139,14 @@ namespace Northwoods.Go.Xml
         {
         }
 
-        /// <summary>Writes each object of an enumerable root.</summary>
-        protected virtual void GenerateRootBody(object root)
-        {
-            if (root is IEnumerable items)
-            {
-                foreach (object obj in items)
-                    GenerateObject(obj);
-            }
-        }
+        /// <summary>Writes the root element's children.</summary>
+        protected abstract void GenerateRootBody(object root);
 
-        /// <summary>Writes obj through the transformer of its type (or nearest base type); objects
-        /// without one are left out.</summary>
+        /// <summary>Writes obj through the transformer of its type; objects without one are left out.</summary>
         public void GenerateObject(object obj)
         {
-            GoXmlTransformer t = null;
-            for (Type type = obj?.GetType(); type != null && t == null; type = type.BaseType)
-                _transformers.TryGetValue(type, out t);
-            if (t == null || !t.GenerateElement(obj))
+            GoXmlTransformer t;
+            if (!_transformers.TryGetValue(obj.GetType(), out t) || !t.GenerateElement(obj))
                 return;
             t.GenerateAttributes(obj);
             t.GenerateBody(obj);

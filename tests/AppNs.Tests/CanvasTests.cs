@@ -52,6 +52,17 @@ namespace AppNs.Tests
             return node;
         }
 
+        /// <summary>
+        /// 110 kV points at (x, 1000), each linked to the next by a drag from its right port.
+        /// </summary>
+        private static PointNode[] Joined(DocView view, params float[] xs)
+        {
+            var nodes = xs.Select(x => Node(view, x, 1000, 110000)).ToArray();
+            for (var i = 1; i < nodes.Length; i++)
+                Drag(view, nodes[i - 1].RightPort.Center, nodes[i].LeftPort.Center);
+            return nodes;
+        }
+
         private static LinkBase[] LinksAt(GoNode node) => node.Links.OfType<LinkBase>().ToArray();
 
         [Fact]
@@ -80,9 +91,7 @@ namespace AppNs.Tests
         {
             WithView(view =>
             {
-                var a = Node(view, 1000, 1000, 110000);
-                var b = Node(view, 1400, 1000, 110000);
-                Drag(view, a.RightPort.Center, b.LeftPort.Center);
+                Joined(view, 1000, 1400);
 
                 Input(view, new PointF(1200, 1000));
                 view.DoDoubleClick();
@@ -100,21 +109,17 @@ namespace AppNs.Tests
         {
             WithView(view =>
             {
-                var a = Node(view, 1000, 1000, 110000);
-                var m = Node(view, 1200, 1000, 110000);
-                var b = Node(view, 1400, 1000, 110000);
-                Drag(view, a.RightPort.Center, m.LeftPort.Center);
-                Drag(view, m.RightPort.Center, b.LeftPort.Center);
+                var n = Joined(view, 1000, 1200, 1400);
 
-                Input(view, m.Center);
+                Input(view, n[1].Center);
                 view.DoMouseDown();
                 view.DoMouseUp();
-                Assert.Same(m, view.Selection.Primary);
+                Assert.Same(n[1], view.Selection.Primary);
                 Press(view, Keys.Delete);
 
-                Assert.DoesNotContain(m, view.Doc.FindObjects<PointNode>());
-                var link = Assert.Single(LinksAt(a));
-                Assert.Same(b.LeftPort, link.ToPort);
+                Assert.DoesNotContain(n[1], view.Doc.FindObjects<PointNode>());
+                var link = Assert.Single(LinksAt(n[0]));
+                Assert.Same(n[2].LeftPort, link.ToPort);
             });
         }
 
@@ -123,10 +128,7 @@ namespace AppNs.Tests
         {
             WithView(view =>
             {
-                var a = Node(view, 1000, 1000, 110000);
-                var b = Node(view, 1200, 1000, 110000);
-                Drag(view, a.RightPort.Center, b.LeftPort.Center);
-                var link = LinksAt(a).Single();
+                var link = LinksAt(Joined(view, 1000, 1200)[0]).Single();
                 Press(view, Keys.Space);
                 Assert.False(link.Marked);
 

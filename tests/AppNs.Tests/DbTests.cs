@@ -19,18 +19,16 @@ namespace AppNs.Tests
     /// </summary>
     public class DbTests
     {
-        private static readonly string FileStore = Path.Combine(TestDb.RepoDir, "stubs", "oik-data", "filestore");
-        private static readonly string GSchemeXml = File.ReadAllText(Path.Combine(FileStore, "TM_SERVER", "TMS", "gscheme.xml"));
+        private static readonly string GSchemeXml = File.ReadAllText(Path.Combine(TestDb.FileStore, "TM_SERVER", "TMS", "gscheme.xml"));
 
         /// <summary>
-        /// Logs in and opens the main window, whose load is the start-up job. withGScheme puts the
-        /// sample general scheme in the database first; withFileStore lets the first-run migration
-        /// find gscheme.xml on the TM server.
+        /// Logs in and opens the main window, whose load is the start-up job, with no file store
+        /// on the TM server for a first-run migration; withGScheme puts the sample general scheme
+        /// in the database first.
         /// </summary>
-        private static void WithApp(bool withGScheme, bool withFileStore, Action<AppInfrastructure, string> test)
+        private static void WithApp(bool withGScheme, Action<AppInfrastructure, string> test)
         {
-            var fileStore = Environment.GetEnvironmentVariable("OIK_STUB_FILESTORE");
-            Environment.SetEnvironmentVariable("OIK_STUB_FILESTORE", withFileStore ? FileStore : null);
+            Environment.SetEnvironmentVariable("OIK_STUB_FILESTORE", null);
             try
             {
                 TestApp.WithMainForm((infr, form, db) => test(infr, db), db =>
@@ -44,7 +42,7 @@ namespace AppNs.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("OIK_STUB_FILESTORE", fileStore);
+                Environment.SetEnvironmentVariable("OIK_STUB_FILESTORE", TestDb.FileStore);
             }
         }
 
@@ -63,7 +61,7 @@ namespace AppNs.Tests
         [Fact]
         public void StartUp_SeedsReferenceTablesAndReadsGeneralScheme()
         {
-            WithApp(true, false, (infr, db) =>
+            WithApp(true, (infr, db) =>
             {
                 Assert.Equal(Enum.GetValues(typeof(CimClassId)).Length - 1, Scalar<int>(db, "SELECT count(*) FROM oik_cim_class"));
                 Assert.Equal(new[] { "28 Junction 2 false", "3 Disconnector 2 true" },
@@ -86,7 +84,8 @@ namespace AppNs.Tests
         [Fact]
         public void FirstRun_UploadsGSchemeFromFileStoreAndBuildsEverySubstation()
         {
-            WithApp(false, true, (infr, db) =>
+            // The sample file store is there: the main window's load migrates gscheme.xml from it.
+            TestApp.WithMainForm((infr, form, db) =>
             {
                 Assert.Equal(2, infr.GetDoc().FindObjects<UnitNode>().Count);
                 Assert.True(Scalar<bool>(db, "SELECT NOT model_need_update AND model_timestamp IS NOT NULL FROM oik_cim_gscheme WHERE scheme_id = 65535"));
@@ -99,7 +98,7 @@ namespace AppNs.Tests
         [Fact]
         public void DbUpdateSchemeCim_WritesSubstationModelAndSchemeListReadsItsPoints()
         {
-            WithApp(false, false, (infr, db) =>
+            WithApp(false, (infr, db) =>
             {
                 infr.DbUpdateSchemeCim(101);
 
@@ -128,7 +127,7 @@ namespace AppNs.Tests
         [Fact]
         public void ParseXsdeTest_ParsesWithoutWriting()
         {
-            WithApp(false, false, (infr, db) =>
+            WithApp(false, (infr, db) =>
             {
                 using (var watch = new WatchContext())
                 {
@@ -146,7 +145,7 @@ namespace AppNs.Tests
         [Fact]
         public void SaveDoc_StoresXmlAndWithModelTheLinesJoinedToInterfaceNodes()
         {
-            WithApp(true, false, (infr, db) =>
+            WithApp(true, (infr, db) =>
             {
                 infr.DbUpdateSchemeCim(101);
                 infr.DbUpdateSchemeCim(102);
@@ -172,7 +171,7 @@ namespace AppNs.Tests
         [Fact]
         public void DocValidator_GivesDuplicatedLineIdToFirstLineOnly()
         {
-            WithApp(true, false, (infr, db) =>
+            WithApp(true, (infr, db) =>
             {
                 var links = infr.GetDoc().LinksLayer.OfType<LinkBase>().OrderBy(it => it.UnitedSchemeItemId).ToArray();
                 links[1].UnitedSchemeItemId = links[0].UnitedSchemeItemId;
@@ -194,21 +193,14 @@ namespace AppNs.Tests
         private static string CloseMessageBox(Action action)
         {
             string text = null;
-            using (var timer = new Timer { Interval = 50 })
+            using (TestApp.OnDialog<Form>(box =>
             {
-                timer.Tick += (sender, e) =>
-                {
-                    var box = Application.OpenForms.OfType<Form>().FirstOrDefault(it => it.GetType().Name.Contains("MessageBox"));
-                    if (box == null)
-                        return;
-
-                    timer.Stop();
-                    // The message is not a control of the box: it is read from the box's text fields.
-                    text = string.Join("|", box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
-                        .Where(it => it.FieldType == typeof(string)).Select(it => it.GetValue(box)));
-                    box.Close();
-                };
-                timer.Start();
+                // The message is not a control of the box: it is read from the box's text fields.
+                text = string.Join("|", box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Where(it => it.FieldType == typeof(string)).Select(it => it.GetValue(box)));
+                box.Close();
+            }))
+            {
                 action();
             }
 
@@ -218,7 +210,7 @@ namespace AppNs.Tests
         [Fact]
         public void GetCimNextId_HandsOutBlocksFrom500()
         {
-            WithApp(false, false, (infr, db) =>
+            WithApp(false, (infr, db) =>
             {
                 Assert.Equal(500, infr.GetCimNextId());
                 Assert.Equal(501, infr.GetCimNextId(3));
@@ -230,7 +222,7 @@ namespace AppNs.Tests
         [Fact]
         public void DbDeleteSubstation_RemovesOnlyThatSubstation()
         {
-            WithApp(false, false, (infr, db) =>
+            WithApp(false, (infr, db) =>
             {
                 infr.DbUpdateSchemeCim(101);
                 infr.DbUpdateSchemeCim(102);
@@ -248,7 +240,7 @@ namespace AppNs.Tests
         [Fact]
         public void VoltageCollectionDbUpdate_AddsNewVoltagesAndKeepsStoredOnes()
         {
-            WithApp(false, false, (infr, db) =>
+            WithApp(false, (infr, db) =>
             {
                 var voltages = infr.VoltageCollection;
                 var stored = Scalar<string>(db, "SELECT color FROM oik_cim_basevoltage WHERE modus_key = '110кВ'");

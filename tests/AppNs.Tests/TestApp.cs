@@ -67,43 +67,54 @@ namespace AppNs.Tests
         internal static string RunLogin(AppInfrastructure infr, string dbName, string password)
         {
             string error = null;
-            var okPressed = false;
+            IDisposable failed = null;
+            using (OnDialog<LoginForm>(form =>
+            {
+                form.Controls.Find("sqlDbname", true)[0].Text = dbName;
+                ((Button)form.AcceptButton).PerformClick();
+                // Still shown after OK: the login failed.
+                failed = OnDialog<LoginForm>(same =>
+                {
+                    error = same.Controls.Find("error", true)[0].Text;
+                    ((Button)same.CancelButton).PerformClick();
+                });
+            }))
+            {
+                try
+                {
+                    infr.Initialize(CommandLineArgs.Prepare(new[] { ".", "cim", password }));
+                    Assert.Null(error);
+                    return null;
+                }
+                catch (AbortException) when (error != null)
+                {
+                    return error;
+                }
+                finally
+                {
+                    failed?.Dispose();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs act once on the first shown form TForm other than the main window (the test thread
+        /// waits in ShowDialog or MessageBox.Show). Disposing the result stops waiting.
+        /// </summary>
+        internal static IDisposable OnDialog<TForm>(Action<TForm> act) where TForm : Form
+        {
             var timer = new Timer { Interval = 50 };
             timer.Tick += (sender, e) =>
             {
-                var form = Application.OpenForms.OfType<LoginForm>().FirstOrDefault();
-                if (form == null)
+                var dialog = Application.OpenForms.OfType<TForm>().FirstOrDefault(it => it.Visible && !(it is MainForm));
+                if (dialog != null)
                 {
-                    return;
+                    timer.Dispose();
+                    act(dialog);
                 }
-
-                if (!okPressed)
-                {
-                    okPressed = true;
-                    form.Controls.Find("sqlDbname", true)[0].Text = dbName;
-                    ((Button)form.AcceptButton).PerformClick();
-                    return;
-                }
-
-                timer.Stop();
-                error = form.Controls.Find("error", true)[0].Text;
-                ((Button)form.CancelButton).PerformClick();
             };
             timer.Start();
-            try
-            {
-                infr.Initialize(CommandLineArgs.Prepare(new[] { ".", "cim", password }));
-                Assert.Null(error);
-                return null;
-            }
-            catch (AbortException) when (error != null)
-            {
-                return error;
-            }
-            finally
-            {
-                timer.Dispose();
-            }
+            return timer;
         }
     }
 }

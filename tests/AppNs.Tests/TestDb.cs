@@ -13,14 +13,15 @@ namespace AppNs.Tests
     internal static class TestDb
     {
         public static readonly string RepoDir = GetRepoDir();
+        public static readonly string FileStore = Path.Combine(RepoDir, "stubs", "oik-data", "filestore");
 
         static TestDb()
         {
             // The TM server stand-in's file store: the sample one, unless a test says otherwise.
-            Environment.SetEnvironmentVariable("OIK_STUB_FILESTORE", Path.Combine(RepoDir, "stubs", "oik-data", "filestore"));
+            Environment.SetEnvironmentVariable("OIK_STUB_FILESTORE", FileStore);
         }
 
-        public static int Port => int.TryParse(Environment.GetEnvironmentVariable("OIK_STUB_SQL_PORT"), out var port) ? port : 5432;
+        private static int Port => int.TryParse(Environment.GetEnvironmentVariable("OIK_STUB_SQL_PORT"), out var port) ? port : 5432;
 
         private static string GetRepoDir([CallerFilePath] string path = null)
         {
@@ -56,7 +57,7 @@ namespace AppNs.Tests
             return connection;
         }
 
-        public static void Execute(string name, string sql)
+        private static void Execute(string name, string sql)
         {
             using (var connection = Open(name))
             using (var cmd = new NpgsqlCommand(sql, connection))

@@ -21,24 +21,6 @@ namespace AppNs.Tests
             TestApp.WithMainForm((infr, form, dbName) => test(infr, form));
         }
 
-        /// <summary>
-        /// Runs act on the dialog TForm once it is shown (the test thread waits in ShowDialog).
-        /// </summary>
-        private static void OnDialog<TForm>(Action<TForm> act, Form owner = null) where TForm : Form
-        {
-            var timer = new Timer { Interval = 50 };
-            timer.Tick += (sender, e) =>
-            {
-                var dialog = Application.OpenForms.OfType<TForm>().FirstOrDefault(it => it.Visible && it != owner);
-                if (dialog != null)
-                {
-                    timer.Dispose();
-                    act(dialog);
-                }
-            };
-            timer.Start();
-        }
-
         private static Doc LoadSavedDoc()
         {
             using (var loader = new Loader())
@@ -73,11 +55,11 @@ namespace AppNs.Tests
             WithMainForm((infr, form) =>
             {
                 form.DocView.Doc.Add(new PointNode { Location = new PointF(300, 400) });
-                OnDialog<Form>(dialog => ((Button)dialog.CancelButton).PerformClick(), form);
+                TestApp.OnDialog<Form>(dialog => ((Button)dialog.CancelButton).PerformClick());
                 form.Close();
                 Assert.True(form.Visible);
 
-                OnDialog<Form>(dialog => ((Button)dialog.AcceptButton).PerformClick(), form);
+                TestApp.OnDialog<Form>(dialog => ((Button)dialog.AcceptButton).PerformClick());
                 form.Close();
                 Assert.False(form.Visible);
                 Assert.False(infr.IsModified);
@@ -148,12 +130,12 @@ namespace AppNs.Tests
             WithMainForm((infr, form) =>
             {
                 var value = 900;
-                OnDialog<InputIntegerForm>(dialog => ((Button)dialog.AcceptButton).PerformClick());
+                TestApp.OnDialog<InputIntegerForm>(dialog => ((Button)dialog.AcceptButton).PerformClick());
                 Assert.True(InputIntegerForm.Execute("", "Длина ввода", 0, 500, ref value));
                 Assert.Equal(500, value);
 
                 var offered = 0;
-                OnDialog<ChoiceItemForm>(dialog =>
+                TestApp.OnDialog<ChoiceItemForm>(dialog =>
                 {
                     offered = dialog.Controls.OfType<ListBox>().Single().Items.Count;
                     ((Button)dialog.AcceptButton).PerformClick();
@@ -163,7 +145,7 @@ namespace AppNs.Tests
                 Assert.Equal("Л-2", bay.BayName);
                 Assert.Equal(0, bay.LinksCount);
 
-                OnDialog<ChoiceItemForm>(dialog => ((Button)dialog.CancelButton).PerformClick());
+                TestApp.OnDialog<ChoiceItemForm>(dialog => ((Button)dialog.CancelButton).PerformClick());
                 Assert.Null(ChoiceBayForm.Execute(110000, "", Point.Empty));
             });
         }

@@ -27,7 +27,6 @@ namespace AppNs.Forms
         {
             _infr = infr;
             var info = infr.LoginInfo;
-            StartPosition = FormStartPosition.CenterScreen;
             _server = AddRow("Сервер", new TextBox { Name = "server", Text = info.MainServerInput });
             _backupServer = AddRow("Резервный сервер", new TextBox { Name = "backupServer", Text = info.BackupServerInput });
             _user = AddRow("Пользователь", new TextBox { Name = "user", Text = info.User });

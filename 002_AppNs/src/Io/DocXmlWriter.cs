@@ -17,13 +17,11 @@ namespace AppNs.Io
     /// </summary>
     public class DocXmlWriter : GoXmlWriter
     {
-        readonly Doc _doc;
         readonly int _xmlDocVersion;
         readonly DateTime? _timestamp;
 
-        DocXmlWriter(Doc doc, int xmlDocVersion, DateTime? timestamp)
+        DocXmlWriter(int xmlDocVersion, DateTime? timestamp)
         {
-            _doc = doc;
             _xmlDocVersion = xmlDocVersion;
             _timestamp = timestamp;
             RootElementName = "gscheme";
@@ -39,7 +37,7 @@ namespace AppNs.Io
             var settings = new XmlWriterSettings { Indent = true, OmitXmlDeclaration = true };
             using (XmlWriter w = XmlWriter.Create(sb, settings))
             {
-                new DocXmlWriter(doc, xmlDocVersion, timestamp).Generate(w, doc);
+                new DocXmlWriter(xmlDocVersion, timestamp).Generate(w, doc);
             }
             return sb.ToString();
         }
@@ -53,7 +51,7 @@ namespace AppNs.Io
             var settings = new XmlWriterSettings { Indent = true, Encoding = new UTF8Encoding(false) };
             using (XmlWriter w = XmlWriter.Create(filePath, settings))
             {
-                new DocXmlWriter(doc, doc.XmlDocVersion, doc.XmlDocTimestamp).Generate(w, doc);
+                new DocXmlWriter(doc.XmlDocVersion, doc.XmlDocTimestamp).Generate(w, doc);
             }
         }
 
@@ -82,17 +80,18 @@ namespace AppNs.Io
 
         protected override void GenerateRootBody(object obj)
         {
+            var doc = (Doc)obj;
             // Nodes issue the shared ids of their ports and united links are read into the
             // collection before any link, so a link written last finds both when read back.
-            GenerateSection("items", _doc.DefaultLayer);
+            GenerateSection("items", doc.DefaultLayer);
             // A united link made since the last save has no id yet. The links below would issue
             // it, after the "ul" element was written with 0, and could not find it on reading.
-            foreach (UnitedLink unitedLink in _doc.UnitedLinkCollection)
+            foreach (UnitedLink unitedLink in doc.UnitedLinkCollection)
             {
                 unitedLink.EnsureGlobalId();
             }
-            GenerateSection("ulinks", _doc.UnitedLinkCollection);
-            GenerateSection("links", _doc.LinksLayer);
+            GenerateSection("ulinks", doc.UnitedLinkCollection);
+            GenerateSection("links", doc.LinksLayer);
         }
 
         void GenerateSection(string elementName, IEnumerable objects)

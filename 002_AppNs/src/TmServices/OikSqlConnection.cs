@@ -11,6 +11,12 @@ namespace AppNs.TmServices
     {
         public NpgsqlConnection DbConnection { get; }
 
+        static OikSqlConnection()
+        {
+            // Столбцы вида model_need_update читаются в свойства ModelNeedUpdate.
+            DefaultTypeMap.MatchNamesWithUnderscores = true;
+        }
+
         /// <summary>
         /// Хост берётся из адреса сервера ("." - этот компьютер), порт - RbPort, остальное - из
         /// данных входа.
@@ -25,9 +31,6 @@ namespace AppNs.TmServices
         /// </summary>
         internal OikSqlConnection(LoginInfo info, int port)
         {
-            // Столбцы вида model_need_update читаются в свойства ModelNeedUpdate.
-            DefaultTypeMap.MatchNamesWithUnderscores = true;
-
             var machine = info.MainMachineTms;
             var builder = new NpgsqlConnectionStringBuilder
             {
