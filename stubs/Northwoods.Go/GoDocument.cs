@@ -275,6 +275,7 @@ namespace Northwoods.Go
             index = Math.Min(index, _objects.Count);
             _objects.Insert(index, obj);
             obj._layer = this;
+            (obj as GoLabeledLink)?.RealLink.JoinPorts(true);
             Document?.RaiseChanged(InsertedObject, 0, obj, 0, null, GoObject.NullRect, index, this, GoObject.NullRect);
             obj.NotifyLayerChanged(null, this, obj);
         }
@@ -286,6 +287,7 @@ namespace Northwoods.Go
                 return;
             _objects.RemoveAt(index);
             obj._layer = null;
+            (obj as GoLabeledLink)?.RealLink.JoinPorts(false);
             Document?.RaiseChanged(RemovedObject, 0, obj, index, this, GoObject.NullRect, 0, null, GoObject.NullRect);
             obj.NotifyLayerChanged(this, null, obj);
         }

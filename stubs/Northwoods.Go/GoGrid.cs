@@ -6,10 +6,16 @@ namespace Northwoods.Go
 {
     public class GoGrid
     {
-        public GoViewGridStyle Style { get; set; } = GoViewGridStyle.None;
+        GoViewGridStyle _style = GoViewGridStyle.None;
+        PointF _origin;
+        SizeF _cellSize = new SizeF(50, 50);
+
+        /// <summary>The view that shows the grid; a change of Style, Origin or CellSize repaints it.</summary>
+        internal GoView View { get; set; }
+        public GoViewGridStyle Style { get => _style; set { _style = value; View?.Invalidate(); } }
         public GoViewSnapStyle SnapDrag { get; set; } = GoViewSnapStyle.None;
-        public PointF Origin { get; set; }
-        public SizeF CellSize { get; set; } = new SizeF(50, 50);
+        public PointF Origin { get => _origin; set { _origin = value; View?.Invalidate(); } }
+        public SizeF CellSize { get => _cellSize; set { _cellSize = value; View?.Invalidate(); } }
 
         public PointF FindNearestGridPoint(PointF p, GoObject obj)
         {

@@ -269,6 +269,19 @@ namespace Northwoods.Go
                 CalculateRoute();
         }
 
+        /// <summary>A link entering a layer joins its ports' link lists (join true); one leaving it
+        /// leaves them, keeping FromPort and ToPort.</summary>
+        internal void JoinPorts(bool join)
+        {
+            foreach (IGoPort port in new[] { _fromPort, _toPort })
+            {
+                if (join)
+                    (port as GoPort)?.AddLink(Owner);
+                else
+                    (port as GoPort)?.RemoveLink(Owner);
+            }
+        }
+
         internal bool CanRoute => _fromPort != null && _toPort != null && !Initializing && !Parent.Initializing
                                   && Document?.IsUndoing != true;
 

@@ -58,7 +58,8 @@ namespace Northwoods.Go
 
         internal void AddLink(IGoLink link)
         {
-            _links.Add(link);
+            if (!_links.Contains(link))
+                _links.Add(link);
         }
 
         internal void RemoveLink(IGoLink link)

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using AppNs.Forms;
 using AppNs.Model.DocObjects;
 using AppNs.Ui.Canvas;
 using Northwoods.Go;
@@ -83,6 +84,44 @@ namespace AppNs.Tests
                 Drag(view, a.BottomPort.Center, c.TopPort.Center);
                 Assert.Single(LinksAt(a));
                 Assert.Empty(LinksAt(c));
+            });
+        }
+
+        [Fact]
+        public void LinkBetweenFreeBays_UndoAndDeleteFreeBothBaysRedoTakesThem()
+        {
+            WithView(view =>
+            {
+                int Offered()
+                {
+                    var count = -1;
+                    using (TestApp.OnDialog<ChoiceItemForm>(dialog =>
+                    {
+                        count = dialog.Controls.OfType<ListBox>().Single().Items.Count;
+                        ((Button)dialog.CancelButton).PerformClick();
+                    }))
+                        ChoiceBayForm.Execute(110000, "", Point.Empty);
+                    return count;
+                }
+
+                var bays = view.Doc.FindObjects<UnitNode>().Select(it => it.FindPoints(110000).First(p => p.LinksCount == 0)).ToArray();
+                Assert.Equal(2, Offered());
+                Drag(view, bays[0].Port.Center, bays[1].Port.Center);
+                var link = Assert.Single(bays[0].Port.Links);
+                Assert.Same(bays[1].Port, link.ToPort);
+                Assert.Equal(0, Offered());
+
+                view.Undo();
+                Assert.All(bays, it => Assert.Equal(0, it.LinksCount));
+                Assert.Equal(2, Offered());
+
+                view.Redo();
+                Assert.All(bays, it => Assert.Same(link, it.Port.Links.First));
+
+                view.Selection.Select(link.GoObject);
+                view.EditDelete();
+                Assert.All(bays, it => Assert.Equal(0, it.LinksCount));
+                Assert.Equal(2, Offered());
             });
         }
 
