@@ -160,6 +160,7 @@ namespace AppNs {
 
             using(var watchContext = new WatchContext()) {
                 DbUpdateSchemeCim(schemeId, watchContext);
+                _schemeCollection = null;
                 MessageBoxUtils.ShowList(watchContext.Messages,
                     $"Обновлены данные CIM-модели для схемы {schemeId}");
             }
@@ -903,7 +904,7 @@ namespace AppNs {
 
             watchContext?.AddMessage($"Doc: Refresh Nodes BEG");
             foreach(var scheme in _schemeCollection) {
-                scheme.DocNode.RefreshData(scheme);
+                scheme.DocNode?.RefreshData(scheme);
             }
 
             watchContext?.AddMessage($"Doc: Refresh Nodes END");
@@ -961,6 +962,10 @@ namespace AppNs {
             }
 
             return _schemeCollection;
+        }
+
+        internal void InvalidateDocNodes() {
+            _schemeCollection?.InvalidateDocNodes();
         }
 
         /// <summary>

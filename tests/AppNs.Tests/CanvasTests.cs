@@ -144,21 +144,29 @@ namespace AppNs.Tests
         }
 
         [Fact]
-        public void DeleteKeyOnPointBetweenTwoLinks_JoinsThem()
+        public void DeleteKeyOnPointBetweenTwoLinks_JoinsThemWhateverTheirDirections()
         {
             WithView(view =>
             {
-                var n = Joined(view, 1000, 1200, 1400);
+                // One line in and one out; both out (the first reversed); both in (the second reversed).
+                for (var reversed = -1; reversed < 2; reversed++)
+                {
+                    var x = 1000 * reversed;
+                    var n = Joined(view, 2000 + x, 2200 + x, 2400 + x);
+                    if (reversed >= 0)
+                        LinksAt(n[2 * reversed]).Single().GetContextMenuStrip(view).Items.OfType<ToolStripMenuItem>().Single(it => it.Text == "Поменять направление связи").PerformClick();
 
-                Input(view, n[1].Center);
-                view.DoMouseDown();
-                view.DoMouseUp();
-                Assert.Same(n[1], view.Selection.Primary);
-                Press(view, Keys.Delete);
+                    Input(view, n[1].Center);
+                    view.DoMouseDown();
+                    view.DoMouseUp();
+                    Assert.Same(n[1], view.Selection.Primary);
+                    Press(view, Keys.Delete);
 
-                Assert.DoesNotContain(n[1], view.Doc.FindObjects<PointNode>());
-                var link = Assert.Single(LinksAt(n[0]));
-                Assert.Same(n[2].LeftPort, link.ToPort);
+                    Assert.DoesNotContain(n[1], view.Doc.FindObjects<PointNode>());
+                    var link = Assert.Single(LinksAt(n[0]));
+                    Assert.Same(n[0].RightPort, link.FromPort);
+                    Assert.Same(n[2].LeftPort, link.ToPort);
+                }
             });
         }
 

@@ -15,7 +15,7 @@ namespace AppNs.Tests
     /// <summary>
     /// The database jobs on a fresh sample database each: start-up load, first-run migration,
     /// substation CIM build and dry run, saving the general scheme, line id repair, id counter,
-    /// substation delete and base voltage save.
+    /// substation delete, base voltage save and a general scheme started from nothing.
     /// </summary>
     public class DbTests
     {
@@ -82,6 +82,27 @@ namespace AppNs.Tests
         }
 
         [Fact]
+        public void StartUp_WithoutGScheme_BlockInsertedOnEmptyCanvasCanBeUndoneAndRotated()
+        {
+            WithApp(false, (infr, db) =>
+            {
+                infr.DbUpdateSchemeCim(101);
+                var view = infr.DocView;
+                var scheme = infr.GetSchemeCollection(false, false, true).Find(101);
+                var node = view.InsertUnitNode(scheme);
+                Assert.True(view.CanUndo());
+
+                view.Undo();
+                Assert.Null(node.Document);
+                Assert.Null(infr.GetSchemeCollection(false, false, true).Find(101).DocNode);
+
+                node = view.InsertUnitNode(scheme);
+                node.GetContextMenuStrip(view).Items.OfType<ToolStripMenuItem>().Single(it => it.Text == "Повернуть на 90 по часовой стрелке").PerformClick();
+                Assert.Equal(1, node.FindPoints(110000)[0].Zone.Side);
+            });
+        }
+
+        [Fact]
         public void FirstRun_UploadsGSchemeFromFileStoreAndBuildsEverySubstation()
         {
             // The sample file store is there: the main window's load migrates gscheme.xml from it.
@@ -91,6 +112,22 @@ namespace AppNs.Tests
                 Assert.True(Scalar<bool>(db, "SELECT NOT model_need_update AND model_timestamp IS NOT NULL FROM oik_cim_gscheme WHERE scheme_id = 65535"));
                 Assert.Equal(new[] { 101, 102 }, Query<int>(db, "SELECT scheme_id FROM oik_cim_substation WHERE NOT model_need_update ORDER BY 1"));
                 Assert.Equal(new[] { 1001, 1003, 1005 }, Query<int>(db, "SELECT scheme_item_id FROM oik_cim_equipment WHERE scheme_id = 65535 ORDER BY 1"));
+                Assert.False(infr.DbState.ModelNeedUpdate);
+            });
+        }
+
+        [Fact]
+        public void FirstRun_WithUnplacedSubstationInModel_SavesScheme()
+        {
+            WithApp(false, (infr, db) =>
+            {
+                // Built while the TM server had no gscheme.xml; the sample one places no block of 103.
+                infr.DbUpdateSchemeCim(103);
+                Environment.SetEnvironmentVariable("OIK_STUB_FILESTORE", TestDb.FileStore);
+                infr.ReloadAllData(true);
+
+                Assert.Equal(new[] { 101, 102 }, infr.GetDoc().FindObjects<UnitNode>().Select(it => it.SchemeId).OrderBy(it => it));
+                Assert.True(Scalar<bool>(db, "SELECT NOT model_need_update AND model_timestamp IS NOT NULL FROM oik_cim_gscheme WHERE scheme_id = 65535"));
                 Assert.False(infr.DbState.ModelNeedUpdate);
             });
         }

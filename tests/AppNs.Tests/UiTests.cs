@@ -87,6 +87,32 @@ namespace AppNs.Tests
         }
 
         [Fact]
+        public void InsertSubstationList_OffersDeletedBlockAndJustBuiltModel()
+        {
+            WithMainForm((infr, form) =>
+            {
+                // The schemes "Вставить подстанцию" offers.
+                Func<int[]> offered = () => infr.GetSchemeCollection(false, false, true).Where(it => it.DocNode == null).Select(it => it.SchemeId).ToArray();
+                Assert.Empty(offered());
+
+                var view = form.DocView;
+                view.Selection.Select(view.Doc.FindObjects<UnitNode>().First(it => it.SchemeId == 102));
+                view.EditDelete();
+                Assert.Equal(new[] { 102 }, offered());
+
+                TestApp.OnDialog<ChoiceItemForm>(dialog =>
+                {
+                    var list = dialog.Controls.OfType<ListBox>().Single();
+                    list.SelectedItem = list.Items.OfType<IdNamePair>().Single(it => it.Id == 103);
+                    ((Button)dialog.AcceptButton).PerformClick();
+                    TestApp.OnDialog<Form>(messages => ((Button)messages.AcceptButton).PerformClick());
+                });
+                Assert.True(infr.ChooseAndUpdateSchemeCim());
+                Assert.Equal(new[] { 102, 103 }, offered());
+            });
+        }
+
+        [Fact]
         public void CustomizeNodeSide_ReorderedBays_ReorderBlockPorts()
         {
             WithMainForm((infr, form) =>

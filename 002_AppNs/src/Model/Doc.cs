@@ -178,6 +178,13 @@ namespace AppNs.Model
                     case ChangedLinkRouting:
                         var changedLink = evt.Object;
                         return;
+                    case GoLayer.InsertedObject:
+                    case GoLayer.RemovedObject:
+                        if (evt.Object is UnitNode)
+                        {
+                            AppInfrastructure.Instance.InvalidateDocNodes();
+                        }
+                        return;
             }
         }
 

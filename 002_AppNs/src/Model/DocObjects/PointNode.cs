@@ -322,26 +322,27 @@ namespace AppNs.Model.DocObjects
                 IGoLink bottomLink = _bottomPort.Links.First;
                 if (topLink != null && bottomLink != null)
                 {
-                    // The incoming top link survives. When the bottom link leaves here, the
-                    // surviving link is retargeted to the bottom link's far end before the bottom
-                    // link goes.
+                    // The incoming top link survives and takes the bottom link's far end before
+                    // the bottom link goes. Otherwise the top link leaves here, and the bottom link
+                    // survives and takes the top link's far end.
                     if (topLink.ToPort == _topPort)
                     {
-                        if (bottomLink.FromPort == _bottomPort)
-                        {
-                            topLink.ToPort = bottomLink.ToPort;
-                        }
+                        topLink.ToPort = bottomLink.GetOtherPort(_bottomPort);
 
                         ((LinkBase) bottomLink.GoObject).RemoveThis(true);
                         doc.UpdateUnitedLink(topLink.GoObject as LinkBase);
                         return;
                     }
 
-                    if (bottomLink.ToPort == _bottomPort)
+                    if (topLink.FromPort == _topPort)
                     {
-                        if (topLink.FromPort == _topPort)
+                        if (bottomLink.ToPort == _bottomPort)
                         {
                             bottomLink.ToPort = topLink.ToPort;
+                        }
+                        else
+                        {
+                            bottomLink.FromPort = topLink.ToPort;
                         }
 
                         ((LinkBase) topLink.GoObject).RemoveThis(true);
@@ -359,21 +360,22 @@ namespace AppNs.Model.DocObjects
                 {
                     if (leftLink.ToPort == _leftPort)
                     {
-                        if (rightLink.FromPort == _rightPort)
-                        {
-                            leftLink.ToPort = rightLink.ToPort;
-                        }
+                        leftLink.ToPort = rightLink.GetOtherPort(_rightPort);
 
                         ((LinkBase) rightLink.GoObject).RemoveThis(true);
                         doc.UpdateUnitedLink(leftLink.GoObject as LinkBase);
                         return;
                     }
 
-                    if (rightLink.ToPort == _rightPort)
+                    if (leftLink.FromPort == _leftPort)
                     {
-                        if (leftLink.FromPort == _leftPort)
+                        if (rightLink.ToPort == _rightPort)
                         {
                             rightLink.ToPort = leftLink.ToPort;
+                        }
+                        else
+                        {
+                            rightLink.FromPort = leftLink.ToPort;
                         }
 
                         ((LinkBase) leftLink.GoObject).RemoveThis(true);

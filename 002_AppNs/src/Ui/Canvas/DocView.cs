@@ -70,7 +70,9 @@ namespace AppNs.Ui.Canvas
 
         public override GoDocument CreateDocument()
         {
-            return new Doc();
+            var doc = new Doc();
+            doc.Complete();
+            return doc;
         }
 
         /// <summary>
