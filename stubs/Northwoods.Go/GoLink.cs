@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Linq;
 
 namespace Northwoods.Go
 {
@@ -273,12 +274,11 @@ namespace Northwoods.Go
         /// leaves them, keeping FromPort and ToPort.</summary>
         internal void JoinPorts(bool join)
         {
-            foreach (IGoPort port in new[] { _fromPort, _toPort })
+            foreach (GoPort port in new[] { _fromPort, _toPort }.OfType<GoPort>())
             {
+                port.RemoveLink(Owner);
                 if (join)
-                    (port as GoPort)?.AddLink(Owner);
-                else
-                    (port as GoPort)?.RemoveLink(Owner);
+                    port.AddLink(Owner);
             }
         }
 

@@ -58,8 +58,7 @@ namespace Northwoods.Go
 
         internal void AddLink(IGoLink link)
         {
-            if (!_links.Contains(link))
-                _links.Add(link);
+            _links.Add(link);
         }
 
         internal void RemoveLink(IGoLink link)
