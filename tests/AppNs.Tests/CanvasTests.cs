@@ -179,12 +179,42 @@ namespace AppNs.Tests
                 Press(view, Keys.Space);
                 Assert.False(link.Marked);
 
-                link.GetContextMenuStrip(view).Items.OfType<ToolStripMenuItem>().Single(it => it.Text == "Выделить связь").PerformClick();
+                TestApp.Menu(link.GetContextMenuStrip(view), "Выделить связь").PerformClick();
                 Assert.True(link.Marked);
 
                 Press(view, Keys.Space);
                 Assert.False(link.Marked);
                 Assert.Equal(0, view.Selection.Count);
+            });
+        }
+
+        [Fact]
+        public void CopyIdentityCommand_OnLinePointAndSource_PutsItOnClipboard()
+        {
+            WithView(view =>
+            {
+                var source = new SourceNode { SchemeItemId = 1007, Location = new PointF(1000, 1000) };
+                view.Doc.Add(source);
+                var line = view.Doc.LinksLayer.OfType<LinkBase>().First(it => it.UnitedSchemeItemId == 1003);
+                var point = view.Doc.FindObjects<PointNode>().Single();
+                foreach (var (obj, id) in new (GoObject, string)[] { (line, "#TO65535:65002:1003"), (point, "#TO65535:65020:1001"), (source, "#TO65535:65010:1007") })
+                {
+                    TestApp.Menu(obj.GetContextMenuStrip(view), $"Скопировать {id} в буфер").PerformClick();
+                    Assert.Equal(id, Clipboard.GetText());
+                }
+            });
+        }
+
+        [Fact]
+        public void LineOrderCommands_MoveLineInLinksLayer()
+        {
+            WithView(view =>
+            {
+                var link = view.Doc.LinksLayer.OfType<LinkBase>().First();
+                TestApp.Menu(link.GetContextMenuStrip(view), "Линию на передний план").PerformClick();
+                Assert.Same(link, view.Doc.LinksLayer.Last());
+                TestApp.Menu(link.GetContextMenuStrip(view), "Линию на задний план").PerformClick();
+                Assert.Same(link, view.Doc.LinksLayer.First());
             });
         }
     }

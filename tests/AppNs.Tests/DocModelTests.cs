@@ -68,7 +68,7 @@ namespace AppNs.Tests
         }
 
         // Each object with its id and place; each link with the ports it joins and its united line.
-        static List<string> Snapshot(Doc doc)
+        internal static List<string> Snapshot(Doc doc)
         {
             var items = doc.DefaultLayer.Select(o =>
             {

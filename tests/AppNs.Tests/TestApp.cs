@@ -98,6 +98,23 @@ namespace AppNs.Tests
         }
 
         /// <summary>
+        /// The menu item reached by the texts of path, e.g. Menu(form.MainMenuStrip, "Файл", "Сохранить")
+        /// or Menu(node.GetContextMenuStrip(view), "Обновить").
+        /// </summary>
+        internal static ToolStripMenuItem Menu(ToolStrip strip, params string[] path)
+        {
+            var items = strip.Items;
+            ToolStripMenuItem item = null;
+            foreach (var text in path)
+            {
+                item = items.OfType<ToolStripMenuItem>().Single(it => it.Text == text);
+                items = item.DropDownItems;
+            }
+
+            return item;
+        }
+
+        /// <summary>
         /// Runs act once on the first shown form TForm other than the main window (the test thread
         /// waits in ShowDialog or MessageBox.Show). Disposing the result stops waiting.
         /// </summary>
