@@ -154,7 +154,7 @@ namespace AppNs.Tests
                     var x = 1000 * reversed;
                     var n = Joined(view, 2000 + x, 2200 + x, 2400 + x);
                     if (reversed >= 0)
-                        LinksAt(n[2 * reversed]).Single().GetContextMenuStrip(view).Items.OfType<ToolStripMenuItem>().Single(it => it.Text == "Поменять направление связи").PerformClick();
+                        TestApp.Menu(LinksAt(n[2 * reversed]).Single().GetContextMenuStrip(view), "Поменять направление связи").PerformClick();
 
                     Input(view, n[1].Center);
                     view.DoMouseDown();

@@ -97,7 +97,7 @@ namespace AppNs.Tests
                 Assert.Null(infr.GetSchemeCollection(false, false, true).Find(101).DocNode);
 
                 node = view.InsertUnitNode(scheme);
-                node.GetContextMenuStrip(view).Items.OfType<ToolStripMenuItem>().Single(it => it.Text == "Повернуть на 90 по часовой стрелке").PerformClick();
+                TestApp.Menu(node.GetContextMenuStrip(view), "Повернуть на 90 по часовой стрелке").PerformClick();
                 Assert.Equal(1, node.FindPoints(110000)[0].Zone.Side);
             });
         }
