@@ -146,7 +146,7 @@ namespace AppNs {
         /// </summary>
         public bool ChooseAndUpdateSchemeCim() {
             var list = QuerySchemes();
-            if(list == null) {
+            if(list == null || !list.Any()) {
                 MessageBox.Show("Схемы Модус не найдены");
                 return false;
             }

@@ -45,7 +45,7 @@ namespace AppNs
 
         /// <summary>
         /// Releases only a mutex this instance owns; ReleaseMutex must run on the thread that
-        /// called Initialize. The handle is dropped without Close, so calling twice does nothing.
+        /// called Initialize. The handle is closed and dropped, so calling twice does nothing.
         /// </summary>
         internal void Dispose()
         {
@@ -55,6 +55,7 @@ namespace AppNs
                 {
                     _mutex.ReleaseMutex();
                 }
+                _mutex.Close();
                 _mutex = null;
             }
         }

@@ -54,6 +54,7 @@ namespace AppNs
             {
                 Console.WriteLine( string.Format( "{0} : {1}{2} || {3}", _num.ToString( "00000" ), timeStr, _lastMessage, _repeatCount ) );
                 _repeatCount = 0;
+                _num++;
             }
             Console.WriteLine( string.Format( "{0} : {1}{2}", _num.ToString( "00000" ), timeStr, message ) );
             // Forced messages also become the comparison base, so an unforced copy right after

@@ -140,6 +140,19 @@ namespace AppNs.Tests
                 Assert.Equal(2, halves.Length);
                 Assert.NotNull(halves[0].UnitedLink);
                 Assert.Same(halves[0].UnitedLink, halves[1].UnitedLink);
+
+                // A copy of the document leaves the merged line in the original's records.
+                view.Doc.Copy();
+                Assert.Contains(halves[0].UnitedLink, view.Doc.UnitedLinkCollection);
+
+                // Links closing a ring of pins (the linking tool's last step) make one united line.
+                var ring = new[] { 1000f, 1200f }.Select(x => new PinNode { VoltageInVolts = 110000, Location = new PointF(x, 2000) }).ToArray();
+                foreach (var node in ring)
+                    view.Doc.Add(node);
+                var first = (LinkBase)view.CreateLink(ring[0].Port2, ring[1].Port1);
+                var closing = (LinkBase)view.CreateLink(ring[1].Port2, ring[0].Port1);
+                Assert.NotNull(closing.UnitedLink);
+                Assert.Same(first.UnitedLink, closing.UnitedLink);
             });
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -220,6 +221,15 @@ namespace AppNs.Tests
                 Assert.False(links[0].IsErrorMark);
                 Assert.Equal(0, links[1].UnitedSchemeItemId);
                 Assert.True(links[1].IsErrorMark);
+                Assert.True(infr.IsModified);
+
+                // A segment of a merged line whose ID differs takes the line's ID without an error.
+                infr.DocView.InsertPinNodeOnLink(links[0], new PointF(152, 150));
+                var half = infr.GetDoc().LinksLayer.OfType<LinkBase>().First(it => it.UnitedLink != null);
+                half.UnitedSchemeItemId = 77;
+                infr.ClearModified();
+                Assert.Contains("Модель в порядке", CloseMessageBox(() => new DocValidator(infr.GetDoc()).Execute()));
+                Assert.Equal(1003, half.UnitedSchemeItemId);
                 Assert.True(infr.IsModified);
             });
         }

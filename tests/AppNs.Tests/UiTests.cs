@@ -323,6 +323,24 @@ namespace AppNs.Tests
                     Click(command);
                     Assert.IsType<MyToolManager>(view.Tool);
                 }
+
+                // A tall box dragged in overview mode is shown whole.
+                Click("Режим обзора");
+                var input = view.LastInput;
+                input.Buttons = MouseButtons.Left;
+                input.ViewPoint = new Point(100, 100);
+                view.DoMouseDown();
+                var dragged = view.ConvertViewToDoc(new Rectangle(100, 100, 30, 200));
+                foreach (var y in new[] { 200, 300 })
+                {
+                    input.ViewPoint = new Point(130, y);
+                    view.DoMouseMove();
+                }
+                view.DoMouseUp();
+                Assert.IsType<MyToolManager>(view.Tool);
+                extent = view.DocExtent;
+                extent.Inflate(1, 1);
+                Assert.True(extent.Contains(dragged));
             });
         }
 

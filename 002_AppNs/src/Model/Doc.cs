@@ -69,7 +69,7 @@ namespace AppNs.Model
         public override GoDocument Copy()
         {
             GoDocument d = base.Copy();
-            _unitedLinkCollection = new UnitedLinkCollection();
+            ((Doc)d)._unitedLinkCollection = new UnitedLinkCollection();
             return d;
         }
 
@@ -467,7 +467,7 @@ namespace AppNs.Model
         /// <summary>
         /// Follows the chain through PinNode ports only: enters one port, leaves through the other
         /// port and takes the first link there. Returns the first port that is not a PinNode.Port,
-        /// or the last port reached when no link continues.
+        /// or the last port reached when no link continues or the chain closes into a ring.
         /// </summary>
         private static IGoPort CollectLinksForUnitedLinkTillEnd(List<LinkBase> resultLinks, IGoPort startPort)
         {
@@ -476,7 +476,7 @@ namespace AppNs.Model
             {
                 currentPort = currentPort.GetOtherPort();
                 var otherLink = currentPort.Links.First as LinkBase;
-                if (otherLink != null)
+                if (otherLink != null && !resultLinks.Contains(otherLink))
                 {
                     resultLinks.Add(otherLink);
                     startPort = otherLink.GetOtherPort(currentPort);
@@ -563,7 +563,7 @@ namespace AppNs.Model
             {
                 currentPort = currentPort.GetOtherPort();
                 var otherLink = currentPort.Links.First as LinkBase;
-                if (otherLink != null)
+                if (otherLink != null && !doneLinks.Contains(otherLink))
                 {
                     TestAddToUnitedLink(unitedLink, otherLink, doneLinks);
                     startPort = otherLink.GetOtherPort(currentPort);

@@ -16,6 +16,7 @@ namespace AppNs.Model
         readonly Doc _doc;
         HashSet<int> _usedIdSet;
         List<GoChangedEventArgs> _errors;
+        bool _idsChanged;
         UnitedLinkCollection _unitedLinkCollection = new UnitedLinkCollection();
 
         public DocValidator(Doc doc)
@@ -27,6 +28,7 @@ namespace AppNs.Model
         {
             _errors = new List<GoChangedEventArgs>();
             _usedIdSet = new HashSet<int>();
+            _idsChanged = false;
             _unitedLinkCollection = new UnitedLinkCollection();
 
             // The flag and ID writes below are bookkeeping, not user edits, so undo recording is
@@ -52,8 +54,8 @@ namespace AppNs.Model
             {
                 _doc.SkipsUndoManager = skipsUndoManager;
                 // Undo recording was off, so the changed IDs would otherwise not mark the document
-                // as modified.
-                if (_errors.Count > 0)
+                // as modified. A line that had no ID, or a segment whose ID differed, logs no error.
+                if (_errors.Count > 0 || _idsChanged)
                 {
                     _doc.ForceModifiedToTrue(); //Чтобы изменения точно записались
                     MainForm.Instance.UpdateTools000();
@@ -149,6 +151,7 @@ namespace AppNs.Model
                         // again from another of its segments.
                         foreach (var child in unitedLinkInfo.Links)
                         {
+                            _idsChanged |= itemId != globalId || child.UnitedSchemeItemId != globalId;
                             child.UserFlags = 1;
                             child.UnitedLink = newUnitedLink;
                             child.UnitedSchemeItemId = globalId;

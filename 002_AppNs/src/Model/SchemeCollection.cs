@@ -79,7 +79,10 @@ namespace AppNs.Model
 
             var allDocNodes = doc.FindObjects<UnitNode>();
             if(allDocNodes == null)
+            {
+                LostDocNodes = null;
                 return;
+            }
 
             foreach (var docNode in allDocNodes)
             {

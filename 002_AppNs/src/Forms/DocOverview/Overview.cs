@@ -53,8 +53,8 @@ namespace AppNs.Forms.DocOverview
         public virtual void ZoomIn()
         {
             // Enlarges by about 11% per step, rounded to two decimals, e.g. 0.5 / 0.9 = 0.5556
-            // becomes 0.56.
-            var val = Math.Round(DocScale / 0.9f * 100f) / 100.0;
+            // becomes 0.56; a step is at least 0.01, so 0.04 becomes 0.05, not 0.04 again.
+            var val = Math.Max(Math.Round(DocScale / 0.9f * 100f), Math.Round(DocScale * 100f) + 1) / 100.0;
             ChangeDocScale((float)val);
         }
         public virtual void ZoomOut()

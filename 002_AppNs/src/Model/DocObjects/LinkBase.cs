@@ -358,6 +358,7 @@ namespace AppNs.Model.DocObjects
         {
             SuppressCustomEvents = suppressCustomEvents;
             Unlink();
+            SuppressCustomEvents = false;
         }
 
         public override void OnPortChanged(IGoPort port, int subhint, int oldI, object oldVal, RectangleF oldRect,
@@ -505,6 +506,8 @@ namespace AppNs.Model.DocObjects
 
         public void RemoveSegmentCommand(GoView view)
         {
+            if (!CanRemovePoint())
+                return;
             PointF docPoint = view.LastInput.DocPoint;
             GoStroke realLink = this.RealLink;
             int segmentNearPoint = realLink.GetSegmentNearPoint(docPoint);

@@ -325,6 +325,8 @@ namespace AppNs.Model.DocObjects
             g.DrawLine(pen,
                        shrinkedBounds.Left, shrinkedBounds.Bottom,
                        shrinkedBounds.Right, shrinkedBounds.Top);
+            if (IsPalette)
+                pen.Dispose();
 
             base.Paint(g, view);
         }

@@ -197,12 +197,14 @@ namespace AppNs.Model.DocObjects
         {
             base.CopyChildren(newgroup, env);
 
-            ((UnitNode)newgroup)._borderRect = (GoRoundedRectangle)env[_borderRect];
+            var copy = (UnitNode)newgroup;
+            copy._borderRect = (GoRoundedRectangle)env[_borderRect];
 
-            _topZone = null;
-            _leftZone = null;
-            _bottomZone = null;
-            _middleZone = null;
+            copy._topZone = null;
+            copy._leftZone = null;
+            copy._rightZone = null;
+            copy._bottomZone = null;
+            copy._middleZone = null;
 
         }
 
@@ -289,6 +291,9 @@ namespace AppNs.Model.DocObjects
                 // size. Example: at 120 DPI, 8 becomes 6.4.
                 _fontSize = _fontSize / (dpiX / 96f);
             }
+            _font?.Dispose();
+            _titleFont?.Dispose();
+            _fontFamily?.Dispose();
             _fontFamily = new FontFamily("Verdana");
             _font = new Font(_fontFamily, _fontSize, FontStyle.Regular);
             _titleFont = new Font(_fontFamily, _fontSize + 8, FontStyle.Regular);
@@ -330,6 +335,7 @@ namespace AppNs.Model.DocObjects
             _rightZone = TryCreateZone(builderData.RightZone, g);
             _bottomZone = TryCreateZone(builderData.BottomZone, g);
             _leftZone = TryCreateZone(builderData.LeftZone, g);
+            g.Dispose();
 
 
             // Размер
@@ -754,6 +760,7 @@ namespace AppNs.Model.DocObjects
             {
                 // Below the detail scale, only the border is drawn; labels and ports are both
                 // skipped.
+                altFont?.Dispose();
                 return;
             }
             if (_topZone != null)
@@ -862,6 +869,7 @@ namespace AppNs.Model.DocObjects
             {
                 port.GoObject.Paint(g, view);
             }
+            altFont?.Dispose();
         }
 
 

@@ -373,6 +373,7 @@ namespace AppNs.Ui.Canvas
             // margin X=100, Width=600 and a text width of 40 give x = 100 + 300 - 20 = 380.
             PointF pt = new PointF(e.MarginBounds.X + e.MarginBounds.Width / 2 - sz.Width / 2, e.MarginBounds.Y + e.MarginBounds.Height);
             g.DrawString(pageText, f, Brushes.Blue, pt);
+            f.Dispose();
 
             // don't forget the default action of printing the message
             base.PrintDecoration(g, e, hpnum, hpmax, vpnum, vpmax);

@@ -397,9 +397,9 @@ namespace AppNs.Ui.Canvas {
         float displayAspect = (float)disp.Width / (float)disp.Height;
         int left, top;
         // The box is made larger to match the display aspect ratio and keeps the drag direction.
-        // E.g. with aspect 2 and a 40x-10 drag the height stays and the width becomes 20... no:
-        // 40/10 = 4 is at least 2, so the width is ceil(10*2) = 20.
-        if (Math.Abs((float)reqWidth / (float)reqHeight) < displayAspect) {
+        // E.g. with aspect 2 a 40x-10 drag is too wide (40/10 = 4 is at least 2), so the width
+        // stays and the height becomes ceil(40/2) = 20; a tall 10x40 drag gets width 80.
+        if (Math.Abs((float)reqWidth / (float)reqHeight) >= displayAspect) {
           left = dp.X + reqWidth;
           top = dp.Y + ((int)Math.Ceiling(Math.Abs(reqWidth) / displayAspect) * (reqHeight < 0 ? -1 : 1));
         } else {
