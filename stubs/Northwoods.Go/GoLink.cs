@@ -231,6 +231,8 @@ namespace Northwoods.Go
     {
         public const int ChangedFromPort = 1301;
         public const int ChangedToPort = 1302;
+        public const int RelinkableFromHandle = 1024;
+        public const int RelinkableToHandle = 1025;
 
         IGoPort _fromPort;
         IGoPort _toPort;

@@ -7,8 +7,6 @@ namespace Northwoods.Go
 {
     public class GoSelection : IGoCollection
     {
-        internal const int FromHandle = 1024;
-        internal const int ToHandle = 1025;
         const float HandleSize = 6;
 
         readonly List<GoObject> _items = new List<GoObject>();
@@ -82,7 +80,7 @@ namespace Northwoods.Go
                 int n = s.PointsCount;
                 for (int i = 0; i < n; i++)
                 {
-                    int id = i == 0 ? FromHandle : i == n - 1 ? ToHandle : FromHandle + 2 + i;
+                    int id = i == 0 ? GoLink.RelinkableFromHandle : i == n - 1 ? GoLink.RelinkableToHandle : GoLink.RelinkableFromHandle + 2 + i;
                     if (obj.CreateResizeHandle(id) is GoHandle h)
                     {
                         var p = s.GetPoint(i);

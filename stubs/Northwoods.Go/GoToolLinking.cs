@@ -7,14 +7,14 @@ using System.Windows.Forms;
 namespace Northwoods.Go
 {
     [Serializable]
-    public abstract class GoToolLinkingBase : GoTool
+    public abstract class GoToolLinking : GoTool
     {
         // How near (in view pixels) the mouse must come to a port to snap to it.
         const int PortGravity = 12;
 
         GoPort _endPort;
 
-        protected GoToolLinkingBase(GoView view) : base(view)
+        protected GoToolLinking(GoView view) : base(view)
         {
         }
 
@@ -99,7 +99,7 @@ namespace Northwoods.Go
             if (_endPort == null || FixedPort == null)
                 return;
             using (var pen = new Pen(View.PrimarySelectionColor, 0))
-                g.DrawLine(pen, ((GoObject)FixedPort.GoObject).Center, _endPort.Center);
+                g.DrawLine(pen, FixedPort.GoObject.Center, _endPort.Center);
         }
 
         internal static GoPort PortAt(GoView view, PointF p)
@@ -112,7 +112,7 @@ namespace Northwoods.Go
     }
 
     [Serializable]
-    public class GoToolLinkingNew : GoToolLinkingBase
+    public class GoToolLinkingNew : GoToolLinking
     {
         public GoToolLinkingNew(GoView view) : base(view)
         {
@@ -142,7 +142,7 @@ namespace Northwoods.Go
     }
 
     [Serializable]
-    public class GoToolRelinking : GoToolLinkingBase
+    public class GoToolRelinking : GoToolLinking
     {
         IGoLink _link;
         IGoPort _oldPort;
@@ -157,14 +157,14 @@ namespace Northwoods.Go
                 return false;
             var h = View.PickHandle(LastInput.ViewPoint);
             return h != null && h.SelectedObject is IGoLink
-                && (h.HandleID == GoSelection.FromHandle || h.HandleID == GoSelection.ToHandle);
+                && (h.HandleID == GoLink.RelinkableFromHandle || h.HandleID == GoLink.RelinkableToHandle);
         }
 
         public override void Start()
         {
             var h = View.PickHandle(LastInput.ViewPoint);
             _link = (IGoLink)h.SelectedObject;
-            Backwards = h.HandleID == GoSelection.FromHandle;
+            Backwards = h.HandleID == GoLink.RelinkableFromHandle;
             FixedPort = Backwards ? _link.ToPort : _link.FromPort;
             _oldPort = Backwards ? _link.FromPort : _link.ToPort;
             base.Start();

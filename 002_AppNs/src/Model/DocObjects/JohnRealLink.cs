@@ -51,9 +51,9 @@ namespace AppNs.Model.DocObjects
 
         public override IGoHandle CreateResizeHandle(int handleid)
         {
-            // Only handles 1024 and 1025 are created. All other ids return null, so no handle is
+            // Only the handles of the two ends are created. All other ids return null, so no handle is
             // offered for them.
-            if (handleid != 1024 && handleid != 1025)
+            if (handleid != RelinkableFromHandle && handleid != RelinkableToHandle)
                 return null;
             return base.CreateResizeHandle(handleid);
         }
