@@ -162,21 +162,13 @@ namespace AppNs.Model
         {
             base.OnChanged(evt);
 
-            var hint = evt.Hint;
-            switch (hint)
+            switch (evt.Hint)
             {
                     case ChangedUndoableEditPresentationName:
-                        var ue = evt.Object as IGoUndoableEdit;
-                        if (ue != null)
-                        {
-                            var text = ue.PresentationName;
-                        }
                         return;
                     case ChangedLinkFromNode:
-                        var link = evt.Object as LinkBase;
                         return;
                     case ChangedLinkRouting:
-                        var changedLink = evt.Object;
                         return;
                     case GoLayer.InsertedObject:
                     case GoLayer.RemovedObject:
@@ -192,16 +184,15 @@ namespace AppNs.Model
         public void InsertNodeOnLink(LinkBase link, PointF newPoint, GoNode newNode)
         {
             var goLink = link.RealLink;
-            var newNodeFromPinNode = newNode as INode;
-            if (newNodeFromPinNode != null)
+            var newDataNode = newNode as INode;
+            if (newDataNode != null)
             {
-                newNodeFromPinNode.VoltageInVolts = link.VoltageInVolts;
+                newDataNode.VoltageInVolts = link.VoltageInVolts;
             }
 
             // ищем угол под которым линия входит в новую PointNode 
             // (может быть линия короче радиуса разрыва связи и "входит" в новую PointNode раньше, чем следовало бы в конце своей цепочки сегментов)
-            int angle = 2;
-            var pointsCount = goLink.PointsCount;
+            int direction = 2;
             var segmentNearPoint = goLink.GetSegmentNearPoint(newPoint);
             if (segmentNearPoint >= 0)
             {
@@ -219,23 +210,23 @@ namespace AppNs.Model
                     float dirAngle = GoStroke.GetAngle(toPoint.X - fromPoint.X, toPoint.Y - fromPoint.Y);
                     if (dirAngle < 45)
                     {
-                        angle = 1;
+                        direction = 1;
                     }
                     else if (dirAngle < 135)
                     {
-                        angle = 2;
+                        direction = 2;
                     }
                     else if (dirAngle < 225)
                     {
-                        angle = 3;
+                        direction = 3;
                     }
                     else if (dirAngle < 315)
                     {
-                        angle = 4;
+                        direction = 4;
                     }
                     else
                     {
-                        angle = 1;
+                        direction = 1;
                     }
 
                 }
@@ -246,7 +237,7 @@ namespace AppNs.Model
             var asPointNode = newNode as PointNode;
             if (asPointNode != null)
             {
-                switch (angle)
+                switch (direction)
                 {
                     // The old link ends on the port facing where the line comes from. The new link
                     // leaves from the opposite port. For a rightward line that is LeftPort in,
@@ -272,7 +263,7 @@ namespace AppNs.Model
                 {
                     var port1 = asPinNode.Port1;
                     var port2 = asPinNode.Port2;
-                    switch (angle)
+                    switch (direction)
                     {
                         case 1:
                             // LinkDir is set so each port points back along the line it receives.
@@ -298,9 +289,9 @@ namespace AppNs.Model
                 }
                 else if (newNode.Ports.Count == 1)
                 {
-                    var iGoPort = newNode.Ports.FirstOrDefault();
+                    var singlePort = newNode.Ports.FirstOrDefault();
                     // A single-port node takes both halves on the same port.
-                    SplitLink(link, iGoPort, iGoPort);
+                    SplitLink(link, singlePort, singlePort);
                 }
             }
         }
@@ -316,7 +307,7 @@ namespace AppNs.Model
             if (isRealSplit)
             {
                 UpdateUnitedLink(link);
-                BrokeUnitedLink(oldTo);
+                BreakUnitedLink(oldTo);
             }
             return MakeLink(link, p2, oldTo);
         }
@@ -358,17 +349,17 @@ namespace AppNs.Model
             {
                 unitedLink.RemoveLink(removedLink);
                 // Если остался всего один или ни одного link, удалить united
-                LinkBase orphantLink;
+                LinkBase orphanLink;
                 // Once one or zero links remain, the merged record is dissolved. The surviving
                 // link takes over the merged item id and roaming data, so its identity is kept.
-                if (unitedLink.GetLinkCount(out orphantLink) <= 1)
+                if (unitedLink.GetLinkCount(out orphanLink) <= 1)
                 {
                     // The orphan is only touched if it still refers to this merged record.
-                    if (orphantLink != null && ReferenceEquals(orphantLink.UnitedLink, unitedLink))
+                    if (orphanLink != null && ReferenceEquals(orphanLink.UnitedLink, unitedLink))
                     {
-                        orphantLink.UnitedLink = null;
-                        orphantLink.UnitedSchemeItemId = unitedLink.SchemeItemId;
-                        orphantLink.SelfRoamingData = unitedLink.RoamingData;
+                        orphanLink.UnitedLink = null;
+                        orphanLink.UnitedSchemeItemId = unitedLink.SchemeItemId;
+                        orphanLink.SelfRoamingData = unitedLink.RoamingData;
                     }
                     this.UnitedLinkCollection.RemoveUnitedLink(unitedLink);
                 }
@@ -384,12 +375,12 @@ namespace AppNs.Model
             // so that identity survives.
             if (uli == null)
             {
-                var outdated1 = someLink.UnitedLink;
-                if (outdated1 != null)
+                var oldUnitedLink = someLink.UnitedLink;
+                if (oldUnitedLink != null)
                 {
                     someLink.UnitedLink = null;
-                    someLink.UnitedSchemeItemId = outdated1.SchemeItemId;
-                    someLink.SelfRoamingData = outdated1.RoamingData;
+                    someLink.UnitedSchemeItemId = oldUnitedLink.SchemeItemId;
+                    someLink.SelfRoamingData = oldUnitedLink.RoamingData;
                 }
                 return;
             }
@@ -440,17 +431,16 @@ namespace AppNs.Model
             var result = new List<LinkBase> {someLink};
             IGoPort end1 = CollectLinksForUnitedLinkTillEnd(result, someLink.FromPort);
             IGoPort end2 = CollectLinksForUnitedLinkTillEnd(result, someLink.ToPort);
-            var uli = new UnitedLinkInfo
+            return new UnitedLinkInfo
             {
                 End1Port = end1 as INodePort,
                 End2Port = end2 as INodePort,
                 Links = result
             };
-            return uli;
         }
 
         // Оборвалась стыковка - нужно брать port
-        private void BrokeUnitedLink(IGoPort startPort)
+        private void BreakUnitedLink(IGoPort startPort)
         {
             // Detached links lose both the merged reference and the merged item id (set to 0).
             // Unlike OnLinkRemoved, no id is carried over.
@@ -549,11 +539,11 @@ namespace AppNs.Model
         {
             // Unlike UpdateUnitedLink, this merged link is neither registered in the document
             // collection nor given a document reference.
-            var end = new UnitedLink();
-            TestAddToUnitedLink(end, someLink, doneLinks);
-            end.End1Port = TestAddToUnitedLinkTillEnd(end, someLink.FromPort, doneLinks) as INodePort;
-            end.End2Port = TestAddToUnitedLinkTillEnd(end, someLink.ToPort, doneLinks) as INodePort;
-            return end;
+            var unitedLink = new UnitedLink();
+            TestAddToUnitedLink(unitedLink, someLink, doneLinks);
+            unitedLink.End1Port = TestAddToUnitedLinkTillEnd(unitedLink, someLink.FromPort, doneLinks) as INodePort;
+            unitedLink.End2Port = TestAddToUnitedLinkTillEnd(unitedLink, someLink.ToPort, doneLinks) as INodePort;
+            return unitedLink;
         }
 
         private static IGoPort TestAddToUnitedLinkTillEnd(UnitedLink unitedLink, IGoPort startPort, HashSet<LinkBase> doneLinks)
@@ -582,11 +572,9 @@ namespace AppNs.Model
 
         public override void ChangeValue(GoChangedEventArgs e, bool undo)
         {
-            int hint = e.Hint;
-
             // Undo and redo of TestString are applied through the property. Every other hint is
             // left to the base class.
-            if (hint == Doc.ChangedTestString)
+            if (e.Hint == Doc.ChangedTestString)
             {
                 TestString = (string)e.GetValue(undo);
             }
@@ -600,7 +588,7 @@ namespace AppNs.Model
         {
             // Searches only the default layer, so links on the links layer are not found. An empty
             // result gives null, not an empty list.
-            var foundNodes = DefaultLayer.OfType<T>().Select(obj => obj)
+            var foundNodes = DefaultLayer.OfType<T>()
                 .ToList();
             if (foundNodes.Count > 0)
             {

@@ -199,7 +199,7 @@ namespace AppNs.Model
             if (obj is LinkBase link)
                 link.IsErrorMark = true;
 
-            _errors.Add(new Northwoods.Go.GoChangedEventArgs
+            _errors.Add(new GoChangedEventArgs
             {
                 Object = obj,
                 OldValue = text

@@ -14,7 +14,7 @@ namespace AppNs.Model
     public class SchemeCollection : BindingListEx<Scheme>
     {
         private readonly Hashtable _hashtable;
-        private bool _docNodesGot;
+        private bool _docNodesResolved;
 
         public List<UnitNode> LostDocNodes { get; private set; }
 
@@ -23,13 +23,13 @@ namespace AppNs.Model
             var hashtable = new Hashtable(items?.Count ?? 10);
             if (items != null)
             {
-                foreach (var sub in items)
+                foreach (var scheme in items)
                 {
-                    var id = sub.SchemeId;
+                    var id = scheme.SchemeId;
                     if (!hashtable.ContainsKey(id))
                     {
-                        hashtable.Add(id, sub);
-                        Add(sub);
+                        hashtable.Add(id, scheme);
+                        Add(scheme);
                     }
                 }
             }
@@ -49,12 +49,12 @@ namespace AppNs.Model
 
         internal void InvalidateDocNodes()
         {
-            _docNodesGot = false;
+            _docNodesResolved = false;
         }
 
         internal void EnsureDocNodes()
         {
-            if (_docNodesGot)
+            if (_docNodesResolved)
                 return;
 
             ResolveDocNodes();
@@ -64,17 +64,17 @@ namespace AppNs.Model
         {
             // Set first, so even an early return leaves the nodes counted as resolved until
             // InvalidateDocNodes is called.
-            _docNodesGot = true;
+            _docNodesResolved = true;
 
             var lostDocNodes = new List<UnitNode>();
 
             var doc = AppInfrastructure.Instance.GetDoc();
 
-            foreach (var sub in this)
+            foreach (var scheme in this)
             {
                 // Links are cleared before the rebuild, so schemes missing from the document end
                 // up with no DocNode.
-                sub.DocNode = null;
+                scheme.DocNode = null;
             }
 
             var allDocNodes = doc.FindObjects<UnitNode>();
@@ -86,29 +86,29 @@ namespace AppNs.Model
 
             foreach (var docNode in allDocNodes)
             {
-                var substation = Find(docNode.SchemeId);
-                if (substation == null)
+                var scheme = Find(docNode.SchemeId);
+                if (scheme == null)
                     lostDocNodes.Add(docNode);
                 else
-                    substation.DocNode = docNode;
+                    scheme.DocNode = docNode;
             }
 
             // Null, not an empty list, means no orphan nodes.
             LostDocNodes = lostDocNodes.Count == 0 ? null : lostDocNodes;
         }
 
-        public Scheme Find(int globalId)
+        public Scheme Find(int schemeId)
         {
             // Returns null for an unknown id.
-            return (Scheme) _hashtable[globalId];
+            return (Scheme) _hashtable[schemeId];
         }
 
         public int CollectToList(IList<Scheme> list, Func<Scheme, bool> conditionFunc)
         {
             var n = 0;
-            foreach (var sub in this.Where(conditionFunc))
+            foreach (var scheme in this.Where(conditionFunc))
             {
-                list.Add(sub);
+                list.Add(scheme);
                 n++;
             }
 

@@ -167,7 +167,7 @@ namespace AppNs.Model
 
         public int GetLinkCount()
         {
-            return _links.Count(linkRef => linkRef.TryGetTarget(out var link));
+            return _links.Count(linkRef => linkRef.TryGetTarget(out _));
         }
 
         public int GetLinkCount(out LinkBase anyLink)
@@ -242,9 +242,9 @@ namespace AppNs.Model
 
         }
 
-        #region IServerDataItem
+        #region IServerModelItem
 
-        int IServerModelItem.ItemType => 65002;
+        int IServerModelItem.ItemType => SchemeItemTypeIds.Link;
 
         /// <summary>
         /// Reading the ID through the interface can allocate one from the Doc.
@@ -264,33 +264,33 @@ namespace AppNs.Model
         /// </summary>
         string[] IServerModelItem.GetProperties()
         {
-            var toProps = new List<string>();
+            var props = new List<string>();
 
             if (!string.IsNullOrEmpty(_roamingData?.Name))
             {
-                toProps.Add("n1=" + _roamingData.Name);
+                props.Add("n1=" + _roamingData.Name);
             }
 
             BaseVoltage voltage = FindVoltage();
             if (voltage != null)
             {
-                toProps.Add("vl=" + voltage.VoltageInVolts.ToString());
+                props.Add("vl=" + voltage.VoltageInVolts.ToString());
             }
 
             string port1id = Utils.GetModelPortIdentity(End1Port);
             if (port1id != null)
             {
-                toProps.Add("fr=" + port1id);
+                props.Add("fr=" + port1id);
             }
 
             string port2id = Utils.GetModelPortIdentity(End2Port);
             if (port2id != null)
             {
-                toProps.Add("to=" + port2id);
+                props.Add("to=" + port2id);
             }
-            if (toProps.Count == 0)
+            if (props.Count == 0)
                 return null;
-            return toProps.ToArray();
+            return props.ToArray();
         }
 
         string IServerModelItem.GetPortAlias(IGoPort port)
@@ -324,7 +324,7 @@ namespace AppNs.Model
                                             End2Port);
         }
 
-        #endregion IServerDataItem
+        #endregion IServerModelItem
     }
 
     /// <summary>
@@ -337,8 +337,7 @@ namespace AppNs.Model
 
         public UnitedLinkCollection()
         {
-            var ht = new Hashtable();
-            _hashtable = ht;
+            _hashtable = new Hashtable();
         }
 
         /// <summary>

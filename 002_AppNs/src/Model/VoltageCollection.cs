@@ -18,11 +18,11 @@ namespace AppNs.Model
     {
         private readonly AppInfrastructure _infr;
 
-        public bool IsEmpty => _dict.Count == 0;
+        public bool IsEmpty => _byId.Count == 0;
 
-        private readonly Dictionary<Guid, BaseVoltage> _dict = new Dictionary<Guid, BaseVoltage>();
-        private readonly Dictionary<string, BaseVoltage> _map1 = new Dictionary<string, BaseVoltage>();
-        private readonly Hashtable _map2 = new Hashtable();
+        private readonly Dictionary<Guid, BaseVoltage> _byId = new Dictionary<Guid, BaseVoltage>();
+        private readonly Dictionary<string, BaseVoltage> _byModusKey = new Dictionary<string, BaseVoltage>();
+        private readonly Hashtable _byVolts = new Hashtable();
 
         public VoltageCollection(AppInfrastructure infr)
         {
@@ -32,15 +32,15 @@ namespace AppNs.Model
         public new void Clear()
         {
             base.Clear();
-            _dict.Clear();
-            _map1.Clear();
-            _map2.Clear();
+            _byId.Clear();
+            _byModusKey.Clear();
+            _byVolts.Clear();
         }
 
         public void LoadBaseVoltages()
         {
             // Loads only once. Clear must be called to reload.
-            if(_dict.Count != 0)
+            if(_byId.Count != 0)
                 return;
 
             using (var connection = _infr.CreateOikSqlConnection())
@@ -62,7 +62,7 @@ namespace AppNs.Model
 
         public bool AddVoltage(BaseVoltage item, bool suppressException = true)
         {
-            if (_dict.ContainsKey(item.Id))
+            if (_byId.ContainsKey(item.Id))
             {
                 if (!suppressException)
                     throw new BelbenoException("Уже есть такой Id");
@@ -72,7 +72,7 @@ namespace AppNs.Model
 
             // Id and key checks both run before anything is added, so a rejected item leaves every
             // index unchanged.
-            if (_map1.ContainsKey(item.ModusKey))
+            if (_byModusKey.ContainsKey(item.ModusKey))
             {
                 if (!suppressException)
                     throw new BelbenoException("Уже есть такой Modus Key");
@@ -80,13 +80,13 @@ namespace AppNs.Model
                 return false;
             }
 
-            _dict.Add(item.Id, item);
-            _map1.Add(item.ModusKey, item);
+            _byId.Add(item.Id, item);
+            _byModusKey.Add(item.ModusKey, item);
             
             // Zero-volt entries, such as the 0 V generator entry, are reachable by key but not by
             // volts.
-            if(item.VoltageInVolts > 0 && !_map2.ContainsKey(item.VoltageInVolts))
-                _map2.Add(item.VoltageInVolts, item);
+            if(item.VoltageInVolts > 0 && !_byVolts.ContainsKey(item.VoltageInVolts))
+                _byVolts.Add(item.VoltageInVolts, item);
 
             Add(item);
             return true;
@@ -94,7 +94,7 @@ namespace AppNs.Model
 
         public BaseVoltage Find(Guid id)
         {
-            if(!_dict.TryGetValue(id, out var result))
+            if(!_byId.TryGetValue(id, out var result))
                 return null;
 
             return result;
@@ -102,7 +102,7 @@ namespace AppNs.Model
 
         public BaseVoltage Find(string modusKey)
         {
-            if (!_map1.TryGetValue(modusKey, out var result))
+            if (!_byModusKey.TryGetValue(modusKey, out var result))
                 return null;
 
             return result;
@@ -110,7 +110,7 @@ namespace AppNs.Model
 
         public BaseVoltage Find(int voltageInVolts)
         {
-            return (BaseVoltage)_map2[voltageInVolts];
+            return (BaseVoltage)_byVolts[voltageInVolts];
         }
 
         /// <summary>
@@ -118,13 +118,13 @@ namespace AppNs.Model
         /// </summary>
         public Color GetColor(int voltageInVolts)
         {
-            var voltage = (BaseVoltage)_map2[voltageInVolts];
+            var voltage = (BaseVoltage)_byVolts[voltageInVolts];
             return voltage?.Color ?? Color.Black;
         }
 
         public Pen GetPen(int voltageInVolts)
         {
-            var voltage = (BaseVoltage)_map2[voltageInVolts];
+            var voltage = (BaseVoltage)_byVolts[voltageInVolts];
             if (voltage == null)
                 return Pens.Black;
 
@@ -133,7 +133,7 @@ namespace AppNs.Model
 
         public Brush GetBrush(int voltageInVolts)
         {
-            var voltage = (BaseVoltage)_map2[voltageInVolts];
+            var voltage = (BaseVoltage)_byVolts[voltageInVolts];
             if (voltage == null)
                 return Brushes.Black;
 

@@ -390,8 +390,8 @@ namespace AppNs.Model.DocObjects
 
             // The id copied to the clipboard is that of the united link when there is one,
             // matching what export uses.
-            var item1 = this.UnitedLink == null ? (IServerModelItem) this : this.UnitedLink;
-            string identString = string.Format("#TO{0}:{1}:{2}", 65535, item1.ItemType, item1.ItemId);
+            var modelItem = this.UnitedLink == null ? (IServerModelItem) this : this.UnitedLink;
+            string identString = string.Format("#TO{0}:{1}:{2}", AppConsts.GeneralSchemeId, modelItem.ItemType, modelItem.ItemId);
             var menuItemShowId = new ToolStripMenuItem
             {
                 Text = "Скопировать " + identString + " в буфер"
@@ -415,19 +415,19 @@ namespace AppNs.Model.DocObjects
             menuItemLastInOrder.Click += (s, ea) => MoveToLastCommand(view);
             strip.Items.Add(menuItemLastInOrder);
 
-            var menuItem = new ToolStripMenuItem
+            var menuItemReverse = new ToolStripMenuItem
             {
                 Text = "Поменять направление связи"
             };
             // Reverses direction by swapping the ports. The temporary holds ToPort, which would
             // otherwise be lost.
-            menuItem.Click += (s, ea) =>
+            menuItemReverse.Click += (s, ea) =>
             {
-                var gip = ToPort;
+                var oldToPort = ToPort;
                 ToPort = FromPort;
-                FromPort = gip;
+                FromPort = oldToPort;
             };
-            strip.Items.Add(menuItem);
+            strip.Items.Add(menuItemReverse);
 
             if (strip.Items.Count == 0)
                 return null;
@@ -535,12 +535,12 @@ namespace AppNs.Model.DocObjects
                 segmentNearPoint = Math.Max(segmentNearPoint, 1);
                 // A port with a spot owns a fixed first or last segment, so that end point is
                 // protected from removal.
-                GoPort iGoPort = FromPort as GoPort;
-                if (iGoPort != null && iGoPort.FromSpot != GoObject.NoSpot)
+                GoPort port = FromPort as GoPort;
+                if (port != null && port.FromSpot != GoObject.NoSpot)
                     segmentNearPoint = Math.Max(segmentNearPoint, 2);
                 segmentNearPoint = Math.Min(segmentNearPoint, RealLink.PointsCount - 2);
-                iGoPort = ToPort as GoPort;
-                if (iGoPort != null && iGoPort.ToSpot != GoObject.NoSpot)
+                port = ToPort as GoPort;
+                if (port != null && port.ToSpot != GoObject.NoSpot)
                     segmentNearPoint = Math.Min(segmentNearPoint, RealLink.PointsCount - 3);
                 realLink.RemovePoint(segmentNearPoint);
             }
@@ -548,7 +548,7 @@ namespace AppNs.Model.DocObjects
             view.FinishTransaction("removed point from link stroke");
         }
 
-        #region USED3
+        #region United link ends
 
         public void FindUnitedLinkEnds(out IGoPort port1, out IGoPort port2)
         {
@@ -586,7 +586,7 @@ namespace AppNs.Model.DocObjects
 
         int IServerModelItem.ItemType
         {
-            get { return 65002; }
+            get { return SchemeItemTypeIds.Link; }
         }
 
         int IServerModelItem.ItemId

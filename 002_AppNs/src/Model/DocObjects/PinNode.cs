@@ -8,7 +8,7 @@ namespace AppNs.Model.DocObjects
     [Serializable]
     public class PinNode : GoNode, INode
     {
-        #region 1) Fields
+        #region Fields
 
         // Backing fields for data properties
         private string _name;                // user-assigned name
@@ -22,7 +22,7 @@ namespace AppNs.Model.DocObjects
 
 		#endregion
 
-		#region 2) Properties (data & structural)
+		#region Properties (data & structural)
 
 		/// <summary>
 		/// Indicates if the node is in a palette context (no direct editing).
@@ -193,7 +193,7 @@ namespace AppNs.Model.DocObjects
 			set { Center = value; }
 		}
 
-		#region 7) GUID & SCHEME ID HELPERS
+		#region GUID & SCHEME ID HELPERS
 
 		/// <summary>
 		/// Ensures we have a valid SchemeItemId. If the node is in a doc and still 0, assign next global ID.
@@ -215,7 +215,7 @@ namespace AppNs.Model.DocObjects
 
         #endregion
 
-        #region 8) Data Handling & CACHING
+        #region Data Handling & CACHING
 
         /// <summary>
         /// Called after changing any major data property (Name, VoltageId, VoltageInVolts).
@@ -268,7 +268,7 @@ namespace AppNs.Model.DocObjects
 
         #endregion
 
-        #region 9) INode HELPER METHODS (OnSmartRemoving)
+        #region INode HELPER METHODS (OnSmartRemoving)
 
         /// <summary>
         /// Called by smart-remove approach: if node has links on both ports, unify them directly.
@@ -301,7 +301,7 @@ namespace AppNs.Model.DocObjects
 
         #endregion
 
-        #region 10) PAINT
+        #region PAINT
 
         public override void Paint(Graphics g, GoView view)
         {
@@ -333,7 +333,7 @@ namespace AppNs.Model.DocObjects
 
 		#endregion
 
-		#region 12) Nested Port Class (INodePort)
+		#region Nested Port Class (INodePort)
 
 		/// <summary>
 		/// Each PinNode has two ports: Port1, Port2. Each can hold at most 1 link => (IsValidSingleLink=true).

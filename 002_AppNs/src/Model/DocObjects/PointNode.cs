@@ -14,7 +14,7 @@ namespace AppNs.Model.DocObjects
         public bool IsPalette { get; private set; }
         public int SchemeItemId { get; set; }
 
-        private GoEllipse _borderRect;
+        private GoEllipse _dot;
         private GoPort _topPort;
         private GoPort _rightPort;
         private GoPort _bottomPort;
@@ -45,19 +45,19 @@ namespace AppNs.Model.DocObjects
             // Raising Initializing makes property setters skip ProceedDataProps while children are
             // built. The previous value is restored, not cleared, so an outer initialization is
             // not ended early.
-            bool oldinit = Initializing;
+            bool oldInitializing = Initializing;
             Initializing = true;
             // Only palette items can be copied; CopyObject switches copies off.
             Copyable = IsPalette;
             Resizable = false;
 
-            _borderRect = new GoEllipse {Selectable = false};
-            Add(_borderRect);
+            _dot = new GoEllipse {Selectable = false};
+            Add(_dot);
             // Inset by BorderOffset on each side: 24 - 2 * 8 gives an 8 by 8 dot at the centre.
             // For example, Position (0,0) gives ellipse bounds (8,8,8,8).
             RectangleF borderBounds = new RectangleF(Position, _size);
             borderBounds.Inflate(-BorderOffset, -BorderOffset);
-            _borderRect.Bounds = borderBounds;
+            _dot.Bounds = borderBounds;
 
             _topPort = CreatePort(MiddleTop);
             Add(_topPort);
@@ -77,7 +77,7 @@ namespace AppNs.Model.DocObjects
             // DocSettings.ForeColor, or black on the palette.
             ResolveColors(true);
 
-            Initializing = oldinit;
+            Initializing = oldInitializing;
         }
 
         /// <summary>
@@ -222,8 +222,8 @@ namespace AppNs.Model.DocObjects
                 penColor = Color.Black;
             }
 
-            _borderRect.PenColor = penColor;
-            _borderRect.BrushColor = penColor;
+            _dot.PenColor = penColor;
+            _dot.BrushColor = penColor;
         }
 
         public override GoObject CopyObject(GoCopyDictionary env)
@@ -254,7 +254,7 @@ namespace AppNs.Model.DocObjects
             base.CopyChildren(newgroup, env);
 
             PointNode pointNode = (PointNode) newgroup;
-            pointNode._borderRect = (GoEllipse) env[_borderRect];
+            pointNode._dot = (GoEllipse) env[_dot];
             pointNode._topPort = (GoPort) env[_topPort];
             pointNode._rightPort = (GoPort) env[_rightPort];
             pointNode._bottomPort = (GoPort) env[_bottomPort];
@@ -410,9 +410,9 @@ namespace AppNs.Model.DocObjects
         {
             var contextMenuStrip = new ContextMenuStrip();
 
-            var hasTypeId = (IServerModelItem) this;
+            IServerModelItem modelItem = this;
             // With ItemId 17 this gives "#TO65535:65020:17".
-            var identString = $"#TO{ushort.MaxValue}:{hasTypeId.ItemType}:{hasTypeId.ItemId}";
+            var identString = $"#TO{AppConsts.GeneralSchemeId}:{modelItem.ItemType}:{modelItem.ItemId}";
             var itemIdToClipboard = new ToolStripMenuItem
             {
                 Text = "Скопировать " + identString + " в буфер"
@@ -428,7 +428,7 @@ namespace AppNs.Model.DocObjects
             Clipboard.SetData(DataFormats.Text, identString);
         }
 
-        int IServerModelItem.ItemType => 65020;
+        int IServerModelItem.ItemType => SchemeItemTypeIds.PointNode;
 
         int IServerModelItem.ItemId => EnsureGlobalId();
 
@@ -443,20 +443,20 @@ namespace AppNs.Model.DocObjects
         /// </summary>
         string[] IServerModelItem.GetProperties()
         {
-            List<string> rv = new List<string>();
+            List<string> result = new List<string>();
             if (!string.IsNullOrEmpty(Name))
             {
-                rv.Add("n1=" + Name);
+                result.Add("n1=" + Name);
             }
 
-            rv.Add("vl=" + VoltageInVolts);
+            result.Add("vl=" + VoltageInVolts);
             List<string> links = Utils.ToServerModelValue(Links);
             if (links.Count > 0)
             {
-                rv.Add("links=" + string.Join(",", links));
+                result.Add("links=" + string.Join(",", links));
             }
 
-            return rv.Count > 0 ? rv.ToArray() : null;
+            return result.Count > 0 ? result.ToArray() : null;
         }
 
         string IServerModelItem.GetPortAlias(IGoPort port)
@@ -467,14 +467,14 @@ namespace AppNs.Model.DocObjects
         public TobDto ToTobDto()
         {
             var ids = Utils.ToIds(Links);
-            TobDto rv = new TobDto() {Name = Name};
+            TobDto result = new TobDto() {Name = Name};
             // Links stays unset when there are no linked items.
             if (ids.Count > 0)
             {
-                rv.Links = ids.ToArray();
+                result.Links = ids.ToArray();
             }
 
-            return rv;
+            return result;
         }
 
         /// <summary>
@@ -484,15 +484,15 @@ namespace AppNs.Model.DocObjects
         /// </summary>
         void ICimObjectsGenerator.GenerateNodes(DbWriter dbWriter, Substation substation)
         {
-            var c = (IServerModelItem) this;
+            IServerModelItem modelItem = this;
             Equipment equipment = new Equipment
             {
-                ClassInfo = dbWriter.Infr.FindCimClass(199),
+                ClassInfo = dbWriter.Infr.FindCimClass((int)CimClassId.ConductingEquipment),
                 ProceedType = EquipmentProceedType.RealConductingEquipment,
                 Name = Name,
                 Substation = substation,
-                ItemType = c.ItemType,
-                ItemId = c.ItemId,
+                ItemType = modelItem.ItemType,
+                ItemId = modelItem.ItemId,
                 OriginBaseVoltage = this.BaseVoltage
             };
             equipment.CompleteId();
@@ -510,7 +510,7 @@ namespace AppNs.Model.DocObjects
             ConnectivityNode connectivityNode = new ConnectivityNode
             {
                 Substation = substation,
-                NodeNumber = c.ItemId,
+                NodeNumber = modelItem.ItemId,
                 Terminals = {terminal},
                 MainTerminal = terminal,
                 BaseVoltage = this.BaseVoltage

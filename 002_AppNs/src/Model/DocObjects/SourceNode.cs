@@ -208,19 +208,19 @@ namespace AppNs.Model.DocObjects
 
         public override ContextMenuStrip GetContextMenuStrip(GoView view)
         {
-            var ss = new ContextMenuStrip();
-            IServerModelItem sCi = this;
+            var strip = new ContextMenuStrip();
+            IServerModelItem modelItem = this;
             // Example: with item id 502 this gives "#TO65535:65010:502".
-            string identString = string.Format("#TO{0}:{1}:{2}", 65535, sCi.ItemType, sCi.ItemId);
-            var toolStripMenuItem5 = new ToolStripMenuItem
+            string identString = string.Format("#TO{0}:{1}:{2}", AppConsts.GeneralSchemeId, modelItem.ItemType, modelItem.ItemId);
+            var itemIdToClipboard = new ToolStripMenuItem
             {
                 Text = "Скопировать " + identString + " в буфер"
             };
-            toolStripMenuItem5.Click += (s, ea) => IdToClipboardCommand(identString);
-            ss.Items.Add(toolStripMenuItem5);
-            if (ss.Items.Count > 0)
+            itemIdToClipboard.Click += (s, ea) => IdToClipboardCommand(identString);
+            strip.Items.Add(itemIdToClipboard);
+            if (strip.Items.Count > 0)
             {
-                return ((ContextMenuStrip)ss);
+                return strip;
             }
             return null;
         }
@@ -234,7 +234,7 @@ namespace AppNs.Model.DocObjects
 
         int IServerModelItem.ItemType
         {
-            get { return 65010; }
+            get { return SchemeItemTypeIds.Source; }
         }
 
         int IServerModelItem.ItemId
@@ -286,18 +286,18 @@ namespace AppNs.Model.DocObjects
 
         public TobDto ToTobDto()
         {
-            List<int> analogLinkIds = Utils.ToIds(this.Links);
-            TobDto r = new TobDto
+            List<int> linkIds = Utils.ToIds(this.Links);
+            TobDto result = new TobDto
             {
                 Name = this.Name,
                 TmStatusAdr = this.TmStatusAdr,
             };
 
-            if (analogLinkIds.Count > 0)
+            if (linkIds.Count > 0)
             {
-                r.Links = analogLinkIds.ToArray();
+                result.Links = linkIds.ToArray();
             }
-            return r;
+            return result;
         }
 
         /// <summary>
@@ -306,12 +306,12 @@ namespace AppNs.Model.DocObjects
         /// </summary>
         void ICimObjectsGenerator.GenerateNodes(DbWriter dbWriter, Substation substation)
         {
-            var thisNode = this as IServerModelItem;
+            IServerModelItem thisNode = this;
 
             // substation gen
             var tobEquipment = new Equipment
             {
-                ClassInfo = dbWriter.Infr.FindCimClass(199),
+                ClassInfo = dbWriter.Infr.FindCimClass((int)CimClassId.ConductingEquipment),
                 ProceedType = EquipmentProceedType.RealConductingEquipment,
                 Name = Name,
                 Substation = substation,
@@ -334,7 +334,7 @@ namespace AppNs.Model.DocObjects
             tobTerminal.CompleteClassInfo(dbWriter.Infr);
             tobTerminal.CompleteId();
 
-            ConnectivityNode svetilockConnectivityNode = new ConnectivityNode
+            ConnectivityNode connectivityNode = new ConnectivityNode
             {
                 Substation = substation,
                 NodeNumber = thisNode.ItemId,
@@ -342,18 +342,18 @@ namespace AppNs.Model.DocObjects
                 MainTerminal = tobTerminal,
                 BaseVoltage = this.BaseVoltage
             };
-            svetilockConnectivityNode.CompleteClassInfo(dbWriter.Infr);
-            svetilockConnectivityNode.CompleteId();
-            tobTerminal.OriginalConnectivityNode = svetilockConnectivityNode;
+            connectivityNode.CompleteClassInfo(dbWriter.Infr);
+            connectivityNode.CompleteId();
+            tobTerminal.OriginalConnectivityNode = connectivityNode;
             
             tobEquipment.Terminals = new Terminal[] { tobTerminal };
             // The connectivity node id is stored on the source node so that later export steps can
             // reach it.
-            ConnectivityNodeId = svetilockConnectivityNode.Id;
+            ConnectivityNodeId = connectivityNode.Id;
 
             dbWriter.TakeNode(tobEquipment, false);
             dbWriter.TakeNode(tobTerminal, false);
-            dbWriter.TakeNode(svetilockConnectivityNode, true);
+            dbWriter.TakeNode(connectivityNode, true);
         }
 
         [Serializable]
