@@ -165,12 +165,12 @@ namespace AppNs.Model
         /// <summary>
         /// Вспомогательное поле
         /// </summary>
-        public UnitZonePoint TmpMap2 { get; set; }
+        public UnitZonePoint SourceZonePoint { get; set; }
 
         public static SchemePoint FindInCollection(ICollection collection, int globalId)
         {
             return collection.OfType<SchemePoint>()
-                .FirstOrDefault(item2 => item2.ItemId == globalId);
+                .FirstOrDefault(item => item.ItemId == globalId);
         }
     }
 }

@@ -9,7 +9,6 @@ using Belbeno.Oik.Utils;
 using Northwoods.Go;
 using NpgsqlTypes;
 
-// ReSharper disable once CheckNamespace
 namespace AppNs.Model.DocObjects
 {
     [Serializable]
@@ -72,7 +71,7 @@ namespace AppNs.Model.DocObjects
         /// </summary>
         public int VoltageInVolts
         {
-            get => (int)0;
+            get => 0;
             set { }
         }
 
@@ -265,8 +264,7 @@ namespace AppNs.Model.DocObjects
         /// <param name="scheme">Подстанция - основа созданий нового блока</param>
         public void BuildNewNode(Scheme scheme)
         {
-            BuilderData builderData = BuilderData.CreateForNewNode(scheme);
-            BuildNodeCore(builderData);
+            BuildNodeCore(BuilderData.CreateForNewNode(scheme));
         }
 
         internal void BuildNodeCore(BuilderData builderData)
@@ -311,7 +309,7 @@ namespace AppNs.Model.DocObjects
             Scheme scheme = builderData.Scheme;
             if (scheme != null)
             {
-                if (builderData.Initial)
+                if (builderData.IsNewNode)
                 {
                     // SchemeId is taken only for a new node. A refresh or rotation keeps the id
                     // the node already has.
@@ -326,10 +324,10 @@ namespace AppNs.Model.DocObjects
             // сначала средняя зона (название подстанции)
             _middleZone = new UnitZoneBase();
             // The title box gets 18 extra height and 22 extra width. 44 / 2 is integer division.
-            SizeF tmpsize = g.MeasureString(Name, _titleFont);
-            tmpsize.Height += 18;
-            tmpsize.Width += 44 / 2;
-            _middleZone.TmpSize = tmpsize;
+            SizeF titleSize = g.MeasureString(Name, _titleFont);
+            titleSize.Height += 18;
+            titleSize.Width += 44 / 2;
+            _middleZone.TmpSize = titleSize;
 
             _topZone = TryCreateZone(builderData.TopZone, g);
             _rightZone = TryCreateZone(builderData.RightZone, g);
@@ -349,14 +347,14 @@ namespace AppNs.Model.DocObjects
             // tallest of middle, left and right, plus top and bottom.
             float w = _middleZone.TmpSize.Width + leftW + rightW;
 
-            float w1 = (_topZone != null) ? _topZone.TmpSize.Width : 0;
-            float w2 = (_bottomZone != null) ? _bottomZone.TmpSize.Width : 0;
-            w = Math.Max(Math.Max(w, w1), w2);
+            float topW = (_topZone != null) ? _topZone.TmpSize.Width : 0;
+            float bottomW = (_bottomZone != null) ? _bottomZone.TmpSize.Width : 0;
+            w = Math.Max(Math.Max(w, topW), bottomW);
 
             float h = _middleZone.TmpSize.Height;
-            float h1 = (_leftZone != null) ? _leftZone.TmpSize.Height : 0;
-            float h2 = (_rightZone != null) ? _rightZone.TmpSize.Height : 0;
-            h = Math.Max(Math.Max(h, h1), h2);
+            float leftH = (_leftZone != null) ? _leftZone.TmpSize.Height : 0;
+            float rightH = (_rightZone != null) ? _rightZone.TmpSize.Height : 0;
+            h = Math.Max(Math.Max(h, leftH), rightH);
             h += topH + bottomH;
 
             //
@@ -424,7 +422,7 @@ namespace AppNs.Model.DocObjects
                 PointF position = PointF.Empty;
                 // The offset starts at border offset plus padding (14), measured from the node
                 // edge. Left and right zones also add their top offset inside the border.
-                float h = UnitNode.BorderOffset + UnitNode.BorderPadding;
+                float offset = UnitNode.BorderOffset + UnitNode.BorderPadding;
 
                 switch (zone.Side)
                 {
@@ -433,7 +431,7 @@ namespace AppNs.Model.DocObjects
                         // Port positions are relative to the node's Position. CreatePorts adds
                         // Position when it places the ports.
                         position = new PointF(position.X + _size.Width, position.Y);
-                        h += zoneBounds.Y;
+                        offset += zoneBounds.Y;
                         break;
 
                     // нижняя сторона 
@@ -443,40 +441,40 @@ namespace AppNs.Model.DocObjects
 
                     // левая сторона 
                     case 3:
-                        h += zoneBounds.Y;
+                        offset += zoneBounds.Y;
                         break;
                 }
 
-                foreach (var p in zone.Points)
+                foreach (var point in zone.Points)
                 {
                     // выравниваем по сетке
-                    float sz;
-                    PointF tmp;
+                    float length;
+                    PointF portPosition;
                     if (zone.Side == 0 || zone.Side == 2)
                     {
-                        sz = p.Size.Width;
+                        length = point.Size.Width;
                         // Each port sits at the middle of its point along the side. Example: top
                         // points 50 and 60 wide give X = 14 + 25 = 39 and 14 + 50 + 30 = 94, then
                         // each is snapped to the nearest grid X.
-                        tmp = new PointF(position.X + h + sz / 2, position.Y);
+                        portPosition = new PointF(position.X + offset + length / 2, position.Y);
                         if (snapToGrid)
                         {
                             // Only the coordinate along the side is snapped, so the port stays on
                             // the node edge.
-                            tmp.X = grid.FindNearestGridPoint(tmp, null).X;
+                            portPosition.X = grid.FindNearestGridPoint(portPosition, null).X;
                         }
                     }
                     else
                     {
-                        sz = p.Size.Height;
-                        tmp = new PointF(position.X, position.Y + h + sz / 2);
+                        length = point.Size.Height;
+                        portPosition = new PointF(position.X, position.Y + offset + length / 2);
                         if (snapToGrid)
                         {
-                            tmp.Y = grid.FindNearestGridPoint(tmp, null).Y;
+                            portPosition.Y = grid.FindNearestGridPoint(portPosition, null).Y;
                         }
                     }
-                    p.PortPosition = tmp;
-                    h += sz;
+                    point.PortPosition = portPosition;
+                    offset += length;
                 }
             }
         }
@@ -506,17 +504,17 @@ namespace AppNs.Model.DocObjects
             }
         }
 
-        private UnitZone TryCreateZone(BuilderDataZone souZone, Graphics g)
+        private UnitZone TryCreateZone(BuilderDataZone sourceZone, Graphics g)
         {
-            if (souZone == null)
+            if (sourceZone == null)
             {
                 return null;
             }
             List<UnitZonePoint> points = null;
-            CollectZonePoints(ref points, souZone, g);
+            CollectZonePoints(ref points, sourceZone, g);
             // A null point list gives no zone. BuilderData only creates zones from the model when
             // the zone has at least one point.
-            return points == null ? null : CreateZone(souZone.Side, points);
+            return points == null ? null : CreateZone(sourceZone.Side, points);
         }
 
 
@@ -555,20 +553,20 @@ namespace AppNs.Model.DocObjects
 
 
 
-        private void CollectZonePoints(ref List<UnitZonePoint> points, BuilderDataZone souZone, Graphics g)
+        private void CollectZonePoints(ref List<UnitZonePoint> points, BuilderDataZone sourceZone, Graphics g)
         {
-            if (souZone.Points == null)
+            if (sourceZone.Points == null)
             {
                 return;
             }
-            int side = souZone.Side;
+            int side = sourceZone.Side;
             if (points == null)
             {
                 points = new List<UnitZonePoint>();
             }
-            foreach (SchemePoint it in souZone.Points)
+            foreach (SchemePoint it in sourceZone.Points)
             {
-                var uzp = new UnitZonePoint
+                var zonePoint = new UnitZonePoint
                 {
                     EquipmentId = it.EquipmentId,
                     ConnectivityNodeId = it.ConnectivityNodeId,
@@ -583,9 +581,9 @@ namespace AppNs.Model.DocObjects
                 {
                     // The stored length is carried to the port only after the port is created in
                     // CreatePorts.
-                    uzp.TmpEndSegmentLength = Convert.ToInt32(it.EndSegmentLength.Value);
+                    zonePoint.TmpEndSegmentLength = Convert.ToInt32(it.EndSegmentLength.Value);
                 }
-                SizeF sz = g.MeasureString(uzp.BayName, _font);
+                SizeF sz = g.MeasureString(zonePoint.BayName, _font);
                 // One unit of margin is added to the measured text, and top points get 8 more in
                 // width. All points are ItemHeight (24) high across the side.
                 sz.Height += 1;
@@ -607,9 +605,9 @@ namespace AppNs.Model.DocObjects
                         sz = new SizeF(sz.Width, UnitNode.ItemHeight);
                         break;
                 }
-                uzp.Size = sz;
-                uzp.Index = points.Count;
-                points.Add(uzp);
+                zonePoint.Size = sz;
+                zonePoint.Index = points.Count;
+                points.Add(zonePoint);
             }
         }
 
@@ -743,8 +741,8 @@ namespace AppNs.Model.DocObjects
             {
                 // In alt mode the font size is 6 divided by the scale, so the text keeps a roughly
                 // constant screen size. Example: at scale 0.5 it is 12.
-                float scale = 6 / view.DocScale;
-                altFont = new Font(_fontFamily, scale, FontStyle.Regular);
+                float fontSize = 6 / view.DocScale;
+                altFont = new Font(_fontFamily, fontSize, FontStyle.Regular);
                 isInAltMode = true;
             }
 
@@ -860,8 +858,7 @@ namespace AppNs.Model.DocObjects
             {
                 RectangleF zoneBounds = _middleZone.BoundsInBorder;
                 zoneBounds.Offset(bounds.X, bounds.Y);
-                RectangleF r = zoneBounds;
-                g.DrawString(Name, _titleFont, DocSettings.Level1ForeBrush, r, _centerStringFormat);
+                g.DrawString(Name, _titleFont, DocSettings.Level1ForeBrush, zoneBounds, _centerStringFormat);
             }
 
             // Ports are painted last so they stay above the labels.
@@ -996,20 +993,20 @@ namespace AppNs.Model.DocObjects
         }
 
 
-        public UnitZonePoint FindPoint(int globalId)
+        public UnitZonePoint FindPoint(int schemeItemId)
         {
             // 0 means no id, so it never matches a point.
-            if (globalId == 0)
+            if (schemeItemId == 0)
             {
                 return null;
             }
             IEnumerator<UnitZonePoint> e = GetPointEnumerator();
             while (e.MoveNext())
             {
-                UnitZonePoint uzp = e.Current;
-                if (uzp.SchemeItemId == globalId)
+                UnitZonePoint zonePoint = e.Current;
+                if (zonePoint.SchemeItemId == schemeItemId)
                 {
-                    return uzp;
+                    return zonePoint;
                 }
             }
             return null;
@@ -1021,10 +1018,10 @@ namespace AppNs.Model.DocObjects
             IEnumerator<UnitZonePoint> e = GetPointEnumerator();
             while (e.MoveNext())
             {
-                UnitZonePoint uzp = e.Current;
-                if (uzp.Port == port)
+                UnitZonePoint zonePoint = e.Current;
+                if (zonePoint.Port == port)
                 {
-                    return uzp;
+                    return zonePoint;
                 }
             }
             return null;
@@ -1037,10 +1034,10 @@ namespace AppNs.Model.DocObjects
             IEnumerator<UnitZonePoint> e = GetPointEnumerator();
             while (e.MoveNext())
             {
-                UnitZonePoint uzp = e.Current;
-                if (uzp.VoltageInVolts == voltageInVolts)
+                UnitZonePoint zonePoint = e.Current;
+                if (zonePoint.VoltageInVolts == voltageInVolts)
                 {
-                    points.Add(uzp);
+                    points.Add(zonePoint);
                 }
             }
             return points;
@@ -1071,8 +1068,7 @@ namespace AppNs.Model.DocObjects
                 throw new BelbenoException($@"Подстанции (SchemeId:{SchemeId}) нет в CIM-модели");
             }
 
-            BuilderData data = BuilderData.CreateForRefresh(scheme, this);
-            RefreshDataCore(data);
+            RefreshDataCore(BuilderData.CreateForRefresh(scheme, this));
         }
 
 
@@ -1083,8 +1079,7 @@ namespace AppNs.Model.DocObjects
             {
                 return;
             }
-            BuilderData data = BuilderData.CreateForRefresh(sub, this);
-            RefreshDataCore(data);
+            RefreshDataCore(BuilderData.CreateForRefresh(sub, this));
         }
 
         
@@ -1103,7 +1098,7 @@ namespace AppNs.Model.DocObjects
             // the children are cleared and rebuilt from the builder data, and each cached link is
             // reattached to the new port that has the same SchemeItemId. A link whose id is no
             // longer found is unlinked.
-            bool doSkips = false;
+            bool oldSkipsUndoManager = false;
             var doc = Document as Doc;
             if (doc != null)
             {
@@ -1111,7 +1106,7 @@ namespace AppNs.Model.DocObjects
                 // rebuild. The ports are replaced, so recorded edits would refer to objects that
                 // no longer exist.
                 doc.UndoManager.Clear();
-                doSkips = doc.SkipsUndoManager;
+                oldSkipsUndoManager = doc.SkipsUndoManager;
                 doc.SkipsUndoManager = true;
             }
 
@@ -1126,8 +1121,8 @@ namespace AppNs.Model.DocObjects
                 IEnumerator<UnitZonePoint> e = GetPointEnumerator();
                 while (e.MoveNext())
                 {
-                    UnitZonePoint uzp = e.Current;
-                    Port port = uzp.Port;
+                    UnitZonePoint zonePoint = e.Current;
+                    Port port = zonePoint.Port;
                     // DestinationLinks are the links that leave this port, so the port id is
                     // stored as a positive number; SourceLinks get it negated. A point with
                     // SchemeItemId 0 gives UserFlags 0, which FindPoint never matches, so such
@@ -1138,13 +1133,13 @@ namespace AppNs.Model.DocObjects
                         // are reattached.
                         link.GoObject.Movable = true;
                         // UserFlags is overwritten here; any value the link held before is lost.
-                        link.UserFlags = uzp.SchemeItemId;
+                        link.UserFlags = zonePoint.SchemeItemId;
                         cachedLinks.Add(link);
                     }
                     foreach (IGoLink link in port.SourceLinks)
                     {
                         link.GoObject.Movable = true;
-                        link.UserFlags = -uzp.SchemeItemId;
+                        link.UserFlags = -zonePoint.SchemeItemId;
                         cachedLinks.Add(link);
                     }
 
@@ -1187,7 +1182,7 @@ namespace AppNs.Model.DocObjects
                 // switched off.
                 if (doc != null)
                 {
-                    doc.SkipsUndoManager = doSkips;
+                    doc.SkipsUndoManager = oldSkipsUndoManager;
                     doc.ForceModifiedToTrue();
 
                     MainForm.Instance.UpdateTools000();
@@ -1362,10 +1357,9 @@ namespace AppNs.Model.DocObjects
             private void MovePortCommand(int shift)
             {
                 UnitNode node = Node;
-                UnitZonePoint point = ZonePoint;
                 
                 BuilderData data = BuilderData.CreateForCustomize(node);
-                data.ShiftPoint(point, shift);
+                data.ShiftPoint(ZonePoint, shift);
                 node.RefreshDataCore(data);
 
             }
@@ -1379,7 +1373,7 @@ namespace AppNs.Model.DocObjects
             public override bool IsValidLink(IGoPort toPort)
             {
                 // The node-port rule is checked first; the base check runs only if it passes.
-                if (toPort is INodePort gip && !this.IsValidLinkWith(gip))
+                if (toPort is INodePort nodePort && !this.IsValidLinkWith(nodePort))
                 {
                     return false;
                 }
@@ -1407,7 +1401,7 @@ namespace AppNs.Model.DocObjects
         internal class BuilderData
         {
 
-            public bool Initial { get; private set; }
+            public bool IsNewNode { get; private set; }
 
             /// <summary>
             /// Сторона, где должен отображаться ввод первичного рапряжения
@@ -1436,7 +1430,7 @@ namespace AppNs.Model.DocObjects
             {
                 // A new node starts with the high-voltage side at the top and no custom data.
                 BuilderData data = CreateForSubstation(scheme, 0, null);
-                data.Initial = true;
+                data.IsNewNode = true;
                 return data;
             }
 
@@ -1451,8 +1445,7 @@ namespace AppNs.Model.DocObjects
             {
                 // A refresh keeps the node's current rotation and, through LoadCustomData, its
                 // point order and end segment lengths.
-                int hiVoltageSide = node?.HiVoltageSide ?? 0;
-                return CreateForSubstation(scheme, hiVoltageSide, node);
+                return CreateForSubstation(scheme, node?.HiVoltageSide ?? 0, node);
             }
 
 
@@ -1614,12 +1607,12 @@ namespace AppNs.Model.DocObjects
                     points = new List<SchemePoint>();
                 }
 
-                foreach (SchemePoint souPoint in list)
+                foreach (SchemePoint sourcePoint in list)
                 {
                     // These are the level's own SchemePoint instances, not copies. BaseVoltage,
-                    // and later EndSegmentLength and TmpMap2, are written onto the model objects.
-                    souPoint.BaseVoltage = voltageLevel.BaseVoltage;
-                    points.Add(souPoint);
+                    // and later EndSegmentLength and SourceZonePoint, are written onto the model objects.
+                    sourcePoint.BaseVoltage = voltageLevel.BaseVoltage;
+                    points.Add(sourcePoint);
                 }
             }
 
@@ -1642,9 +1635,9 @@ namespace AppNs.Model.DocObjects
             }
 
 
-            private void LoadCustomData(BuilderDataZone zone, UnitZone souZone)
+            private void LoadCustomData(BuilderDataZone zone, UnitZone sourceZone)
             {
-                if (zone == null || souZone == null)
+                if (zone == null || sourceZone == null)
                 {
                     return;
                 }
@@ -1659,29 +1652,29 @@ namespace AppNs.Model.DocObjects
                     {
                         continue;
                     }
-                    UnitZonePoint sourcePoint = souZone.FindPoint(destPoint.ItemId);
+                    UnitZonePoint sourcePoint = sourceZone.FindPoint(destPoint.ItemId);
 
                     if (sourcePoint == null)
                     {
                         continue;
                     }
                     destPoint.EndSegmentLength = sourcePoint.Port.EndSegmentLength;
-                    destPoint.TmpMap2 = sourcePoint;
+                    destPoint.SourceZonePoint = sourcePoint;
 
                 }
                 // отсортировали
                 zone.Points.Sort((it1, it2) =>
                 {
-                    if (it1.TmpMap2 != null)
+                    if (it1.SourceZonePoint != null)
                     {
-                        return it2.TmpMap2 != null ? it1.TmpMap2.Index.CompareTo(it2.TmpMap2.Index) : -1;
+                        return it2.SourceZonePoint != null ? it1.SourceZonePoint.Index.CompareTo(it2.SourceZonePoint.Index) : -1;
                     }
-                    return it2.TmpMap2 != null ? 1 : 0;
+                    return it2.SourceZonePoint != null ? 1 : 0;
                 });
                 // очистили данными
                 foreach (SchemePoint it in zone.Points)
                 {
-                    it.TmpMap2 = null;
+                    it.SourceZonePoint = null;
                 }       
             }
 
@@ -1693,49 +1686,49 @@ namespace AppNs.Model.DocObjects
             //  Данные уже существующего объекта
             //
 
-            private void LoadData(UnitNode souNode)
+            private void LoadData(UnitNode sourceNode)
             {
-                // Builds only from the node's current state, with no model lookup. TmpMap2 points
+                // Builds only from the node's current state, with no model lookup. SourceZonePoint points
                 // back at the old UnitZonePoint, so ShiftPoint and MovePoint can find the entry to
                 // move.
-                HiVoltageSide = souNode.HiVoltageSide;
-                TopZone = TryCreateZone(0, souNode._topZone);
-                RightZone = TryCreateZone(1, souNode._rightZone);
-                BottomZone = TryCreateZone(2, souNode._bottomZone);
-                LeftZone = TryCreateZone(3, souNode._leftZone);
+                HiVoltageSide = sourceNode.HiVoltageSide;
+                TopZone = TryCreateZone(0, sourceNode._topZone);
+                RightZone = TryCreateZone(1, sourceNode._rightZone);
+                BottomZone = TryCreateZone(2, sourceNode._bottomZone);
+                LeftZone = TryCreateZone(3, sourceNode._leftZone);
             }
 
 
-            private BuilderDataZone TryCreateZone(int side, UnitZone souZone)
+            private BuilderDataZone TryCreateZone(int side, UnitZone sourceZone)
             {
-                if (souZone == null)
+                if (sourceZone == null)
                 {
                     return null;
                 }
-                if (souZone.Points == null)
+                if (sourceZone.Points == null)
                 {
                     return null;
                 }
 
                 List<SchemePoint> points = new List<SchemePoint>();
 
-                foreach (UnitZonePoint souPoint in souZone.Points)
+                foreach (UnitZonePoint sourcePoint in sourceZone.Points)
                 {
                     // Looks up the voltage by id first and falls back to volts, the same order
                     // CreatePort uses for the colour.
-                    BaseVoltage voltage = AppInfrastructure.Instance.VoltageCollection.Find(souPoint.VoltageId) ??
-                                          AppInfrastructure.Instance.VoltageCollection.Find(souPoint.VoltageInVolts);
+                    BaseVoltage voltage = AppInfrastructure.Instance.VoltageCollection.Find(sourcePoint.VoltageId) ??
+                                          AppInfrastructure.Instance.VoltageCollection.Find(sourcePoint.VoltageInVolts);
 
                     var point = new SchemePoint
                         {
-                            EquipmentId = souPoint.EquipmentId,
-                            ConnectivityNodeId = souPoint.ConnectivityNodeId,
-                            ItemId = souPoint.SchemeItemId,
-                            Name = souPoint.Name, 
-                            BayName = souPoint.BayName,
+                            EquipmentId = sourcePoint.EquipmentId,
+                            ConnectivityNodeId = sourcePoint.ConnectivityNodeId,
+                            ItemId = sourcePoint.SchemeItemId,
+                            Name = sourcePoint.Name, 
+                            BayName = sourcePoint.BayName,
                             BaseVoltage = voltage,
-                            EndSegmentLength = souPoint.Port.EndSegmentLength,
-                            TmpMap2 = souPoint
+                            EndSegmentLength = sourcePoint.Port.EndSegmentLength,
+                            SourceZonePoint = sourcePoint
                         };
                     points.Add(point);
                 }
@@ -1815,11 +1808,11 @@ namespace AppNs.Model.DocObjects
 
 
 
-            public void ShiftPoint(UnitZonePoint souPoint, int shift)
+            public void ShiftPoint(UnitZonePoint sourcePoint, int shift)
             {
                 // The zone is looked up by the side of the old point. If this data has been
                 // rotated since, the side no longer matches.
-                BuilderDataZone zone = GetZone(souPoint.Zone.Side);
+                BuilderDataZone zone = GetZone(sourcePoint.Zone.Side);
                 if (zone == null)
                 {
                     return;
@@ -1828,7 +1821,7 @@ namespace AppNs.Model.DocObjects
                 for (int i = 0; i < zone.Points.Count; i++)
                 {
                     SchemePoint point = zone.Points[i];
-                    if (souPoint == point.TmpMap2)
+                    if (sourcePoint == point.SourceZonePoint)
                     {
                         // удаляем что нужно переместить
                         zone.Points.RemoveAt(i);
@@ -1851,9 +1844,9 @@ namespace AppNs.Model.DocObjects
             }
 
 
-            public void MovePoint(UnitZonePoint souPoint, int newIndex)
+            public void MovePoint(UnitZonePoint sourcePoint, int newIndex)
             {
-                BuilderDataZone zone = GetZone(souPoint.Zone.Side);
+                BuilderDataZone zone = GetZone(sourcePoint.Zone.Side);
                 if (zone == null)
                 {
                     return;
@@ -1862,7 +1855,7 @@ namespace AppNs.Model.DocObjects
                 for (int i = 0; i < zone.Points.Count; i++)
                 {
                     SchemePoint point = zone.Points[i];
-                    if (souPoint == point.TmpMap2)
+                    if (sourcePoint == point.SourceZonePoint)
                     {
                         // удаляем что нужно переместить
                         zone.Points.RemoveAt(i);
