@@ -203,12 +203,12 @@ namespace AppNs.Io
                     Terminal[] terminals = item.Terminals?
                         .Where(t => !t.IsDisabled && t.ResultConnectivityNodeId.HasValue)
                         .ToArray();
-                    Guid[] cns = terminals?
+                    Guid[] cnIds = terminals?
                         .Where(t => t.ResultConnectivityNodeId.HasValue)
                         .Select(it => it.ResultConnectivityNodeId.Value).Distinct().ToArray();
 
                     writer.Write(terminals?.Select(it => it.Id).ToArray(), NpgsqlTypes.NpgsqlDbType.Array | NpgsqlTypes.NpgsqlDbType.Uuid);
-                    writer.Write(cns, NpgsqlTypes.NpgsqlDbType.Array | NpgsqlTypes.NpgsqlDbType.Uuid);
+                    writer.Write(cnIds, NpgsqlTypes.NpgsqlDbType.Array | NpgsqlTypes.NpgsqlDbType.Uuid);
                 }
                 else
                 {
@@ -370,19 +370,19 @@ namespace AppNs.Io
         private bool TryFindInCache<T>(Guid id, out T node) where T : CimResource
         {
             node = null;
-            CimResource resourse;
-            if (!_cache.TryGetValue(id, out resourse))
+            CimResource resource;
+            if (!_cache.TryGetValue(id, out resource))
             {
                 return false;
             }
 
-            T t = resourse as T;
-            if (t == null)
+            T typedResource = resource as T;
+            if (typedResource == null)
             {
                 return false;
             }
 
-            node = t;
+            node = typedResource;
             return true;
         }
 
@@ -658,8 +658,8 @@ namespace AppNs.Io
 
             foreach (ExternalLinksDto externalLinksDto in query)
             {
-                List<Guid> generalIds = new List<Guid>();
-                List<Guid> normalIds = new List<Guid>();
+                List<Guid> storedGeneralIds = new List<Guid>();
+                List<Guid> keptIds = new List<Guid>();
 
                 // Terminals of each interface node are split by whether TerminalHelper classes the
                 // id as general-scheme. The other ids are kept unchanged when the row is
@@ -668,39 +668,39 @@ namespace AppNs.Io
                 {
                     if (TerminalHelper.IsGeneralScheme(terminalId))
                     {
-                        generalIds.Add(terminalId);
+                        storedGeneralIds.Add(terminalId);
                     }
                     else
                     {
-                        normalIds.Add(terminalId);
+                        keptIds.Add(terminalId);
                     }
                 }
 
                 // Sorting makes the comparison order-independent. For example, stored {B, A} and
                 // gathered {A, B} count as equal and cause no update.
-                generalIds?.Sort();
+                storedGeneralIds?.Sort();
 
-                List<Guid> externalLinksOriginal = null;
-                IReadOnlyCollection<Guid> normalIdsNew;
+                List<Guid> gatheredIdsSorted = null;
+                IReadOnlyCollection<Guid> gatheredIds;
                 // A node with no gathered links still takes part. An empty gathered set against
                 // stored general-scheme ids is unequal, so those ids are dropped from the node.
-                if (TryGetExternalLinks(externalLinksDto.Id, out normalIdsNew))
+                if (TryGetExternalLinks(externalLinksDto.Id, out gatheredIds))
                 {
-                    externalLinksOriginal = new List<Guid>(normalIdsNew);
-                    externalLinksOriginal.Sort();
+                    gatheredIdsSorted = new List<Guid>(gatheredIds);
+                    gatheredIdsSorted.Sort();
                 }
 
                 // A row is rewritten only when the general-scheme terminal ids stored on this node
                 // differ, as sorted lists, from the ones gathered during this run. The new array
                 // keeps the node's other terminals and appends the gathered ids, so the stored
                 // general-scheme part is replaced as a whole.
-                if (!IdsEquals(generalIds, externalLinksOriginal))
+                if (!IdsEquals(storedGeneralIds, gatheredIdsSorted))
                 {
-                    if (normalIdsNew != null && normalIdsNew.Count > 0)
+                    if (gatheredIds != null && gatheredIds.Count > 0)
                     {
-                        normalIds.AddRange(normalIdsNew);
+                        keptIds.AddRange(gatheredIds);
                     }
-                    externalLinksDto.Terminals = normalIds.ToArray();
+                    externalLinksDto.Terminals = keptIds.ToArray();
                     linksToUpdate.Add(externalLinksDto);
                 }
             }
@@ -771,7 +771,7 @@ namespace AppNs.Io
 
             Equipment connLineEqpt = new Equipment
             {
-                ClassInfo = Infr.FindCimClass(100),
+                ClassInfo = Infr.FindCimClass((int)CimClassId.ACLineSegment),
                 ProceedType = EquipmentProceedType.RealConductingEquipment,
                 Substation = substation,
                 ItemType = modelItem.ItemType,

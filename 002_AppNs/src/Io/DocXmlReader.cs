@@ -20,22 +20,22 @@ namespace AppNs.Io
 
         #region static methods for reading model document
 
-        public static Doc ReadFile(XmlReader souReader)
+        public static Doc ReadFile(XmlReader xmlReader)
         {
             // Create an instance of this reader
-            DocXmlReader f = new DocXmlReader();
+            DocXmlReader reader = new DocXmlReader();
 
             // Consume the xml reader input and cast the result object to Doc instance
-            Doc d = f.Consume(souReader) as Doc;
+            Doc doc = reader.Consume(xmlReader) as Doc;
 
-            // The result of Consume is cast with "as", so input whose root is not a Doc leaves d
+            // The result of Consume is cast with "as", so input whose root is not a Doc leaves doc
             // null here.
-            d.Complete();
+            doc.Complete();
 
-            d.Initializing = false;
-            d.SuspendsUpdates = false;
+            doc.Initializing = false;
+            doc.SuspendsUpdates = false;
 
-            return (d);
+            return (doc);
  
         }
 
@@ -175,12 +175,12 @@ namespace AppNs.Io
                     object obj = this.ConsumeObject();
                     if (obj != null)
                     {
-                        GoObject g = obj as GoObject;
-                        if (g != null)
+                        GoObject goObject = obj as GoObject;
+                        if (goObject != null)
                         {
                             // Objects that are not GoObject instances, and nulls, are read and
                             // then dropped.
-                            goCollection.Add(g);
+                            goCollection.Add(goObject);
                         }
                     }
                 }

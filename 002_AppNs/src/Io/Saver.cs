@@ -32,14 +32,13 @@ namespace AppNs.Io
 			_doc = _infr.GetDoc();
 			// Substation records always get scheme id 65535 here. The document's own scheme name
 			// is not used as the id.
-			_substation = new Substation { SchemeId = 65535, Name = _doc.SchemeName };
+			_substation = new Substation { SchemeId = AppConsts.GeneralSchemeId, Name = _doc.SchemeName };
 			_substation.CompleteId();
 			_substation.CompleteClassInfo(_infr);
 			// ProceedBeforeSave runs before serialization, so the XML reflects whatever it
 			// changes.
 			_doc.ProceedBeforeSave(this);
-			string xmlString = DocXmlWriter.ToXmlString(_doc, xmlDocVersion, timestamp);
-			_substation.Xml = xmlString;
+			_substation.Xml = DocXmlWriter.ToXmlString(_doc, xmlDocVersion, timestamp);
 			using (var writer = new DbWriter(DbWriterTarget.GeneralScheme, updateModel))
 			{
 				if (updateModel)
@@ -61,10 +60,7 @@ namespace AppNs.Io
 		{
 			_doc = _infr.GetDoc();
 			_doc.ProceedBeforeSave(this);
-			var dir = _infr.GetReplicaTmsPath();
-			var filename = Utils.GetCheckpointFileName(checkpoint);
-			var filepath = Path.Combine(dir, filename);
-			WriteFile(filepath);
+			WriteFile(Path.Combine(_infr.GetReplicaTmsPath(), Utils.GetCheckpointFileName(checkpoint)));
 		}
 
 		private void WriteFile(string filePath)

@@ -406,8 +406,7 @@ namespace AppNs.Io
 			var enumerator = node.GetZoneEnumerator<UnitZone>();
 			while (enumerator.MoveNext())
 			{
-				var zone = enumerator.Current;
-				GenerateZoneElement(node, zone);
+				GenerateZoneElement(node, enumerator.Current);
 			}
 		}
 
@@ -471,10 +470,10 @@ namespace AppNs.Io
 			if (docVersion < 10)
 			{
 				node.SchemeId = Int32Attr("sid", 0);
-				int usedVerAsInt = Int32Attr("usedVer", 0);
-				if (0 != usedVerAsInt)
+				int usedVerUnixSeconds = Int32Attr("usedVer", 0);
+				if (0 != usedVerUnixSeconds)
 				{
-					DateTime ts = UnixDateTime.ToDateTime((uint)usedVerAsInt);
+					DateTime ts = UnixDateTime.ToDateTime((uint)usedVerUnixSeconds);
 					// The cast treats the value as unsigned. For example, -1 becomes 4294967295
 					// seconds, a date far in the future.
 					node.ModelTimestamp = new NpgsqlDateTime(ts);
@@ -483,9 +482,9 @@ namespace AppNs.Io
 			else
 			{
 				node.SchemeId = Int32Attr("scheme_id", 0);
-				long schTimestampOfSaved = ConvertUtils.ParseLong(StringAttr("model_timestamp", null), 0L);
-				if (0 != schTimestampOfSaved)
-					node.ModelTimestamp = new NpgsqlDateTime(schTimestampOfSaved);
+				long modelTimestampTicks = ConvertUtils.ParseLong(StringAttr("model_timestamp", null), 0L);
+				if (0 != modelTimestampTicks)
+					node.ModelTimestamp = new NpgsqlDateTime(modelTimestampTicks);
 			}
 			node.Name = StringAttr("name", null);
 			node.HiVoltageSide = Int32Attr("hi", 0);
@@ -507,8 +506,7 @@ namespace AppNs.Io
 				{
 					if (xr.LocalName.Equals("z"))
 					{
-						UnitZone zone = ConsumeZoneElement(node);
-						node.SetZone(zone);
+						node.SetZone(ConsumeZoneElement(node));
 					}
 				}
 				else if (XmlNodeType.EndElement == xr.NodeType)
@@ -536,8 +534,7 @@ namespace AppNs.Io
 				{
 					if (xr.LocalName.Equals("ps"))
 					{
-						List<UnitZonePoint> points = ConsumeZonePointCollectionElement(zone);
-						zone.Points = points.ToArray();
+						zone.Points = ConsumeZonePointCollectionElement(zone).ToArray();
 					}
 				}
 				else if (XmlNodeType.EndElement == xr.NodeType)
@@ -580,9 +577,9 @@ namespace AppNs.Io
 							_IsNeedPortPositionsCalculation = true;
 						// Only a non-default length is stored, in TmpEndSegmentLength; the port
 						// itself is not created until CreateChildren.
-						int epsilon = Int32Attr("len", EndSegmentLengthDefault);
-						if (epsilon != EndSegmentLengthDefault)
-							point.TmpEndSegmentLength = epsilon;
+						int endSegmentLength = Int32Attr("len", EndSegmentLengthDefault);
+						if (endSegmentLength != EndSegmentLengthDefault)
+							point.TmpEndSegmentLength = endSegmentLength;
 						string idString = StringAttr("port", null);
 						// The zone point, not a port, is registered under the shared id. Links
 						// resolve it later through IPortAware in TryResolvePort.
@@ -626,16 +623,14 @@ namespace AppNs.Io
 			GoPort port = link.FromPort as GoPort;
 			if (null != port)
 			{
-				var fromKey = Writer.FindShared(port);
 				// FindShared only returns ids already issued. So a port's node must be written
 				// before this link, or the key may be empty.
-				WriteAttrVal("fr", fromKey);
+				WriteAttrVal("fr", Writer.FindShared(port));
 			}
 			port = link.ToPort as GoPort;
 			if (null != port)
 			{
-				var toKey = Writer.FindShared(port);
-				WriteAttrVal("to", toKey);
+				WriteAttrVal("to", Writer.FindShared(port));
 			}
 			WriteAttrVal("gid", link.EnsureGlobalId());
 			WriteAttrVal("unitedGid", link.EnsureUnitedGlobalId());
@@ -685,12 +680,12 @@ namespace AppNs.Io
 			if (IsAttrPresent("points"))
 				link.RealLink.SetPoints(PointFArrayAttr("points", null));
 			int unitedId = Int32Attr("unitedGid", 0);
-			var flagData1 = IsAttrPresent("f1");
+			var hasUnitedFlag = IsAttrPresent("f1");
 			// "f1" is forced to true, so any nonzero unitedGid is looked up whether or not the
 			// flag is present.
-			flagData1 = true;
+			hasUnitedFlag = true;
 			UnitedLink unitedLink = null;
-			if ((0 != unitedId) & flagData1)
+			if ((0 != unitedId) & hasUnitedFlag)
 			{
 				// The united link must already be in the collection when this link is read.
 				// Otherwise the link falls back to its own line data below.
@@ -709,8 +704,7 @@ namespace AppNs.Io
 					unitedId = id;
 				link.UnitedSchemeItemId = unitedId;
 				Reader.RegisterGlobalId(unitedId);
-				var roamingData = link.EnsureRoamingData();
-				ConsumeAttributes(roamingData);
+				ConsumeAttributes(link.EnsureRoamingData());
 			}
 			link.VoltageInVolts = Int32Attr("volt", 0);
 			link.VoltageId = ConvertUtils.ParseGuid(StringAttr("volt_id", null));
@@ -735,9 +729,9 @@ namespace AppNs.Io
 			object port = Reader.FindShared(id);
 			if (null == port)
 				return null;
-			var port1 = port as GoPort;
-			if (null != port1)
-				return port1;
+			var goPort = port as GoPort;
+			if (null != goPort)
+				return goPort;
 			var portAware = port as IPortAware;
 			if (null == portAware)
 				return null;
@@ -778,8 +772,7 @@ namespace AppNs.Io
 				unitedLink.SchemeItemId = id;
 				Reader.RegisterGlobalId(id);
 			}
-			var data = unitedLink.EnsureRoamingData();
-			ConsumeAttributes(data);
+			ConsumeAttributes(unitedLink.EnsureRoamingData());
 		}
 	}
 }

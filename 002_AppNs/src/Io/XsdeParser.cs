@@ -92,24 +92,24 @@ namespace AppNs.Io
                 .Parse(0) 
                                      ?? 0;
 
-            var element = sdeDocument.Element("Pages")?.Element("Page");
-            if (element == null)
+            var page = sdeDocument.Element("Pages")?.Element("Page");
+            if (page == null)
                 throw new BelbenoException("некорректная структура");
 
-            _substation.Name = element.Attribute("title")?.Value;
+            _substation.Name = page.Attribute("title")?.Value;
             if (_substation.Name == null)
                 throw new BelbenoException("отсутствует заголовок схемы");
 
             _watchContext?.AddMessage("title: " + _substation.Name);
 
             // A page without an object list yields an empty model rather than an error.
-            var types = element.Element("SDEObjects")?.Elements("Type");
+            var types = page.Element("SDEObjects")?.Elements("Type");
             if (types == null)
                 return;
 
-            foreach (var tp in types)
+            foreach (var typeElement in types)
             {
-                foreach (var item in tp.Elements())
+                foreach (var item in typeElement.Elements())
                 {
                     var nodes = item.Attribute("nodes")?.Value;
                     if (nodes == null)
@@ -117,31 +117,31 @@ namespace AppNs.Io
 
                     // Each space-separated number is one terminal; its position becomes
                     // SequenceNumber, counting from 1.
-                    var xtmp2 = nodes.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (xtmp2.Length == 0)
+                    var nodeNumberStrs = nodes.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (nodeNumberStrs.Length == 0)
                         continue;
 
-                    var typeId = tp.Attribute("typ")?.Value.ParseInt(-1) ?? -1;
+                    var typeId = typeElement.Attribute("typ")?.Value.ParseInt(-1) ?? -1;
                     var itemId = item.Attribute("sTag")?.Value.ParseInt(-1) ?? -1;
 
                     var equipment = new Equipment
                     {
                         Substation = _substation,
-                        Terminals = new Terminal[xtmp2.Length]
+                        Terminals = new Terminal[nodeNumberStrs.Length]
                     };
 
                     var ixTerminal = 0;
                     var atLeastOneConnected = false;
-                    foreach (var nodeNumberStr in xtmp2)
+                    foreach (var nodeNumberStr in nodeNumberStrs)
                     {
                         var nodeNumber = nodeNumberStr.ParseInt();
-                        var cableTerminal = new Terminal()
+                        var terminal = new Terminal()
                         {
                             Substation = _substation, 
                             Equipment = equipment,
                             SequenceNumber = ixTerminal + 1
                         };
-                        equipment.Terminals[ixTerminal++] = cableTerminal;
+                        equipment.Terminals[ixTerminal++] = terminal;
                         // A node number of zero or less marks an unconnected terminal. It stays in
                         // the array but gets no connectivity node.
                         if (nodeNumber <= 0)
@@ -163,11 +163,11 @@ namespace AppNs.Io
 
                         // Any terminal of type 28 marks its node as an interface. The flag is also
                         // carried over when nodes merge.
-                        if (typeId == 28)
+                        if (typeId == (int)ModusElementType.SchemeInterfacePoint)
                             cn.IsInterface = true;
 
-                        cn.Terminals.Add(cableTerminal);
-                        cableTerminal.OriginalConnectivityNode = cn;
+                        cn.Terminals.Add(terminal);
+                        terminal.OriginalConnectivityNode = cn;
                     }
                     
                     // Equipment with no connected terminal is dropped before its id is recorded,
@@ -185,11 +185,11 @@ namespace AppNs.Io
                     if (typeId < 0 || itemId < 0)
                         continue;
 
-                    var t2 = _infr.FindModusType(typeId);
-                    if (t2 == null)
+                    var modusType = _infr.FindModusType(typeId);
+                    if (modusType == null)
                         continue;
 
-                    var classInfo = t2.CimClassInfo;
+                    var classInfo = modusType.CimClassInfo;
                     if (classInfo == null)
                         continue;
 
@@ -200,26 +200,25 @@ namespace AppNs.Io
                     {
                         equipment.Name = techElement.Attribute("DispName")?.Value;
 
-                        var s1 = techElement.Attribute("fDispNum")?.Value;
-                        if (s1 != null)
+                        var dispNum = techElement.Attribute("fDispNum")?.Value;
+                        if (dispNum != null)
                         {
                             // только если темная тема в Модус, бывает ' : 0 : 1 &0025 
-                            var index1 = s1.IndexOf('&');
-                            if (index1 != -1)
-                                s1 = s1.Substring(0, index1);
+                            var ampIndex = dispNum.IndexOf('&');
+                            if (ampIndex != -1)
+                                dispNum = dispNum.Substring(0, ampIndex);
 
-                            var ss2 = s1.Split(new char[] {';'}, StringSplitOptions.RemoveEmptyEntries);
-                            if (ss2.Length > 0)
-                                equipment.BayName = ss2[0];
-                            if (ss2.Length > 1)
-                                equipment.BusName = ss2[1];
+                            var dispNumParts = dispNum.Split(new char[] {';'}, StringSplitOptions.RemoveEmptyEntries);
+                            if (dispNumParts.Length > 0)
+                                equipment.BayName = dispNumParts[0];
+                            if (dispNumParts.Length > 1)
+                                equipment.BusName = dispNumParts[1];
                         }
 
                         var baseVoltageKey = techElement.Attribute("voltage")?.Value;
-                        var baseVoltage = !string.IsNullOrEmpty(baseVoltageKey)
+                        equipment.OriginBaseVoltage = !string.IsNullOrEmpty(baseVoltageKey)
                             ? _infr.VoltageCollection.Find(baseVoltageKey)
                             : null;
-                        equipment.OriginBaseVoltage = baseVoltage;
 
                         TmaStruct tm = default;
                         if (TmaStruct.TryParse(techElement.Attribute("keyLink")?.Value, ref tm))
@@ -230,50 +229,50 @@ namespace AppNs.Io
                         // voltage falls back to the highest winding voltage.
                         if (windingNo > 0)
                         {
-                            var winds1 = techElement.Elements("TransformerWinding");
+                            var windings = techElement.Elements("TransformerWinding");
 
                             var transformerEnds = new List<TransformerEnd>();
-                            BaseVoltage baseVoltageTmp = null;
+                            BaseVoltage highestWindingVoltage = null;
 
-                            foreach (var winding in winds1)
+                            foreach (var winding in windings)
                             {
-                                var baseVoltageKeyTmp2 = winding.Attribute("voltage")?.Value;
-                                var baseVoltageTmp2 = !string.IsNullOrEmpty(baseVoltageKeyTmp2)
-                                    ? _infr.VoltageCollection.Find(baseVoltageKeyTmp2)
+                                var windingVoltageKey = winding.Attribute("voltage")?.Value;
+                                var windingVoltage = !string.IsNullOrEmpty(windingVoltageKey)
+                                    ? _infr.VoltageCollection.Find(windingVoltageKey)
                                     : null;
 
-                                if (baseVoltageTmp2 != null)
+                                if (windingVoltage != null)
                                 {
-                                    if (baseVoltageTmp == null)
-                                        baseVoltageTmp = baseVoltageTmp2;
-                                    else if (baseVoltageTmp2.VoltageInVolts > baseVoltageTmp.VoltageInVolts)
-                                        baseVoltageTmp = baseVoltageTmp2;
+                                    if (highestWindingVoltage == null)
+                                        highestWindingVoltage = windingVoltage;
+                                    else if (windingVoltage.VoltageInVolts > highestWindingVoltage.VoltageInVolts)
+                                        highestWindingVoltage = windingVoltage;
                                 }
 
                                 // For class 201 only the first winding's voltage is used, and no
                                 // transformer ends are built.
-                                if (classInfo.Id == 201)
+                                if (classInfo.Id == (int)CimClassId.PotentialTransformer)
                                 {
                                     if (equipment.OriginBaseVoltage != null)
                                         break;
 
-                                    equipment.OriginBaseVoltage = baseVoltageTmp2;
+                                    equipment.OriginBaseVoltage = windingVoltage;
                                     break;
                                 }
 
-                                var te2 = new TransformerEnd()
+                                var newEnd = new TransformerEnd()
                                 {
                                     Substation = _substation,
                                     WindingNumber = transformerEnds.Count + 1,
-                                    BaseVoltage = baseVoltageTmp2,
+                                    BaseVoltage = windingVoltage,
                                     WindingType = winding.Attribute("windingType")?.Value,
                                     Transformer = equipment
                                 };
-                                transformerEnds.Add(te2);
+                                transformerEnds.Add(newEnd);
                             }
 
                             if (equipment.OriginBaseVoltage == null)
-                                equipment.OriginBaseVoltage = baseVoltageTmp;
+                                equipment.OriginBaseVoltage = highestWindingVoltage;
 
                             // для трасформаторов окончания обмоток
                             if (classInfo.IsPowerTransformer && transformerEnds.Count > 0)
