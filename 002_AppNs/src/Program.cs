@@ -45,10 +45,10 @@ namespace AppNs
             Application.SetUnhandledExceptionMode( UnhandledExceptionMode.CatchException );
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
-            AppInfrastructure appInfrastic = new AppInfrastructure();
+            AppInfrastructure infrastructure = new AppInfrastructure();
             try
             {
-                appInfrastic.Initialize( parameters );
+                infrastructure.Initialize( parameters );
 
                 Application.Run( new MainForm() );
             }
@@ -62,7 +62,7 @@ namespace AppNs
             }
             finally
             {
-                appInfrastic.Dispose();
+                infrastructure.Dispose();
             }
         }
         static void Application_ThreadException( object sender, System.Threading.ThreadExceptionEventArgs args )

@@ -35,10 +35,6 @@ namespace AppNs.Forms.DocOverview
 
         public override PointF LimitDocPosition(PointF p)
         {
-            SizeF docsize = DocumentSize;
-            PointF doctl = DocumentTopLeft;
-            PointF oldpos = DocPosition; // old position
-            SizeF ext = DocExtentSize; // view's extent (not including scrollbars, etc.)
             return p;
         }
 
@@ -54,14 +50,12 @@ namespace AppNs.Forms.DocOverview
         {
             // Enlarges by about 11% per step, rounded to two decimals, e.g. 0.5 / 0.9 = 0.5556
             // becomes 0.56; a step is at least 0.01, so 0.04 becomes 0.05, not 0.04 again.
-            var val = Math.Max(Math.Round(DocScale / 0.9f * 100f), Math.Round(DocScale * 100f) + 1) / 100.0;
-            ChangeDocScale((float)val);
+            ChangeDocScale((float)(Math.Max(Math.Round(DocScale / 0.9f * 100f), Math.Round(DocScale * 100f) + 1) / 100.0));
         }
         public virtual void ZoomOut()
         {
             // Shrinks by 10% per step, rounded to two decimals, e.g. 0.5 becomes 0.45.
-            var val = Math.Round(DocScale * 0.9f * 100f) / 100.0;
-            ChangeDocScale((float)val);
+            ChangeDocScale((float)(Math.Round(DocScale * 0.9f * 100f) / 100.0));
         }
         public virtual void ZoomNormal()
         {
@@ -89,18 +83,18 @@ namespace AppNs.Forms.DocOverview
                                           extent.Y + extent.Height / 2);
 
             // convert the center point to view coordinates
-            var viewCenterInDoc = ConvertDocToView(extentCenter);
+            var viewCenter = ConvertDocToView(extentCenter);
 
             // then change the scale
             DocScale = newScale;
 
             // convert it back to the doc coordinates
-            var viewCenterInDoc2 = ConvertViewToDoc(viewCenterInDoc);
+            var extentCenterAfter = ConvertViewToDoc(viewCenter);
 
             // adjust DocPosition to get the point that was
             // at the center of the view back to the center
-            DocPosition = new PointF(oldPosition.X + extentCenter.X - viewCenterInDoc2.X,
-                                     oldPosition.Y + extentCenter.Y - viewCenterInDoc2.Y);
+            DocPosition = new PointF(oldPosition.X + extentCenter.X - extentCenterAfter.X,
+                                     oldPosition.Y + extentCenter.Y - extentCenterAfter.Y);
         }
     }
 }

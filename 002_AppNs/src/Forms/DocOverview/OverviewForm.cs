@@ -32,11 +32,11 @@ namespace AppNs.Forms.DocOverview
         /// <summary>
         /// Делегат обработчика события изменения свойства наблюдаемого представления.
         /// </summary>
-        private PropertyChangedEventHandler _observedViewProperyChangedEventHandler;
+        private PropertyChangedEventHandler _observedViewPropertyChangedEventHandler;
         /// <summary>
         /// Делегат обработчика события изменения свойства представления обзора.
         /// </summary>
-        private PropertyChangedEventHandler _overviewProperyChangedEventHandler;
+        private PropertyChangedEventHandler _overviewPropertyChangedEventHandler;
 
         private IContainer components;
         private ToolStrip toolStrip1;
@@ -98,10 +98,10 @@ namespace AppNs.Forms.DocOverview
             ShowInTaskbar = true;
             TopMost = false;
 
-            var ovview = new Overview();
-            ovview.Dock = DockStyle.Fill;
-            panel1.Controls.Add(ovview);
-            _overview = ovview;
+            var overview = new Overview();
+            overview.Dock = DockStyle.Fill;
+            panel1.Controls.Add(overview);
+            _overview = overview;
             
         }
 
@@ -132,26 +132,26 @@ namespace AppNs.Forms.DocOverview
         {
             // The delegates are created once and kept in fields so that RemoveListeners
             // unsubscribes the same instances that were subscribed.
-            if (_observedViewProperyChangedEventHandler == null)
+            if (_observedViewPropertyChangedEventHandler == null)
             {
-                _observedViewProperyChangedEventHandler =
-                    ObservedViewProperyChanged;
-                _overviewProperyChangedEventHandler = OverviewProperyChanged;
+                _observedViewPropertyChangedEventHandler =
+                    ObservedViewPropertyChanged;
+                _overviewPropertyChangedEventHandler = OverviewPropertyChanged;
             }
 
-            _overview.Observed.PropertyChanged += _observedViewProperyChangedEventHandler;
-            _overview.PropertyChanged += _overviewProperyChangedEventHandler;
+            _overview.Observed.PropertyChanged += _observedViewPropertyChangedEventHandler;
+            _overview.PropertyChanged += _overviewPropertyChangedEventHandler;
         }
 
         private void RemoveListeners()
         {
             // This unsubscribes from whatever view is observed at close time, which is the one
             // subscribed in AddListeners as long as Observed is not reassigned.
-            _overview.Observed.PropertyChanged -= _observedViewProperyChangedEventHandler;
-            _overview.PropertyChanged -= _overviewProperyChangedEventHandler;
+            _overview.Observed.PropertyChanged -= _observedViewPropertyChangedEventHandler;
+            _overview.PropertyChanged -= _overviewPropertyChangedEventHandler;
         }
 
-        internal void ObservedViewProperyChanged(object sender, PropertyChangedEventArgs e)
+        internal void ObservedViewPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // Only these property names are handled; all other changes of the observed view are
             // ignored.
@@ -168,7 +168,7 @@ namespace AppNs.Forms.DocOverview
             }
         }
 
-        internal void OverviewProperyChanged(object sender, PropertyChangedEventArgs e)
+        internal void OverviewPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "Document")
             {
@@ -204,8 +204,7 @@ namespace AppNs.Forms.DocOverview
         {
             // The factor is shown as a whole percentage, so 0.756 becomes 75.6, rounds to 76 and
             // is shown as "76 %".
-            var d = Math.Round(scale * 100, 0);
-            zoomToolStripTextBox.Text = d.ToString() + " %";
+            zoomToolStripTextBox.Text = Math.Round(scale * 100, 0).ToString() + " %";
         }
 
         private void UpdateView()
@@ -250,7 +249,7 @@ namespace AppNs.Forms.DocOverview
                     // The box shows a percentage and DocScale is a factor, so 150 becomes 1.5f.
                     // Zero, negative or non-numeric input is ignored and the text is left as typed
                     // until the next DocScale change rewrites it.
-                    _overview.DocScale = ((float) scale) * 0.01f;
+                    _overview.DocScale = scale * 0.01f;
                 }
             }
         }

@@ -44,8 +44,7 @@ namespace AppNs.Ui.Canvas {
         // The pixel delta is scaled to document units, e.g. 100 px at DocScale 2 moves the
         // position by 50.
         SizeF d = View.ConvertViewToDoc(new Size(dx, dy));
-        PointF p = PointF.Add(_memDocPosition, d);
-        View.DocPosition = p;
+        View.DocPosition = PointF.Add(_memDocPosition, d);
       }
     }
 

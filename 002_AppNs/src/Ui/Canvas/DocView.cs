@@ -20,8 +20,6 @@ namespace AppNs.Ui.Canvas
     /// </summary>
     public class DocView : GoView
     {
-        private const int TestStringHint = 10023;
-
         private readonly AppInfrastructure _infr;
         private readonly MainForm _mainForm;
         public DocView(MainForm mainForm) : base()
@@ -35,8 +33,7 @@ namespace AppNs.Ui.Canvas
 
             BorderStyle = BorderStyle.None;
 
-            var linkPrototype = new LinkBase();
-            NewLinkPrototype = linkPrototype;
+            NewLinkPrototype = new LinkBase();
 
             // The stock linking and relinking tools are replaced with ones that know this view.
             ReplaceMouseTool(typeof(GoToolLinkingNew), new LinkingTool(this));
@@ -146,28 +143,28 @@ namespace AppNs.Ui.Canvas
             PointF orig = p;
 
             SizeF size = DocumentSize;
-            RectangleF r = new RectangleF(DocumentTopLeft, size);
-            SizeF vr = DocExtentSize;
-            float rr = r.Right;
+            RectangleF bounds = new RectangleF(DocumentTopLeft, size);
+            SizeF extentSize = DocExtentSize;
+            float maxX = bounds.Right;
             // The position may go left of the document by up to one visible width, and up by one
             // visible height. Example: document at (0,0) sized 1000x800 with a 400x300 visible
             // extent clamps X to [-400, 1000] and Y to [-300, 800].
-            float ll = r.Left - vr.Width;
-            float bb = r.Bottom;
-            float tt = r.Top - vr.Height;
+            float minX = bounds.Left - extentSize.Width;
+            float maxY = bounds.Bottom;
+            float minY = bounds.Top - extentSize.Height;
 
             // note: these calculations allow a user to scroll just slightly beyond the DocumentBounds
             // so that the border lines are fully visible.
             // However, this allows the DocPosition to get stuck where the view cannot return
             // to the DocumentBounds, so we must disallow that.
-            if (p.X < ll)
-                p.X = ll;
-            else if (p.X > rr)
-                p.X = rr;
-            if (p.Y < tt)
-                p.Y = tt;
-            else if (p.Y > bb)
-                p.Y = bb;
+            if (p.X < minX)
+                p.X = minX;
+            else if (p.X > maxX)
+                p.X = maxX;
+            if (p.Y < minY)
+                p.Y = minY;
+            else if (p.Y > maxY)
+                p.Y = maxY;
 
             // Logs only when clamping actually moved the position.
             if (orig != p) Utils.ConsoleWriteLine($"{orig} {p}");
@@ -410,9 +407,8 @@ namespace AppNs.Ui.Canvas
                 _mainForm.UpdateTools000();
                 return;
             }
-            else if (evt.Hint == TestStringHint) {
-                var value = Doc.TestString;
-                _mainForm.UpdateStatus(value);
+            else if (evt.Hint == Doc.ChangedTestString) {
+                _mainForm.UpdateStatus(Doc.TestString);
             }
         }
         
@@ -508,8 +504,6 @@ namespace AppNs.Ui.Canvas
 
         protected override void OnBackgroundContextClicked(GoInputEventArgs evt)
         {
-            var mouseEventArgs = evt.MouseEventArgs;
-            
             base.OnBackgroundContextClicked(evt);
 
             var contextMenu = new GoContextMenu(this);
@@ -535,9 +529,9 @@ namespace AppNs.Ui.Canvas
         {
             // The chooser opens at the screen position of the last input, and the node is placed
             // at the matching document point.
-            var locationConsole = PointToScreen(LastInput.ViewPoint);
+            var screenLocation = PointToScreen(LastInput.ViewPoint);
 
-            var sub = ChoiceItemForm.Execute("Выбор подстанции", choiceList, locationConsole);
+            var sub = ChoiceItemForm.Execute("Выбор подстанции", choiceList, screenLocation);
             if (sub == null) return;
 
             InsertUnitNode(sub, this.LastInput.DocPoint);
@@ -569,9 +563,9 @@ namespace AppNs.Ui.Canvas
         private static T Find<T>(IDataObject data) where T : GoObject
         {
             // return the primary object only if it is the single selected one
-            var sel2 = (GoSelection)data.GetData(typeof(GoSelection));
-            if (sel2 != null && sel2.Count == 1) {
-                return sel2.Primary as T;
+            var selection = (GoSelection)data.GetData(typeof(GoSelection));
+            if (selection != null && selection.Count == 1) {
+                return selection.Primary as T;
             }
             return null;
         }
@@ -580,8 +574,7 @@ namespace AppNs.Ui.Canvas
         {
             // Returns null when nothing is under the point or the picked object's parent node is
             // not a T.
-            var obj = PickObject(true, false, docPoint, false);
-            return obj?.ParentNode as T;
+            return PickObject(true, false, docPoint, false)?.ParentNode as T;
         }
 
         // This is called when the user double-clicks in the view.
@@ -684,33 +677,30 @@ namespace AppNs.Ui.Canvas
         {
             var docPosition = DocPosition;
 
-            var testExtent = this.DocExtent;
-            var testCenter = new PointF(testExtent.X + testExtent.Width / 2f, testExtent.Y + testExtent.Height / 2f);
+            var extent = this.DocExtent;
+            var extentCenter = new PointF(extent.X + extent.Width / 2f, extent.Y + extent.Height / 2f);
 
-            var viewCenter = ConvertDocToView(testCenter);
+            var viewCenter = ConvertDocToView(extentCenter);
             DocScale = newScale;
 
-            var testCenter2 = ConvertViewToDoc(viewCenter);
+            var extentCenterAfter = ConvertViewToDoc(viewCenter);
 
             // keep the center of the visible area in place
-            var p = new PointF(docPosition.X + testCenter.X - testCenter2.X, docPosition.Y + testCenter.Y - testCenter2.Y);
-            DocPosition = p;
+            DocPosition = new PointF(docPosition.X + extentCenter.X - extentCenterAfter.X, docPosition.Y + extentCenter.Y - extentCenterAfter.Y);
         }
 
         public virtual void ZoomIn()
         {
             // Each step multiplies the scale by 1/0.9 and rounds to two decimals, for example 1.0
             // becomes 1.11.
-            var value = (float)(Math.Round(DocScale / 0.9f * 100.0f) / 100.0);
-            this.ChangeDocScale(value);
+            this.ChangeDocScale((float)(Math.Round(DocScale / 0.9f * 100.0f) / 100.0));
         }
 
         public virtual void ZoomOut()
         {
             // Each step multiplies the scale by 0.9 and rounds to two decimals, for example 1.0
             // becomes 0.9 and 0.9 becomes 0.81.
-            var value = (float)(Math.Round(DocScale * 0.9f * 100.0f) / 100.0);
-            this.ChangeDocScale(value);
+            this.ChangeDocScale((float)(Math.Round(DocScale * 0.9f * 100.0f) / 100.0));
         }
 
         public virtual void ZoomNormal()
@@ -725,25 +715,23 @@ namespace AppNs.Ui.Canvas
 
         public override void DoKeyDown()
         {
-            var whichKey = LastInput.Key;
             base.DoKeyDown();
         }
 
         public override void EditDelete()
         {
             var sel = Selection;
-            var doc = Doc;
             if (sel.Count == 1) {
                 var primary = sel.Primary;
                 // A single PointNode is recorded as a restore checkpoint before removal.
                 // OnSmartRemoving runs before Remove, and the node is also dropped from the
                 // selection.
-                if (primary is PointNode pin) {
+                if (primary is PointNode pointNode) {
                     _infr.CheckpointManager.AddCheckpoint(true, "Удаление " + primary);
                     ExecuteDocActionInSkipsUndoManager<int>((d, x) => {
-                        pin.OnSmartRemoving();
-                        pin.Remove();
-                        sel.Remove(pin);
+                        pointNode.OnSmartRemoving();
+                        pointNode.Remove();
+                        sel.Remove(pointNode);
                     }, 0);
                     return;
                 }

@@ -37,7 +37,7 @@ namespace AppNs.Ui.Canvas {
       }
 
       var evt = LastInput;
-      var diag = View as DocView;
+      var docView = View as DocView;
 
       // A right press only records the start; panning begins after the pointer moves more than 2
       // pixels.
@@ -50,17 +50,17 @@ namespace AppNs.Ui.Canvas {
         _moveDone = false;
         return;
 
-      } else if (diag != null && evt.Alt && evt.Buttons == MouseButtons.Left) {
+      } else if (docView != null && evt.Alt && evt.Buttons == MouseButtons.Left) {
         // With Alt, a click on a link jumps to its far port and selects it, and does not pass
         // through to the base tool.
-        GoObject picked = diag.PickObject(true, false, evt.DocPoint, false);
+        GoObject picked = docView.PickObject(true, false, evt.DocPoint, false);
         if (picked != null) {
           var link = picked.TopLevelObject as LinkBase;
           if (link != null) {
             var farPort = link.GetUnitedLinkFarPort(evt.DocPoint);
             if (farPort != null) {
-              diag.ShowConductingLinkage(link);
-              diag.ScrollRectangleToVisible(farPort.Bounds);
+              docView.ShowConductingLinkage(link);
+              docView.ScrollRectangleToVisible(farPort.Bounds);
               Selection.Select(farPort);
               return;
             }
@@ -90,8 +90,7 @@ namespace AppNs.Ui.Canvas {
         int ddx = _memX - evt.ViewPoint.X;
         int ddy = _memY - evt.ViewPoint.Y;
         var d = View.ConvertViewToDoc(new Size(ddx, ddy));
-        var p = PointF.Add(_memDocPosition, d);
-        View.DocPosition = p;
+        View.DocPosition = PointF.Add(_memDocPosition, d);
 
       } else {
         base.DoMouseMove();
@@ -123,17 +122,17 @@ namespace AppNs.Ui.Canvas {
     }
 
     public override void DoKeyDown() {
-      var diag = View as DocView;
-      if (diag != null) {
+      var docView = View as DocView;
+      if (docView != null) {
         var evt = LastInput;
-        Keys k = evt.Key;
+        Keys key = evt.Key;
         // Space clears all marks and does not reach the base handler.
-        if (k == Keys.Space) {
-          diag.UnmarkAll();
+        if (key == Keys.Space) {
+          docView.UnmarkAll();
           return;
         }
-        if (k == Keys.F2 && diag.Selection.Count == 1) {
-          GoObject obj = diag.Selection.Primary;
+        if (key == Keys.F2 && docView.Selection.Count == 1) {
+          GoObject obj = docView.Selection.Primary;
           if (obj is UnitNode node) {
             // F2 on a node opens one dialog for each UnitZone of that node, one after the other.
             var zones = node.GetZoneEnumerator<UnitZone>();
@@ -151,8 +150,8 @@ namespace AppNs.Ui.Canvas {
         }
         // Ctrl+Alt toggles the alt mode except while printing; the key still reaches the base
         // handler.
-        if (evt.Control && evt.Alt && !diag.IsPrinting) {  // ctrl + alt
-          diag.ToggleAltMode();
+        if (evt.Control && evt.Alt && !docView.IsPrinting) {  // ctrl + alt
+          docView.ToggleAltMode();
         }
       }
 

@@ -23,12 +23,10 @@ namespace AppNs.Ui.Canvas {
     }
 
     public override void Undo() {
-      string s = EditToUndo;
       base.Undo();
     }
 
     public override void Redo() {
-      string s = EditToRedo;
       base.Redo();
     }
   }

@@ -128,16 +128,15 @@ namespace AppNs.Ui.Canvas {
         // the center at the restored zoom.
         view.DocScale = _memDocScale;
         var viewDocBounds = view.ConvertViewToDoc(view.DisplayRectangle);
-        var p = new PointF(dp.X - 0.5F * viewDocBounds.Width, dp.Y - 0.5F * viewDocBounds.Height);
-        view.DocPosition = p;
+        view.DocPosition = new PointF(dp.X - 0.5F * viewDocBounds.Width, dp.Y - 0.5F * viewDocBounds.Height);
 
       } else if (_resultRect.HasValue) {
-        var dp = _resultRect.Value;
-        view.DocPosition = new PointF(dp.X, dp.Y);
+        var rect = _resultRect.Value;
+        view.DocPosition = new PointF(rect.X, rect.Y);
         var viewSize = view.DisplayRectangle.Size;
         // The smaller ratio makes the whole box fit, e.g. a 200x100 box in an 800x600 display
         // gives min(4, 6) = 4.
-        view.DocScale = Math.Min(viewSize.Width / dp.Width, viewSize.Height / dp.Height);
+        view.DocScale = Math.Min(viewSize.Width / rect.Width, viewSize.Height / rect.Height);
       } else {
         view.DocScale = _memDocScale;
         view.DocPosition = _memDocPosition;
@@ -189,8 +188,7 @@ namespace AppNs.Ui.Canvas {
         int ddx = _moveMemX - evt.ViewPoint.X;
         int ddy = _moveMemY - evt.ViewPoint.Y;
         SizeF d = View.ConvertViewToDoc(new Size(ddx, ddy));
-        PointF p = PointF.Add(_moveMemDocPosition, d);
-        View.DocPosition = p;
+        View.DocPosition = PointF.Add(_moveMemDocPosition, d);
       }
     }
 
@@ -220,7 +218,6 @@ namespace AppNs.Ui.Canvas {
 
     // почти весь код заимствован в BrowsingTool.cs
     public override void DoKeyDown() {
-      var view = View as DocView;
       var evt = LastInput;
 
       bool control = evt.Control;
@@ -298,15 +295,15 @@ namespace AppNs.Ui.Canvas {
 
     private void SetScaleToFit() {
       var view = View as DocView;
-      view.ComputeScaleToFit(out float ns, out PointF np);
+      view.ComputeScaleToFit(out float fitScale, out PointF fitPosition);
       // The maximum scale is kept at 0.5 or more so a very small fit scale does not limit zooming.
-      view.DocScaleMax = Math.Max(ns, 0.5f);
-      view.DocPosition = np;
-      view.DocScale = ns;
+      view.DocScaleMax = Math.Max(fitScale, 0.5f);
+      view.DocPosition = fitPosition;
+      view.DocScale = fitScale;
       // The red frame uses the saved scale and position, so it shows the area that was visible
       // before overview.
-      var sz = DocView.ConvertSizeViewToDoc(view.DisplayRectangle.Size, _memDocScale, 1);
-      _currentRect.Bounds = new RectangleF(_memDocPosition, sz);
+      var savedViewSizeInDoc = DocView.ConvertSizeViewToDoc(view.DisplayRectangle.Size, _memDocScale, 1);
+      _currentRect.Bounds = new RectangleF(_memDocPosition, savedViewSizeInDoc);
     }
 
     // RubberBanding
@@ -383,14 +380,14 @@ namespace AppNs.Ui.Canvas {
       }
 
       private Rectangle ComputeRubberBandBox() {
-        Point dp = _tool.FirstInput.ViewPoint;
-        Point cp = _tool.LastInput.ViewPoint;
-        int reqWidth = cp.X - dp.X;
-        int reqHeight = cp.Y - dp.Y;
+        Point start = _tool.FirstInput.ViewPoint;
+        Point current = _tool.LastInput.ViewPoint;
+        int reqWidth = current.X - start.X;
+        int reqHeight = current.Y - start.Y;
         // A zero height, either of the display or of the drag, would divide by zero, so the box is
         // not adjusted.
         if (_view.DisplayRectangle.Height == 0 || reqHeight == 0) {
-          return new Rectangle(Math.Min(cp.X, dp.X), Math.Min(cp.Y, dp.Y), Math.Abs(cp.X - dp.X), Math.Abs(cp.Y - dp.Y));
+          return new Rectangle(Math.Min(current.X, start.X), Math.Min(current.Y, start.Y), Math.Abs(current.X - start.X), Math.Abs(current.Y - start.Y));
         }
 
         Rectangle disp = _view.DisplayRectangle;
@@ -400,13 +397,13 @@ namespace AppNs.Ui.Canvas {
         // E.g. with aspect 2 a 40x-10 drag is too wide (40/10 = 4 is at least 2), so the width
         // stays and the height becomes ceil(40/2) = 20; a tall 10x40 drag gets width 80.
         if (Math.Abs((float)reqWidth / (float)reqHeight) >= displayAspect) {
-          left = dp.X + reqWidth;
-          top = dp.Y + ((int)Math.Ceiling(Math.Abs(reqWidth) / displayAspect) * (reqHeight < 0 ? -1 : 1));
+          left = start.X + reqWidth;
+          top = start.Y + ((int)Math.Ceiling(Math.Abs(reqWidth) / displayAspect) * (reqHeight < 0 ? -1 : 1));
         } else {
-          left = dp.X + ((int)Math.Ceiling(Math.Abs(reqHeight) * displayAspect) * (reqWidth < 0 ? -1 : 1));
-          top = dp.Y + reqHeight;
+          left = start.X + ((int)Math.Ceiling(Math.Abs(reqHeight) * displayAspect) * (reqWidth < 0 ? -1 : 1));
+          top = start.Y + reqHeight;
         }
-        return new Rectangle(Math.Min(left, dp.X), Math.Min(top, dp.Y), Math.Abs(left - dp.X), Math.Abs(top - dp.Y));
+        return new Rectangle(Math.Min(left, start.X), Math.Min(top, start.Y), Math.Abs(left - start.X), Math.Abs(top - start.Y));
       }
 
       public Rectangle GetViewBox() {

@@ -12,11 +12,11 @@ namespace AppNs.Ui.Canvas {
     public RelinkingTool(GoView v) : base(v) { }
 
     public override IGoPort PickNearestPort(PointF dc) {
-      var np = base.PickNearestPort(dc);
+      var nearestPort = base.PickNearestPort(dc);
       // Nothing changes unless the current end port is a GoPort.
       if (EndPort != null && EndPort.GoObject is GoPort port) {
-        if (np != null) {
-          myLastNearestPort = (GoPort)EndPort.GoObject;
+        if (nearestPort != null) {
+          myLastNearestPort = port;
           myLastNearestPort.Style = GoPortStyle.Rectangle;
           myLastNearestPort.Pen = ((DocView)View).PortHighlightPen;
           myLastNearestPort.Brush = ((DocView)View).PortHighlightBrush;
@@ -27,7 +27,7 @@ namespace AppNs.Ui.Canvas {
           }
         }
       }
-      return np;
+      return nearestPort;
     }
 
     public override void Stop() {
