@@ -3,7 +3,7 @@ using System.Drawing;
 namespace AppNs.Properties
 {
     /// <summary>
-    /// Изображения команд. Пока это пустые заготовки нужного размера.
+    /// Изображения команд: пустые заготовки нужного размера.
     /// </summary>
     internal static class Resources
     {

@@ -122,8 +122,7 @@ namespace AppNs {
 
             var infos = GetBuiltinCimClasses();
             foreach(var info in infos) {
-                var dto = info.ToDto();
-                sqlConnection.DbConnection.Execute(sql, dto);
+                sqlConnection.DbConnection.Execute(sql, info.ToDto());
             }
         }
 
@@ -135,8 +134,7 @@ namespace AppNs {
 
             var infos = GetBuiltinModusTypes();
             foreach(var info in infos) {
-                var dto = info.ToDto();
-                sqlConnection.DbConnection.Execute(sql, dto);
+                sqlConnection.DbConnection.Execute(sql, info.ToDto());
             }
         }
 
@@ -191,8 +189,7 @@ namespace AppNs {
         public void DbUpdateSchemeCim(int schemeId, WatchContext watchContext = null) {
             watchContext?.EnsureStart();
 
-            string xsdeContent = GetXsde(schemeId, watchContext);
-            DbUpdateSchemeCim(schemeId, xsdeContent, watchContext);
+            DbUpdateSchemeCim(schemeId, GetXsde(schemeId, watchContext), watchContext);
 
             return;
         }
@@ -218,8 +215,7 @@ namespace AppNs {
 
             watchContext?.EnsureStart();
 
-            string xsdeContent = GetXsde(schemeId, watchContext);
-            ParseXsdeTest(xsdeContent, watchContext);
+            ParseXsdeTest(GetXsde(schemeId, watchContext), watchContext);
             return;
         }
 
@@ -370,26 +366,26 @@ namespace AppNs {
                     cmd.CommandText = $"SELECT exists(select 1 FROM oik_vars WHERE id={idCimNext})";
                     // Whether the counter row exists decides later between UPDATE and INSERT; a
                     // missing row yields null from ExecuteScalar, which becomes false.
-                    var result = (bool?)(cmd.ExecuteScalar() ?? false);
+                    var counterRowExists = (bool?)(cmd.ExecuteScalar() ?? false);
 
                     cmd.CommandText = $"SELECT integer1 FROM oik_vars WHERE id={idCimNext}";
                     // A missing row or an empty value is read as 0, which the floor below then
                     // lifts to 500.
-                    var idstr1 = (int?)(cmd.ExecuteScalar() ?? 0);
+                    var firstId = (int?)(cmd.ExecuteScalar() ?? 0);
                     // Ids below 500 are never handed out, whatever the stored counter holds.
-                    if(idstr1 < initialValue) {
-                        idstr1 = initialValue;
+                    if(firstId < initialValue) {
+                        firstId = initialValue;
                     }
 
-                    var idstr2 = idstr1 + (count < 1 ? 1 : count);
+                    var nextFreeId = firstId + (count < 1 ? 1 : count);
 
-                    cmd.CommandText = result == true
-                        ? $"UPDATE oik_vars SET integer1={idstr2} WHERE id={idCimNext}"
-                        : $"INSERT INTO oik_vars(id, integer1) VALUES({idCimNext},{idstr2})";
+                    cmd.CommandText = counterRowExists == true
+                        ? $"UPDATE oik_vars SET integer1={nextFreeId} WHERE id={idCimNext}"
+                        : $"INSERT INTO oik_vars(id, integer1) VALUES({idCimNext},{nextFreeId})";
                     cmd.ExecuteNonQuery();
                     // The value read before the increment is returned, so the caller owns ids from
-                    // idstr1 up to idstr2 minus one.
-                    return (int)idstr1;
+                    // firstId up to nextFreeId minus one.
+                    return (int)firstId;
                 }
             }
         }
@@ -501,13 +497,11 @@ namespace AppNs {
         }
 
         public string GetReplicaTmsPath() {
-            var result = Path.Combine(UserCompanyDirPath, "Servers\\" + ServerIdentity + "\\TM_SERVER\\" + TmsName);
-            return result;
+            return Path.Combine(UserCompanyDirPath, "Servers\\" + ServerIdentity + "\\TM_SERVER\\" + TmsName);
         }
 
         public string GetReplicaTmsPath(string relativePath) {
-            var result = Path.Combine(GetReplicaTmsPath(), relativePath);
-            return result;
+            return Path.Combine(GetReplicaTmsPath(), relativePath);
         }
 
         public string GetServerRelativeTmsPath() {
@@ -671,8 +665,7 @@ namespace AppNs {
         }
 
         public SqlContext CreateSqlContext(bool allowTransactions) {
-            var context = new SqlContext(CreateOikSqlConnection(), allowTransactions);
-            return context;
+            return new SqlContext(CreateOikSqlConnection(), allowTransactions);
         }
 
         /// <summary>
@@ -712,10 +705,10 @@ namespace AppNs {
         }
 
         private void RegisterNames() {
-            var tr = EnumTranslator.Instance;
-            tr.Register(LineType.None, "");
-            tr.Register(LineType.Air, "Воздушная линия");
-            tr.Register(LineType.Cable, "Кабельная линия");
+            var translator = EnumTranslator.Instance;
+            translator.Register(LineType.None, "");
+            translator.Register(LineType.Air, "Воздушная линия");
+            translator.Register(LineType.Cable, "Кабельная линия");
         }
 
         private void EnsureInitialDirectories() {
@@ -727,16 +720,16 @@ namespace AppNs {
             }
 
             {
-                var subPath1 = Path.Combine(UserCompanyDirPath, "Servers");
-                GlobalUtil.PrepareDirectoryInCommonPlace(subPath1);
+                var serversPath = Path.Combine(UserCompanyDirPath, "Servers");
+                GlobalUtil.PrepareDirectoryInCommonPlace(serversPath);
                 // One folder level per server and TMS, matching the path built by
                 // GetReplicaTmsPath.
-                var subPath2 = Path.Combine(subPath1, ServerIdentity);
-                GlobalUtil.PrepareDirectoryInCommonPlace(subPath2);
-                var subPath3 = Path.Combine(subPath2, "TM_SERVER");
-                GlobalUtil.PrepareDirectoryInCommonPlace(subPath3);
-                var subPath4 = Path.Combine(subPath3, TmsName);
-                GlobalUtil.PrepareDirectoryInCommonPlace(subPath4);
+                var serverPath = Path.Combine(serversPath, ServerIdentity);
+                GlobalUtil.PrepareDirectoryInCommonPlace(serverPath);
+                var tmServerPath = Path.Combine(serverPath, "TM_SERVER");
+                GlobalUtil.PrepareDirectoryInCommonPlace(tmServerPath);
+                var tmsPath = Path.Combine(tmServerPath, TmsName);
+                GlobalUtil.PrepareDirectoryInCommonPlace(tmsPath);
             }
         }
 
@@ -927,15 +920,13 @@ namespace AppNs {
         }
 
         internal void DownloadFile(string serverFilePath, string localFilePath) {
-            var task = TmsApi.DownloadFile(serverFilePath, localFilePath);
-            if(!task.Result) {
+            if(!TmsApi.DownloadFile(serverFilePath, localFilePath).Result) {
                 throw new Exception("Ошибка при скачивании файла: " + serverFilePath);
             }
         }
 
         internal bool TryDownloadFile(string serverFilePath, string localFilePath) {
-            var task = TmsApi.DownloadFile(serverFilePath, localFilePath);
-            return task.Result;
+            return TmsApi.DownloadFile(serverFilePath, localFilePath).Result;
         }
 
         /// <summary>
@@ -1096,8 +1087,7 @@ namespace AppNs {
             }
 
             // Any result other than OK returns false with an empty file name.
-            var result = dialog.ShowDialog();
-            if(result != DialogResult.OK) {
+            if(dialog.ShowDialog() != DialogResult.OK) {
                 filename = "";
                 return false;
             }
@@ -1128,8 +1118,7 @@ namespace AppNs {
                 _fileDialogInitialized = true;
             }
 
-            var result = dialog.ShowDialog();
-            if(result != DialogResult.OK) {
+            if(dialog.ShowDialog() != DialogResult.OK) {
                 filename = "";
                 return false;
             }

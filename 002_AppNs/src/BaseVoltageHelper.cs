@@ -12,7 +12,7 @@ namespace AppNs
     {
         public static Guid EncodeGuid( int voltageInVolts, int voltageFlags = 0 )
         {
-            return Utils.EncodeGuid( 2, voltageInVolts, voltageFlags, 0 );
+            return Utils.EncodeGuid( GuidScope.BaseVoltage, voltageInVolts, voltageFlags, 0 );
         }
 
         /// <summary>
@@ -20,7 +20,7 @@ namespace AppNs
         /// </summary>
         public static bool DecodeGuid( Guid guid, out int voltageInVolts, out int voltageFlags )
         {
-            return Utils.DecodeGuid( guid, 2, out voltageInVolts, out voltageFlags, out _ );
+            return Utils.DecodeGuid( guid, GuidScope.BaseVoltage, out voltageInVolts, out voltageFlags, out _ );
         }
     }
 }

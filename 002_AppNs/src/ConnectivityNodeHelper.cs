@@ -10,12 +10,12 @@ namespace AppNs
     {
         public static Guid EncodeGuid( int schemeId, int nodeNumber )
         {
-            return Utils.EncodeGuid( 10, schemeId, nodeNumber, 0 );
+            return Utils.EncodeGuid( GuidScope.ConnectivityNode, schemeId, nodeNumber, 0 );
         }
 
         public static bool DecodeGuid( Guid guid, out int schemeId, out int nodeNumber )
         {
-            return Utils.DecodeGuid( guid, 10, out schemeId, out nodeNumber, out _ );
+            return Utils.DecodeGuid( guid, GuidScope.ConnectivityNode, out schemeId, out nodeNumber, out _ );
         }
 
         /// <summary>
@@ -23,7 +23,7 @@ namespace AppNs
         /// </summary>
         public static bool IsGeneralScheme( Guid guid )
         {
-            return DecodeGuid( guid, out int schemeId, out _ ) && schemeId == 65535;
+            return DecodeGuid( guid, out int schemeId, out _ ) && schemeId == AppConsts.GeneralSchemeId;
         }
     }
 }

@@ -10,12 +10,12 @@ namespace AppNs
     {
         public static Guid EncodeGuid( int schemeId, int itemId )
         {
-            return Utils.EncodeGuid( 7, schemeId, itemId, 0 );
+            return Utils.EncodeGuid( GuidScope.Equipment, schemeId, itemId, 0 );
         }
 
         public static bool DecodeGuid( Guid guid, out int schemeId, out int itemId )
         {
-            return Utils.DecodeGuid( guid, 7, out schemeId, out itemId, out _ );
+            return Utils.DecodeGuid( guid, GuidScope.Equipment, out schemeId, out itemId, out _ );
         }
     }
 }

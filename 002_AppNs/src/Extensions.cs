@@ -163,11 +163,11 @@ namespace AppNs
         /// The visited sets stop cycles; being shared across branches, each port and link is
         /// examined at most once per search.
         /// </summary>
-        static int FindVoltageCore( INodePort port, int linkMax, HashSet<object> danePorts, HashSet<object> doneLinks )
+        static int FindVoltageCore( INodePort port, int linkMax, HashSet<object> donePorts, HashSet<object> doneLinks )
         {
-            if( danePorts.Contains( port ) )
+            if( donePorts.Contains( port ) )
                 return 0;
-            danePorts.Add( port );
+            donePorts.Add( port );
             int voltageInVolts = port.GetVoltageInVolts();
             if( voltageInVolts > 0 )
                 return voltageInVolts;
@@ -189,7 +189,7 @@ namespace AppNs
                     // Moves to the far end of the link relative to the current port.
                     if( (goLink.ToPort == port ? goLink.FromPort : goLink.ToPort) is INodePort otherPort )
                     {
-                        voltageInVolts = FindVoltageCore( otherPort, linkMax - 1, danePorts, doneLinks );
+                        voltageInVolts = FindVoltageCore( otherPort, linkMax - 1, donePorts, doneLinks );
                         if( voltageInVolts > 0 )
                             return voltageInVolts;
                     }
@@ -203,7 +203,7 @@ namespace AppNs
                 {
                     if( otherPort is INodePort port2 )
                     {
-                        voltageInVolts = FindVoltageCore( port2, linkMax, danePorts, doneLinks );
+                        voltageInVolts = FindVoltageCore( port2, linkMax, donePorts, doneLinks );
                         if( voltageInVolts > 0 )
                             return voltageInVolts;
                     }

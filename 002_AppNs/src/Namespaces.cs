@@ -1,4 +1,4 @@
-// Namespaces that LinkBase.cs imports; nothing of them is used yet.
+// Namespaces that LinkBase.cs imports; they declare nothing.
 namespace AppNs.Kernel.Vms
 {
 }

@@ -29,7 +29,7 @@ namespace AppNs
         /// <summary>
         /// The scheme number equal to ushort.MaxValue (65535) is reserved for the general scheme.
         /// </summary>
-        public bool IsGeneralScheme => SchemeId == ushort.MaxValue;
+        public bool IsGeneralScheme => SchemeId == AppConsts.GeneralSchemeId;
 
         #endregion
 

@@ -10,12 +10,12 @@ namespace AppNs
     {
         public static Guid EncodeGuid( int schemeId )
         {
-            return Utils.EncodeGuid( 3, schemeId, 0, 0 );
+            return Utils.EncodeGuid( GuidScope.Substation, schemeId, 0, 0 );
         }
 
         public static bool DecodeGuid( Guid guid, out int schemeId )
         {
-            return Utils.DecodeGuid( guid, 3, out schemeId, out _, out _ );
+            return Utils.DecodeGuid( guid, GuidScope.Substation, out schemeId, out _, out _ );
         }
     }
 }

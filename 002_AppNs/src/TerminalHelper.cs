@@ -12,12 +12,12 @@ namespace AppNs
         public static Guid EncodeGuid( int schemeId, int itemId, byte terminalNum )
         {
             byte[][] arrays = [BitConverter.GetBytes( schemeId ), BitConverter.GetBytes( itemId )];
-            return Utils.EncodeGuid( 8, arrays, terminalNum );
+            return Utils.EncodeGuid( GuidScope.Terminal, arrays, terminalNum );
         }
 
         public static bool DecodeGuid( Guid guid, out int schemeId, out int itemId, out byte terminalNum )
         {
-            return Utils.DecodeGuidIntIntByte( guid, 8, out schemeId, out itemId, out terminalNum );
+            return Utils.DecodeGuidIntIntByte( guid, GuidScope.Terminal, out schemeId, out itemId, out terminalNum );
         }
 
         /// <summary>
@@ -25,7 +25,7 @@ namespace AppNs
         /// </summary>
         public static bool IsGeneralScheme( Guid guid )
         {
-            return DecodeGuid( guid, out int schemeId, out _, out _ ) && schemeId == 65535;
+            return DecodeGuid( guid, out int schemeId, out _, out _ ) && schemeId == AppConsts.GeneralSchemeId;
         }
     }
 }

@@ -12,12 +12,12 @@ namespace AppNs
         public static Guid EncodeGuid( int schemeId, int itemId, byte terminalNum )
         {
             byte[][] arrays = [BitConverter.GetBytes( schemeId ), BitConverter.GetBytes( itemId )];
-            return Utils.EncodeGuid( 9, arrays, terminalNum );
+            return Utils.EncodeGuid( GuidScope.TransformerEnd, arrays, terminalNum );
         }
 
         public static bool DecodeGuid( Guid guid, out int schemeId, out int itemId, out byte terminalNum )
         {
-            return Utils.DecodeGuidIntIntByte( guid, 9, out schemeId, out itemId, out terminalNum );
+            return Utils.DecodeGuidIntIntByte( guid, GuidScope.TransformerEnd, out schemeId, out itemId, out terminalNum );
         }
     }
 }

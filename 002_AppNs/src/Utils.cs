@@ -230,9 +230,9 @@ namespace AppNs
         public static List<string> ToServerModelValue( IEnumerable<IGoLink> links )
         {
             List<string> result = [];
-            foreach( IGoLink iLink in links )
+            foreach( IGoLink goLink in links )
             {
-                if( iLink is LinkBase link )
+                if( goLink is LinkBase link )
                 {
                     // A link merged into a united link reports the united link's id, so several
                     // links can add the same id.
@@ -250,9 +250,9 @@ namespace AppNs
         public static List<int> ToIds( IEnumerable<IGoLink> links )
         {
             List<int> result = [];
-            foreach( IGoLink iLink in links )
+            foreach( IGoLink goLink in links )
             {
-                if( iLink is LinkBase link )
+                if( goLink is LinkBase link )
                 {
                     IServerModelItem mi = link.UnitedLink ?? link as IServerModelItem;
                     if( mi == null )
@@ -277,8 +277,7 @@ namespace AppNs
             // throw.
             number = 0;
             index = -1;
-            Regex r = new Regex( @"\d+" );
-            Match m = r.Match( text );
+            Match m = Regex.Match( text, @"\d+" );
             if( !m.Success )
             {
                 return false;
@@ -290,8 +289,7 @@ namespace AppNs
 
         public static uint ExtractFirstNumber( string text ) // Ищет в тексте первое число.
         {
-            Regex r = new Regex( @"\d+" );
-            Match m = r.Match( text );
+            Match m = Regex.Match( text, @"\d+" );
             // Returns 0 when there are no digits, so it cannot be told apart from a literal "0".
             return m.Success ? uint.Parse( m.Value ) : 0;
         }

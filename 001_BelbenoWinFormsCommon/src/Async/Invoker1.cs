@@ -35,10 +35,10 @@ namespace Belbeno.WinForms.Common.Async {
       _success = false;
       _inAction = true;
       try {
-        var meth = GetTargetMethod();
+        var method = GetTargetMethod();
         Boolean cancel = false;
         if (!_async) {
-          meth.Invoke(data, ref cancel);
+          method.Invoke(data, ref cancel);
           if (!cancel) {
             _success = true;
             if(_successCallback != null)
@@ -49,7 +49,7 @@ namespace Belbeno.WinForms.Common.Async {
         }
         else {
           // The cancel passed here is not the result; it is read back through EndInvoke.
-          meth.BeginInvoke(data, ref cancel, AsyncCallbackMethod, data);
+          method.BeginInvoke(data, ref cancel, AsyncCallbackMethod, data);
         }
       }
       catch {
@@ -75,11 +75,11 @@ namespace Belbeno.WinForms.Common.Async {
       TData data = default(TData);
       try {
 
-        var ares = (AsyncResult)ar;
+        var asyncResult = (AsyncResult)ar;
         data = (TData)ar.AsyncState;
-        var meth = (OperationAction<TData>)ares.AsyncDelegate;
+        var method = (OperationAction<TData>)asyncResult.AsyncDelegate;
         Boolean cancel = false;
-        meth.EndInvoke(ref cancel, ar);
+        method.EndInvoke(ref cancel, ar);
         if (!cancel) {
           _success = true;
           if (_successCallback != null)

@@ -42,10 +42,10 @@ namespace Belbeno.WinForms.Common.Async {
     void AsyncCallbackMethod(IAsyncResult ar) {
       TData data = default(TData);
       try {
-        var ares = (AsyncResult)ar;
+        var asyncResult = (AsyncResult)ar;
         data = ar.AsyncState == null ? default(TData) : (TData)ar.AsyncState;
-        var meth = (Action<TData>)ares.AsyncDelegate;
-        meth.EndInvoke(ar);
+        var method = (Action<TData>)asyncResult.AsyncDelegate;
+        method.EndInvoke(ar);
         // Callback runs on the worker thread, not the UI thread.
         if (_successCallback != null)
           _successCallback(data);

@@ -9,9 +9,9 @@ namespace Belbeno.WinForms.Common.ComponentModel {
     /// name.
     /// </summary>
     public static String GetDisplayName(Type type) {
-      var att = type.GetCustomAttributes(typeof(DisplayNameAttribute), false);
-      if (att.Length > 0)
-        return ((DisplayNameAttribute)att[0]).DisplayName;
+      var attributes = type.GetCustomAttributes(typeof(DisplayNameAttribute), false);
+      if (attributes.Length > 0)
+        return ((DisplayNameAttribute)attributes[0]).DisplayName;
       return type.Name;
     }
   }
