@@ -479,7 +479,7 @@ namespace AppNs {
         public UserSettings UserSettings { get; private set; }
         public float DpiX { get; set; }
         public bool MessagesDisabled { get; set; }
-        public bool IsTest001 { get; set; }
+        public bool IsTestMode { get; set; }
 
         public VoltageCollection VoltageCollection => _voltageCollection;
         public MainForm MainForm => _mainForm;
@@ -544,7 +544,7 @@ namespace AppNs {
             _voltageCollection = new VoltageCollection(this);
             UserSettingsChanged = new EventHandlerCollection();
             UserSettings = new UserSettings();
-            IsTest001 = true;
+            IsTestMode = true;
             LoginInfo = new LoginInfo("CIMGEN");
         }
 
@@ -585,7 +585,7 @@ namespace AppNs {
                 }
 
                 _isExtraModified = value;
-                _mainForm.UpdateTools000();
+                _mainForm.UpdateTools();
             }
         }
 
@@ -871,7 +871,7 @@ namespace AppNs {
             // A freshly loaded document counts as unmodified.
             IsDocModified = false;
             IsExtraModified = false;
-            _mainForm.UpdateTools000();
+            _mainForm.UpdateTools();
 
             // Everything after this runs only after migration found unit nodes; a normal reload
             // stops here.
@@ -991,7 +991,7 @@ namespace AppNs {
 
             IsDocModified = false;
             IsExtraModified = false;
-            _mainForm.UpdateTools000();
+            _mainForm.UpdateTools();
         }
 
         public void SaveDocForCheckpoint(CheckpointInfo checkpoint) {

@@ -114,7 +114,7 @@ namespace AppNs
 
         private void ApplicationIdle(object sender, EventArgs e)
         {
-            UpdateTools000();
+            UpdateTools();
         }
 
         protected override void Dispose(bool disposing)
@@ -126,7 +126,7 @@ namespace AppNs
         /// <summary>
         /// Обновляет доступность и отметки команд.
         /// </summary>
-        public void UpdateTools000()
+        public void UpdateTools()
         {
             // До OnMainFormLoad инфраструктура ещё не знает этого окна и его документа.
             if (_infr.MainForm != this)
@@ -246,7 +246,7 @@ namespace AppNs
             if (_infr.TryGetOpenFileName("xml", FileFilter, out var fileName))
             {
                 _infr.LoadDocFromFile(fileName);
-                UpdateTools000();
+                UpdateTools();
             }
         }
 
@@ -264,7 +264,7 @@ namespace AppNs
             if (checkpoint != null)
             {
                 _infr.LoadDocForCheckpoint(checkpoint);
-                UpdateTools000();
+                UpdateTools();
             }
         }
     }

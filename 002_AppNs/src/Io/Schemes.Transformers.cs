@@ -717,11 +717,11 @@ namespace AppNs.Io
 			link.ProceedDataPropsCore();
 			link.Initializing = false;
 			link.SuspendsUpdates = false;
-			// The outer link is released before its RealLink, and TestComplete runs last, once
+			// The outer link is released before its RealLink, and InvalidateBounds runs last, once
 			// both have left initializing.
 			link.RealLink.Initializing = false;
 			link.RealLink.SuspendsUpdates = false;
-			((JohnRealLink)link.RealLink).TestComplete();
+			((JohnRealLink)link.RealLink).InvalidateBounds();
 		}
 
 		private GoPort TryResolvePort(string id)

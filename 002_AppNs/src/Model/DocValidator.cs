@@ -58,7 +58,7 @@ namespace AppNs.Model
                 if (_errors.Count > 0 || _idsChanged)
                 {
                     _doc.ForceModifiedToTrue(); //Чтобы изменения точно записались
-                    MainForm.Instance.UpdateTools000();
+                    MainForm.Instance.UpdateTools();
                 }
             }
         }

@@ -16,7 +16,7 @@ namespace AppNs.Model.DocObjects
 
         #region OverridesForTest
 
-        public void TestComplete()
+        public void InvalidateBounds()
         {
             InvalidBounds = true;
         }

@@ -1185,7 +1185,7 @@ namespace AppNs.Model.DocObjects
                     doc.SkipsUndoManager = oldSkipsUndoManager;
                     doc.ForceModifiedToTrue();
 
-                    MainForm.Instance.UpdateTools000();
+                    MainForm.Instance.UpdateTools();
                 }
             }
         }

@@ -179,7 +179,7 @@ namespace AppNs.Ui.Canvas
             {
                 // Tool changes are reported only in test mode, and only when the tool actually
                 // changes.
-                if (_infr.IsTest001 && value != this.Tool) {
+                if (_infr.IsTestMode && value != this.Tool) {
                     var text = "Try set tool = " + (value?.ToString() ?? "null");
                     Utils.ConsoleWriteLine(text);
                     _mainForm.UpdateStatus(text);
@@ -223,7 +223,7 @@ namespace AppNs.Ui.Canvas
                         break;
                 }
 
-                _mainForm.UpdateTools000();
+                _mainForm.UpdateTools();
             }
         }
 
@@ -404,7 +404,7 @@ namespace AppNs.Ui.Canvas
             }
             else if (evt.Hint == GoDocument.ChangedName || evt.Hint == GoDocument.RepaintAll
                      || evt.Hint == GoDocument.FinishedUndo || evt.Hint == GoDocument.FinishedRedo) {
-                _mainForm.UpdateTools000();
+                _mainForm.UpdateTools();
                 return;
             }
             else if (evt.Hint == Doc.ChangedTestString) {
@@ -417,7 +417,7 @@ namespace AppNs.Ui.Canvas
             base.OnPropertyChanged(evt);
 
             if (evt.PropertyName == nameof(Document)) {
-                _mainForm.UpdateTools000();
+                _mainForm.UpdateTools();
             }
             else if (evt.PropertyName == nameof(DocScale)) {
                 _mainForm.UpdateZoom(DocScale);
@@ -778,7 +778,7 @@ namespace AppNs.Ui.Canvas
             } finally {
                 doc.SkipsUndoManager = savedValue;
                 doc.ForceModifiedToTrue();
-                this._mainForm.UpdateTools000();
+                this._mainForm.UpdateTools();
             }
         }
 
@@ -797,7 +797,7 @@ namespace AppNs.Ui.Canvas
             } finally {
                 doc.SkipsUndoManager = savedValue;
                 doc.ForceModifiedToTrue();
-                this._mainForm.UpdateTools000();
+                this._mainForm.UpdateTools();
             }
         }
 
