@@ -569,7 +569,7 @@ namespace AppNs.Model.DocObjects
             /// </summary>
             public override bool IsValidLink(IGoPort toPort)
             {
-                if (toPort is INodePort node && !this.IsValidLinkWith(node))
+                if (toPort is INodePort nodePort && !this.IsValidLinkWith(nodePort))
                 {
                     return false;
                 }

@@ -392,18 +392,18 @@ namespace AppNs.Ui.Canvas {
 
         Rectangle disp = _view.DisplayRectangle;
         float displayAspect = (float)disp.Width / (float)disp.Height;
-        int left, top;
+        int endX, endY;
         // The box is made larger to match the display aspect ratio and keeps the drag direction.
         // E.g. with aspect 2 a 40x-10 drag is too wide (40/10 = 4 is at least 2), so the width
         // stays and the height becomes ceil(40/2) = 20; a tall 10x40 drag gets width 80.
         if (Math.Abs((float)reqWidth / (float)reqHeight) >= displayAspect) {
-          left = start.X + reqWidth;
-          top = start.Y + ((int)Math.Ceiling(Math.Abs(reqWidth) / displayAspect) * (reqHeight < 0 ? -1 : 1));
+          endX = start.X + reqWidth;
+          endY = start.Y + ((int)Math.Ceiling(Math.Abs(reqWidth) / displayAspect) * (reqHeight < 0 ? -1 : 1));
         } else {
-          left = start.X + ((int)Math.Ceiling(Math.Abs(reqHeight) * displayAspect) * (reqWidth < 0 ? -1 : 1));
-          top = start.Y + reqHeight;
+          endX = start.X + ((int)Math.Ceiling(Math.Abs(reqHeight) * displayAspect) * (reqWidth < 0 ? -1 : 1));
+          endY = start.Y + reqHeight;
         }
-        return new Rectangle(Math.Min(left, start.X), Math.Min(top, start.Y), Math.Abs(left - start.X), Math.Abs(top - start.Y));
+        return new Rectangle(Math.Min(endX, start.X), Math.Min(endY, start.Y), Math.Abs(endX - start.X), Math.Abs(endY - start.Y));
       }
 
       public Rectangle GetViewBox() {
